@@ -109,7 +109,7 @@ internal static class AutoTend
     /// rest, the patient is not yet on one, a medic exists, and a free medical bed is available. If
     /// any of these fails, doctors may treat the patient where they lie.
     /// </summary>
-    private static bool BelongsInABed(Human h)
+    internal static bool BelongsInABed(Human h)
     {
         if (!MedicalBeds.AnyDesignated) return false;
         if (!BedRest.ShouldRest(h)) return false;

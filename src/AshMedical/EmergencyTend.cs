@@ -113,7 +113,7 @@ namespace AshMedical
 
         // Player pawns in an emergency bleed. One sweep per map and world time: every worker asking
         // in the same tick shares it.
-        internal static List<(Human, ComplexHealthTracker)> Bleeders(Map map)
+        internal static List<(Human Patient, ComplexHealthTracker Tracker)> Bleeders(Map map)
         {
             World world = World.Active;
             // With no active world the stamp stays 0, so the first sweep is reused until a world

@@ -131,7 +131,7 @@ namespace AshMedical
     /// Put a "Treatment" tab on a bed's selection panel, and a "Surgery" tab on the
     /// panel of a patient that operations can be ordered for.
     /// </summary>
-    [GamePatch(typeof(EntityInfo), "GetButtons", typeof(Entity))]
+    [GamePatch(typeof(EntityInfo), "GetButtons", new[] { typeof(Entity) })]
     internal static class MedicalBedTabPatch
     {
         /// <summary>

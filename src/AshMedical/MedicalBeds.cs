@@ -51,7 +51,8 @@ internal static class MedicalBeds
     // Reconcile / Prune whenever the designated-bed set changes.
     private static HashSet<Vector3I>? _tiles;
 
-    internal static bool AnyDesignated => _medical.Count > 0;
+    // A purpose-built tier counts as medical without a designation.
+    internal static bool AnyDesignated => _medical.Count > 0 || AllBeds().Any(b => BedTiers.BuiltTier(b) > 0);
 
     private static string Key(Vector3I t) => $"{t.X},{t.Y},{t.Z}";
 
@@ -80,6 +81,7 @@ internal static class MedicalBeds
     {
         if (bed?.Dec is null) return false;
         if (!OnHomeMap(bed)) return false;
+        if (BedTiers.BuiltTier(bed) > 0) return true;
         return _medical.TryGetValue(Key(Anchor(bed)), out string? decName) && decName == bed.Dec.DecName;
     }
 
@@ -166,17 +168,17 @@ internal static class MedicalBeds
         return null;
     }
 
-    public static Bed? FreeMedicalBedFor(Agent? a)
+    public static Bed? FreeMedicalBedFor(Agent? a, Func<Bed, bool>? kind = null)
     {
         if (a is null) return null;
         try
         {
             return EntitySelector.GetSpawned<Bed>(
-                    bed => IsMedical(bed)
+                    bed => IsMedical(bed) && (kind == null || kind(bed))
                         && !ReservationManager.IsReservedBySomeoneElse(bed, a)
                         && !IsOccupiedByOther(bed, a)
                         && !ClaimedBySleeper(bed, a))
-                .Closest(a.PositionWorld, bed => a.PathFinder.IsPathReachable(bed.PositionWorld, Pathfinder.PathEndBehavior.Adjacent));
+                .Closest(a.PositionWorld, bed => a.PathFinder.IsPathReachable(bed.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent));
         }
         catch (Exception ex)
         {
@@ -184,6 +186,20 @@ internal static class MedicalBeds
             return null;
         }
     }
+
+    // The tier of the medical bed under the agent: 0 for none, 1 for a marked ordinary bed.
+    internal static int TierUnder(Agent? a)
+    {
+        Bed? bed = MedicalBedUnder(a);
+        return bed is null ? 0 : Math.Max(1, BedTiers.BuiltTier(bed));
+    }
+
+    // A bed suits a patient when it is a table exactly when he waits on an operation there.
+    internal static bool Suits(Bed bed, Human patient) => BedTiers.IsTable(bed) == Surgery.WantsTable(patient);
+
+    public static Bed? FreeTableFor(Agent? a) => FreeMedicalBedFor(a, BedTiers.IsTable);
+
+    public static Bed? FreeWardBedFor(Agent? a) => FreeMedicalBedFor(a, b => !BedTiers.IsTable(b));
 
     public static Bed? FreeOrdinaryBedFor(Agent? a)
     {
@@ -195,7 +211,7 @@ internal static class MedicalBeds
                         && !ReservationManager.IsReservedBySomeoneElse(bed, a)
                         && !IsOccupiedByOther(bed, a)
                         && !ClaimedBySleeper(bed, a))
-                .Closest(a.PositionWorld, bed => a.PathFinder.IsPathReachable(bed.PositionWorld, Pathfinder.PathEndBehavior.Adjacent));
+                .Closest(a.PositionWorld, bed => a.PathFinder.IsPathReachable(bed.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent));
         }
         catch (Exception ex)
         {

@@ -234,7 +234,7 @@ namespace AshMedical
 
                 // Reachable from where the medic stands.
                 bool Suits(Bed b)
-                    => medic.PathFinder.IsPathReachable(b.PositionWorld, Pathfinder.PathEndBehavior.Adjacent);
+                    => medic.PathFinder.IsPathReachable(b.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent);
 
                 // Medical beds that suit the man first, then any medical bed,
                 // then any other bed.

@@ -207,7 +207,7 @@ namespace AshMedical
                     CarryVisualPatch.CamFollowZoom = CarryVisualPatch.CamFollowZoom > 0 ? 0f : 0.5f;
                     Log($"[dev] carry camera follow {CarryVisualPatch.CamFollowZoom}");
                 });
-                Log("Under the Knife ready — auto-treating doctors + medical beds online. 33 dev commands registered.");
+                Log("Under the Knife ready — auto-treating doctors + medical beds online. 46 dev commands registered.");
             }
             catch (Exception e) { Log("Init failed: " + e); }
         }

@@ -90,7 +90,7 @@ namespace AshMedical
 				// An older core without either answer: bleed-out under fire stays off.
 				if (_seen == null || _sheltering == null)
 				{
-					Native.MedicalMod.LogOnce("underfire-old-core",
+					MedicalMod.LogOnce("underfire-old-core",
 						"[underfire] Combat Core has no SeenByKnownEnemy/Sheltering (an older core) — bleed-out under fire off");
 					_linked = true; return;
 				}

@@ -1,0 +1,674 @@
+// Stand-in for the Godot engine API (no renderer): the scene tree. Node (name, parent and
+// children, enter/ready/exit calls, groups, paths, free and queue-free), SceneTree (a root
+// Window; Step(delta) runs one frame: _Process on every node, audio playback, queued frees,
+// frame counters), Viewport/Window/SubViewport/CanvasLayer, and Node3D (position, Euler YXZ
+// rotation, scale; global transform chained through Node3D parents), Camera3D, MeshInstance3D.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace Godot
+{
+    public partial class Node : GodotObject
+    {
+        public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
+        public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
+
+        public new class SignalName : GodotObject.SignalName
+        {
+            public static readonly StringName Ready = "ready";
+            public static readonly StringName Renamed = "renamed";
+            public static readonly StringName TreeEntered = "tree_entered";
+            public static readonly StringName TreeExiting = "tree_exiting";
+            public static readonly StringName TreeExited = "tree_exited";
+            public static readonly StringName ChildEnteredTree = "child_entered_tree";
+            public static readonly StringName ChildExitingTree = "child_exiting_tree";
+        }
+
+        private StringName _name = new StringName("");
+        private Node _parent;
+        private readonly List<Node> _children = new();
+        private readonly HashSet<string> _groups = new();
+        internal SceneTree _treeOfRoot; // set only on a tree's root
+        private SceneTree _tree;        // the tree this node is inside, or null
+        private bool _readyDone;
+        private bool _queued;
+        private bool _processing = true;
+
+        public event Action Ready;
+        public event Action Renamed;
+        public event Action TreeEntered;
+        public event Action TreeExiting;
+        public event Action TreeExited;
+        public event Action<Node> ChildEnteredTree;
+        public event Action<Node> ChildExitingTree;
+
+        public StringName Name
+        {
+            get => _name;
+            set
+            {
+                var v = value?.ToString() ?? "";
+                if (_name == v) return;
+                _name = UniqueAmongSiblings(v, true);
+                Renamed?.Invoke();
+            }
+        }
+
+        /// <summary>The node that saved this one in a scene; code-made nodes have none unless set.</summary>
+        public Node Owner { get; set; }
+        public ProcessModeEnum ProcessMode { get; set; }
+        public string SceneFilePath { get; set; } = "";
+
+        // ---- lifecycle (overridable, as in the engine) ----
+        public virtual void _EnterTree() { }
+        public virtual void _ExitTree() { }
+        public virtual void _Ready() { }
+        public virtual void _Process(double delta) { }
+        public virtual void _PhysicsProcess(double delta) { }
+
+        public void SetProcess(bool enable) => _processing = enable;
+        public bool IsProcessing() => _processing;
+
+        // ---- tree ----
+        public Node GetParent() => _parent;
+        public T GetParent<T>() where T : class => (T)(object)_parent;
+        public T GetParentOrNull<T>() where T : class => _parent as T;
+        public SceneTree GetTree() => _tree;
+        public bool IsInsideTree() => _tree != null;
+        public Viewport GetViewport()
+        {
+            for (var n = _parent; n != null; n = n._parent) if (n is Viewport v) return v;
+            return null;
+        }
+        public Window GetWindow()
+        {
+            for (var n = _parent; n != null; n = n._parent) if (n is Window w) return w;
+            return null;
+        }
+
+        public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
+        {
+            if (node == null) throw new ArgumentNullException(nameof(node));
+            if (node._freed) throw new ObjectDisposedException(node.GetType().Name, "Cannot add a freed node.");
+            if (node._parent != null) throw new InvalidOperationException($"Can't add child '{node.Name}' to '{Name}', already has a parent '{node._parent.Name}'.");
+            if (node == this || node.IsAncestorOf(this)) throw new InvalidOperationException("Can't add a node as a child of itself or of its own descendant.");
+            var wanted = node._name.IsEmpty ? "@" + node.GetClass() + "@" + node.GetInstanceId() : node._name.ToString();
+            node._parent = this;
+            node._name = node.UniqueAmongSiblings(wanted, forceReadableName);
+            _children.Add(node);
+            if (_tree != null)
+            {
+                node.PropagateEnter(_tree);
+                ChildEnteredTree?.Invoke(node);
+                node.PropagateReady();
+            }
+        }
+
+        public void AddSibling(Node sibling, bool forceReadableName = false)
+        {
+            if (_parent == null) throw new InvalidOperationException("Can't add a sibling to a node without a parent.");
+            _parent.AddChild(sibling, forceReadableName);
+            _parent.MoveChild(sibling, GetIndex() + 1);
+        }
+
+        public void RemoveChild(Node node)
+        {
+            if (node == null || node._parent != this) throw new InvalidOperationException("Cannot remove a node that is not a child of this one.");
+            if (_tree != null)
+            {
+                ChildExitingTree?.Invoke(node);
+                node.PropagateExit();
+            }
+            _children.Remove(node);
+            node._parent = null;
+        }
+
+        public void Reparent(Node newParent, bool keepGlobalTransform = true)
+        {
+            Transform3D? keep = keepGlobalTransform && this is Node3D n3 ? n3.GlobalTransform : null;
+            _parent?.RemoveChild(this);
+            newParent.AddChild(this);
+            if (keep.HasValue) ((Node3D)this).GlobalTransform = keep.Value;
+        }
+
+        public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
+        public int GetChildCount(bool includeInternal = false) => _children.Count;
+        public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? _children.Count + idx : idx];
+        public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx, includeInternal);
+        public int GetIndex(bool includeInternal = false) => _parent == null ? -1 : _parent._children.IndexOf(this);
+
+        /// <summary>Moves a child to another place among its siblings; a negative index counts from the end.</summary>
+        public void MoveChild(Node childNode, int toIndex)
+        {
+            if (childNode == null || childNode._parent != this) throw new InvalidOperationException("Not a child of this node.");
+            if (toIndex < 0) toIndex += _children.Count;
+            if (toIndex < 0 || toIndex >= _children.Count) throw new ArgumentOutOfRangeException(nameof(toIndex));
+            _children.Remove(childNode);
+            _children.Insert(toIndex, childNode);
+        }
+
+        public bool IsAncestorOf(Node node)
+        {
+            for (var n = node?._parent; n != null; n = n._parent) if (n == this) return true;
+            return false;
+        }
+
+        /// <summary>Finds a descendant by name pattern ('*' and '?'). With owned, only nodes that have an Owner count.</summary>
+        public Node FindChild(string pattern, bool recursive = true, bool owned = true)
+        {
+            foreach (var c in _children)
+            {
+                if ((!owned || c.Owner != null) && Matches(c._name.ToString(), pattern)) return c;
+                if (recursive && c.FindChild(pattern, true, owned) is { } r) return r;
+            }
+            return null;
+        }
+
+        public Godot.Collections.Array<Node> FindChildren(string pattern, string type = "", bool recursive = true, bool owned = true)
+        {
+            var found = new Godot.Collections.Array<Node>();
+            void Walk(Node n)
+            {
+                foreach (var c in n._children)
+                {
+                    if ((!owned || c.Owner != null) && Matches(c._name.ToString(), pattern) && (string.IsNullOrEmpty(type) || c.IsClass(type))) found.Add(c);
+                    if (recursive) Walk(c);
+                }
+            }
+            Walk(this);
+            return found;
+        }
+
+        private static bool Matches(string name, string pattern)
+        {
+            bool M(int i, int j)
+            {
+                if (j == pattern.Length) return i == name.Length;
+                if (pattern[j] == '*') return M(i, j + 1) || (i < name.Length && M(i + 1, j));
+                return i < name.Length && (pattern[j] == '?' || pattern[j] == name[i]) && M(i + 1, j + 1);
+            }
+            return M(0, 0);
+        }
+
+        public Node GetNodeOrNull(NodePath path)
+        {
+            var p = path?.ToString() ?? "";
+            Node n = this;
+            if (p.StartsWith("/", StringComparison.Ordinal))
+            {
+                while (n._parent != null) n = n._parent;
+                var parts = p.Split('/', StringSplitOptions.RemoveEmptyEntries);
+                if (parts.Length == 0 || parts[0] != n._name) return null;
+                p = string.Join("/", parts.Skip(1));
+            }
+            foreach (var part in p.Split('/', StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (part == ".") continue;
+                n = part == ".." ? n._parent : n._children.FirstOrDefault(c => c._name == part);
+                if (n == null) return null;
+            }
+            return n;
+        }
+
+        public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
+        public Node GetNode(NodePath path) =>
+            GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{GetPath()}\").");
+        public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
+        public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
+
+        public NodePath GetPath()
+        {
+            var names = new List<string>();
+            for (var n = this; n != null; n = n._parent) names.Add(n._name.ToString());
+            names.Reverse();
+            return (_tree != null ? "/" : "") + string.Join("/", names);
+        }
+
+        // ---- groups ----
+        public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group.ToString());
+        public void RemoveFromGroup(StringName group) => _groups.Remove(group.ToString());
+        public bool IsInGroup(StringName group) => _groups.Contains(group.ToString());
+        public Godot.Collections.Array<StringName> GetGroups() => new(_groups.Select(g => new StringName(g)));
+
+        // ---- freeing ----
+        /// <summary>Frees the node at the end of the current frame (when SceneTree.Step finishes).</summary>
+        public void QueueFree()
+        {
+            if (_freed || _queued) return;
+            _queued = true;
+            SceneTree.Queue(this);
+        }
+
+        public override bool IsQueuedForDeletion() => _queued;
+
+        /// <summary>Frees now: leaves the parent, then frees every child.</summary>
+        public override void Free()
+        {
+            if (_freed) return;
+            _parent?.RemoveChild(this);
+            foreach (var c in _children.ToList())
+            {
+                c._parent = null;
+                c.FreeDetached();
+            }
+            _children.Clear();
+            base.Free();
+        }
+
+        private void FreeDetached()
+        {
+            foreach (var c in _children.ToList()) { c._parent = null; c.FreeDetached(); }
+            _children.Clear();
+            base.Free();
+        }
+
+        // ---- internals ----
+        private StringName UniqueAmongSiblings(string wanted, bool readable)
+        {
+            if (_parent == null || !_parent._children.Any(c => c != this && c._name == wanted)) return wanted;
+            if (!readable) return "@" + wanted + "@" + GetInstanceId();
+            var stem = wanted.TrimEnd("0123456789".ToCharArray());
+            for (int i = 2; ; i++)
+                if (!_parent._children.Any(c => c != this && c._name == stem + i)) return stem + i;
+        }
+
+        internal void PropagateEnter(SceneTree tree)
+        {
+            _tree = tree;
+            TreeEntered?.Invoke();
+            _EnterTree();
+            OnEnterTreeStandIn();
+            foreach (var c in _children.ToList()) if (c._parent == this) c.PropagateEnter(tree);
+        }
+
+        internal void PropagateReady()
+        {
+            foreach (var c in _children.ToList()) if (c._parent == this && c._tree != null) c.PropagateReady();
+            if (_readyDone || _tree == null) return;
+            _readyDone = true;
+            _Ready();
+            Ready?.Invoke();
+        }
+
+        internal void PropagateExit()
+        {
+            TreeExiting?.Invoke();
+            foreach (var c in _children.ToList()) c.PropagateExit();
+            _ExitTree();
+            _tree = null;
+            TreeExited?.Invoke();
+        }
+
+        /// <summary>Stand-in hook for engine classes that start something on entering the tree.</summary>
+        internal virtual void OnEnterTreeStandIn() { }
+        /// <summary>Stand-in hook for engine classes that advance with time (audio playback).</summary>
+        internal virtual void AdvanceStandIn(double delta) { }
+
+        internal IEnumerable<Node> SelfAndDescendants()
+        {
+            yield return this;
+            foreach (var c in _children.ToList())
+                foreach (var d in c.SelfAndDescendants()) yield return d;
+        }
+
+        protected override bool RaiseSignal(string signal, Variant[] args)
+        {
+            switch (signal)
+            {
+                case "ready": Ready?.Invoke(); return true;
+                case "renamed": Renamed?.Invoke(); return true;
+                case "tree_entered": TreeEntered?.Invoke(); return true;
+                case "tree_exiting": TreeExiting?.Invoke(); return true;
+                case "tree_exited": TreeExited?.Invoke(); return true;
+                case "child_entered_tree": ChildEnteredTree?.Invoke(args.Length > 0 ? args[0].Obj as Node : null); return true;
+                case "child_exiting_tree": ChildExitingTree?.Invoke(args.Length > 0 ? args[0].Obj as Node : null); return true;
+            }
+            return base.RaiseSignal(signal, args);
+        }
+
+        protected override HashSet<string> SignalNames()
+        {
+            var s = base.SignalNames();
+            s.UnionWith(new[] { "ready", "renamed", "tree_entered", "tree_exiting", "tree_exited", "child_entered_tree", "child_exiting_tree" });
+            return s;
+        }
+
+        public override string ToString() => $"{Name}:{base.ToString()}";
+    }
+
+    /// <summary>
+    /// The scene tree under a root Window. There is no engine loop here: the host calls Step(delta)
+    /// once per frame.
+    /// </summary>
+    public partial class SceneTree : MainLoop
+    {
+        private static readonly List<Node> FreeQueue = new();
+        private ulong _frame;
+
+        public new class SignalName : GodotObject.SignalName
+        {
+            public static readonly StringName ProcessFrame = "process_frame";
+            public static readonly StringName NodeAdded = "node_added";
+        }
+
+        public event Action ProcessFrame;
+
+        public Window Root { get; }
+        public bool Paused { get; set; }
+        public Node CurrentScene { get; set; }
+        /// <summary>Set by Quit; the host decides what to do with it.</summary>
+        public int? QuitRequested { get; private set; }
+
+        public SceneTree()
+        {
+            Root = new Window { Name = "root" };
+            Root._treeOfRoot = this;
+            Engine.Loop = this; // the newest tree is the one running
+            Root.PropagateEnter(this);
+            Root.PropagateReady();
+        }
+
+        internal static void Queue(Node n) { lock (FreeQueue) FreeQueue.Add(n); }
+
+        public void Quit(int exitCode = 0) => QuitRequested = exitCode;
+
+        public Godot.Collections.Array<Node> GetNodesInGroup(StringName group) =>
+            new(Root.SelfAndDescendants().Where(n => n.IsInGroup(group)));
+
+        public int GetNodeCount() => Root.SelfAndDescendants().Count();
+        public ulong GetFrame() => _frame;
+
+        /// <summary>
+        /// Stand-in for one engine frame: the process_frame signal, _Process(delta) on every node in
+        /// tree order (skipping those freed or disabled on the way, and pausable ones while paused),
+        /// audio playback moving on by delta, then the queued frees, then the frame counters.
+        /// </summary>
+        public void Step(double delta)
+        {
+            Engine.LastDelta = delta;
+            ProcessFrame?.Invoke();
+            foreach (var n in Root.SelfAndDescendants().ToList())
+            {
+                if (!GodotObject.IsInstanceValid(n) || !n.IsInsideTree() || !n.IsProcessing()) continue;
+                if (Paused && !RunsWhilePaused(n)) continue;
+                n._Process(delta);
+                n.AdvanceStandIn(delta);
+            }
+            FlushQueuedFrees();
+            _frame++;
+            Engine.ProcessFrames++;
+            Engine.PhysicsFrames++;
+            Engine.FramesDrawn++;
+        }
+
+        /// <summary>Frees every node queued with QueueFree so far.</summary>
+        public static void FlushQueuedFrees()
+        {
+            List<Node> now;
+            lock (FreeQueue) { now = FreeQueue.ToList(); FreeQueue.Clear(); }
+            foreach (var n in now) if (GodotObject.IsInstanceValid(n)) n.Free();
+        }
+
+        private static bool RunsWhilePaused(Node n)
+        {
+            for (var p = n; p != null; p = p.GetParent())
+                switch (p.ProcessMode)
+                {
+                    case Node.ProcessModeEnum.Always: case Node.ProcessModeEnum.WhenPaused: return true;
+                    case Node.ProcessModeEnum.Pausable: case Node.ProcessModeEnum.Disabled: return false;
+                }
+            return false;
+        }
+
+        protected override bool RaiseSignal(string signal, Variant[] args)
+        {
+            if (signal == "process_frame") { ProcessFrame?.Invoke(); return true; }
+            return base.RaiseSignal(signal, args);
+        }
+    }
+
+    /// <summary>A drawing surface. GetTexture().GetImage() composes its 2D controls (see ViewportTexture).</summary>
+    public partial class Viewport : Node
+    {
+        private ViewportTexture _texture;
+        public bool TransparentBg { get; set; }
+
+        /// <summary>Stand-in: the size in pixels (Window.Size or SubViewport.Size).</summary>
+        internal virtual Vector2I PixelSize => new(512, 512);
+
+        public ViewportTexture GetTexture() => _texture ??= new ViewportTexture(this);
+        public Rect2 GetVisibleRect() => new(Vector2.Zero, PixelSize);
+        public Camera3D GetCamera3D() =>
+            SelfAndDescendants().OfType<Camera3D>().FirstOrDefault(c => c.Current && c.GetViewport() == this);
+    }
+
+    public partial class Window : Viewport
+    {
+        public new class SignalName : Node.SignalName
+        {
+            public static readonly StringName CloseRequested = "close_requested";
+            public static readonly StringName VisibilityChanged = "visibility_changed";
+        }
+
+        private bool _visible = true;
+        public event Action CloseRequested;
+        public event Action VisibilityChanged;
+
+        public string Title { get; set; } = "";
+        public Vector2I Size { get; set; } = new(1152, 648);
+        public Vector2I Position { get; set; }
+        public bool Visible
+        {
+            get => _visible;
+            set { if (_visible == value) return; _visible = value; VisibilityChanged?.Invoke(); }
+        }
+        public void Show() => Visible = true;
+        public void Hide() => Visible = false;
+        internal override Vector2I PixelSize => Size;
+
+        protected override bool RaiseSignal(string signal, Variant[] args)
+        {
+            if (signal == "close_requested") { CloseRequested?.Invoke(); return true; }
+            if (signal == "visibility_changed") { VisibilityChanged?.Invoke(); return true; }
+            return base.RaiseSignal(signal, args);
+        }
+    }
+
+    public partial class SubViewport : Viewport
+    {
+        public Vector2I Size { get; set; } = new(512, 512);
+        internal override Vector2I PixelSize => Size;
+    }
+
+    /// <summary>A 2D layer; hiding it hides the controls under it.</summary>
+    public partial class CanvasLayer : Node
+    {
+        public int Layer { get; set; } = 1;
+        public bool Visible { get; set; } = true;
+        public void Show() => Visible = true;
+        public void Hide() => Visible = false;
+    }
+
+    /// <summary>A node in 3D space: local position, Euler rotation (YXZ), scale.</summary>
+    public partial class Node3D : Node
+    {
+        public new class SignalName : Node.SignalName
+        {
+            public static readonly StringName VisibilityChanged = "visibility_changed";
+        }
+
+        private Vector3 _position;
+        private Vector3 _rotation;
+        private Vector3 _scale = Vector3.One;
+        private bool _visible = true;
+
+        public event Action VisibilityChanged;
+
+        public Vector3 Position { get => _position; set => _position = value; }
+        /// <summary>Euler angles in radians, applied Z, then X, then Y.</summary>
+        public Vector3 Rotation { get => _rotation; set => _rotation = value; }
+        public Vector3 RotationDegrees
+        {
+            get => new(Mathf.RadToDeg(_rotation.X), Mathf.RadToDeg(_rotation.Y), Mathf.RadToDeg(_rotation.Z));
+            set => _rotation = new Vector3(Mathf.DegToRad(value.X), Mathf.DegToRad(value.Y), Mathf.DegToRad(value.Z));
+        }
+        public Vector3 Scale { get => _scale; set => _scale = value; }
+        public Quaternion Quaternion
+        {
+            get => Basis.FromEuler(_rotation).GetQuaternion();
+            set => _rotation = new Basis(value.Normalized()).GetEuler();
+        }
+        public bool TopLevel { get; set; }
+
+        public Basis Basis
+        {
+            get => Basis.FromEuler(_rotation).ScaledLocal(_scale);
+            set { _scale = value.Scale; _rotation = value.GetEuler(); }
+        }
+
+        public Transform3D Transform
+        {
+            get => new(Basis, _position);
+            set { Basis = value.Basis; _position = value.Origin; }
+        }
+
+        public Transform3D GlobalTransform
+        {
+            get => !TopLevel && GetParent() is Node3D p ? p.GlobalTransform * Transform : Transform;
+            set => Transform = !TopLevel && GetParent() is Node3D p ? p.GlobalTransform.AffineInverse() * value : value;
+        }
+
+        public Vector3 GlobalPosition
+        {
+            get => GlobalTransform.Origin;
+            set { var g = GlobalTransform; g.Origin = value; GlobalTransform = g; }
+        }
+
+        public Vector3 GlobalRotation
+        {
+            get => GlobalTransform.Basis.GetEuler();
+            set { var g = GlobalTransform; g.Basis = Basis.FromEuler(value).ScaledLocal(g.Basis.Scale); GlobalTransform = g; }
+        }
+
+        public Basis GlobalBasis
+        {
+            get => GlobalTransform.Basis;
+            set { var g = GlobalTransform; g.Basis = value; GlobalTransform = g; }
+        }
+
+        public bool Visible
+        {
+            get => _visible;
+            set { if (_visible == value) return; _visible = value; VisibilityChanged?.Invoke(); }
+        }
+        public void Show() => Visible = true;
+        public void Hide() => Visible = false;
+        public bool IsVisibleInTree()
+        {
+            if (!IsInsideTree()) return false;
+            for (Node n = this; n is Node3D n3; n = n.GetParent()) if (!n3.Visible) return false;
+            return true;
+        }
+
+        public Node3D GetParentNode3D() => GetParent() as Node3D;
+
+        /// <summary>Turns about a normalized axis (in the parent's space) by an angle in radians.</summary>
+        public void Rotate(Vector3 axis, float angle)
+        {
+            var t = Transform; t.Basis = new Basis(axis, angle) * t.Basis; Transform = t;
+        }
+        public void RotateX(float angle) => Rotate(Vector3.Right, angle);
+        public void RotateY(float angle) => Rotate(Vector3.Up, angle);
+        public void RotateZ(float angle) => Rotate(Vector3.Back, angle);
+        public void RotateObjectLocal(Vector3 axis, float angle)
+        {
+            var t = Transform; t.Basis = t.Basis * new Basis(axis, angle); Transform = t;
+        }
+        /// <summary>Moves along the node's own axes.</summary>
+        public void Translate(Vector3 offset) => _position += Transform.Basis.Orthonormalized() * offset;
+        public void GlobalTranslate(Vector3 offset) => GlobalPosition += offset;
+
+        /// <summary>Turns so -Z (or +Z with useModelFront) points at a global target.</summary>
+        public void LookAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
+        {
+            var g = GlobalTransform;
+            var b = Basis.LookingAt(target - g.Origin, up, useModelFront).Scaled(Vector3.One);
+            GlobalTransform = new Transform3D(b.ScaledLocal(g.Basis.Scale), g.Origin);
+        }
+
+        public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
+        public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
+
+        protected override bool RaiseSignal(string signal, Variant[] args)
+        {
+            if (signal == "visibility_changed") { VisibilityChanged?.Invoke(); return true; }
+            return base.RaiseSignal(signal, args);
+        }
+    }
+
+    public partial class Camera3D : Node3D
+    {
+        private bool _current;
+        public float Fov { get; set; } = 75f;
+        public float Near { get; set; } = 0.05f;
+        public float Far { get; set; } = 4000f;
+        /// <summary>Making one camera current makes the others in its viewport not current.</summary>
+        public bool Current
+        {
+            get => _current;
+            set
+            {
+                if (value)
+                {
+                    var vp = GetViewport();
+                    if (vp != null)
+                        foreach (var c in vp.SelfAndDescendants().OfType<Camera3D>())
+                            if (c != this && c.GetViewport() == vp) c._current = false;
+                }
+                _current = value;
+            }
+        }
+        public void MakeCurrent() => Current = true;
+        public void ClearCurrent(bool enableNext = true) => Current = false;
+        public bool IsCurrent() => _current;
+
+        /// <summary>Where a world point falls on the viewport, in pixels (perspective projection).</summary>
+        public Vector2 UnprojectPosition(Vector3 worldPoint)
+        {
+            var size = (Vector2)(GetViewport()?.PixelSize ?? new Vector2I(1152, 648));
+            var p = ToLocal(worldPoint);
+            float f = 1f / MathF.Tan(Mathf.DegToRad(Fov) * 0.5f); // Fov is vertical
+            float depth = -p.Z;
+            if (depth == 0f) depth = 1e-6f;
+            float ndcX = p.X * f / (size.X / size.Y) / depth, ndcY = p.Y * f / depth;
+            return new Vector2((ndcX + 1f) * 0.5f * size.X, (1f - ndcY) * 0.5f * size.Y);
+        }
+
+        public bool IsPositionBehind(Vector3 worldPoint) => ToLocal(worldPoint).Z > -Near;
+    }
+
+    public partial class VisualInstance3D : Node3D
+    {
+        public uint Layers { get; set; } = 1;
+        public virtual Aabb GetAabb() => default;
+    }
+
+    public partial class GeometryInstance3D : VisualInstance3D
+    {
+        public Material MaterialOverride { get; set; }
+        public float Transparency { get; set; }
+    }
+
+    public partial class MeshInstance3D : GeometryInstance3D
+    {
+        private readonly Dictionary<int, Material> _overrides = new();
+        public Mesh Mesh { get; set; }
+        public NodePath Skeleton { get; set; } = "..";
+        public override Aabb GetAabb() => Mesh?.GetAabb() ?? default;
+        public int GetSurfaceOverrideMaterialCount() => Mesh?.GetSurfaceCount() ?? 0;
+        public void SetSurfaceOverrideMaterial(int surface, Material material) => _overrides[surface] = material;
+        public Material GetSurfaceOverrideMaterial(int surface) => _overrides.TryGetValue(surface, out var m) ? m : null;
+        public Material GetActiveMaterial(int surface) => MaterialOverride ?? GetSurfaceOverrideMaterial(surface) ?? Mesh?.SurfaceGetMaterial(surface);
+    }
+}
