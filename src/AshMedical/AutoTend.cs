@@ -3,7 +3,9 @@
  * PatientsByTriage for a ranked list of patients. It hands out a TaskTendInjuries for the first
  * patient that Doctor.WillAcceptTreatment and Doctor.CanReach both allow. Ranking skips people who
  * may not be treated, people already claimed by another TaskTendInjuries, people with nothing
- * untreated, and people the bed-rest path would route to a free medical bed. ClaimedPatients is
+ * untreated, and people the bed-rest path would route to a free medical bed. A queued operation
+ * (Surgery.TryDispatch) and then the carry of a downed colonist (MedicalCarry.TryDispatch) are
+ * handed out before the triage. ClaimedPatients is
  * rebuilt from every spawned human's active task on each call and is also reachable from other
  * classes.
  */
@@ -29,9 +31,14 @@ internal static class AutoTend
     public static void Postfix(TaskWorker __instance, Agent agent, ref Task? task, ref bool __result)
     {
         if (__result) return;  // base found something — doctor is busy
-        if (!MedicalTunables.AutoTreatEnabled) return;
         if (__instance is not TaskWorker_TendInjuries) return;
         if (agent is not Human doctor) return;
+
+        // A queued operation is a player order: it goes first, whatever the auto-treat setting.
+        if (Surgery.TryDispatch(doctor, out var operation)) { task = operation; __result = true; return; }
+        // The carry of the downed to a bed keeps its own setting gate.
+        if (MedicalCarry.TryDispatch(doctor, out var carry)) { task = carry; __result = true; return; }
+        if (!MedicalTunables.AutoTreatEnabled) return;
 
         // The iterator is lazy, but its sort scores every candidate before the first one is
         // yielded.
