@@ -116,6 +116,8 @@ namespace Ascent
                 foreach (var m in w.Maps) RigRenderer.UpdateAll(m, SecondsPerTick);
                 EntitySpawner.Flush();
                 NativeLoader.Tick();
+                // One engine frame: node processing, audio, queued frees and the frame counters.
+                (Godot.Engine.GetMainLoop() as SceneTree)?.Step(SecondsPerTick);
             }
         }
     }
