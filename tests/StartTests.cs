@@ -1,3 +1,5 @@
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using Ascent;
 using RenriMex.Loader;
@@ -31,5 +33,22 @@ public class StartTests
         NativeLoader.StartFromLoader(Colony.ModFolder());
         Assert.Contains("already started through the game mod loader; the copy loaded through the RenriMex loader stands down.", GameConsole.NewLogLines());
         Assert.Equal(46, NativeLoader.DevCommands.Count);
+    }
+
+    [Fact]
+    public void TheMakersLoaderStartsItInAProcessOfItsOwnAndTheGameRouteStandsDown()
+    {
+        var play = Path.Combine(Path.GetDirectoryName(Colony.ModFolder()), "..", "examples", "Play", "bin", "Debug", "net10.0", "Play.dll");
+        var psi = new ProcessStartInfo("dotnet", $"\"{play}\" --loader \"{Colony.ModFolder()}\"")
+            { RedirectStandardInput = true, RedirectStandardOutput = true, UseShellExecute = false };
+        using var p = Process.Start(psi);
+        p.StandardInput.WriteLine("devs");
+        p.StandardInput.WriteLine("quit");
+        var output = p.StandardOutput.ReadToEnd();
+        p.WaitForExit();
+        Assert.Contains("Under the Knife initialising through the RenriMex loader", output);
+        Assert.Contains("[seam] all reflected fields resolved", output);
+        Assert.Contains("already started through the RenriMex loader; the copy loaded through the game mod loader stands down.", output);
+        Assert.Contains("46 dev commands", output);
     }
 }
