@@ -14,6 +14,7 @@ public static class Colony
 {
     private static readonly object Gate = new object();
     private static bool _booted;
+    private static long _bootAt;
     /// <summary>The add-on's log lines written while it started.</summary>
     public static string StartLog { get; private set; }
 
@@ -35,6 +36,7 @@ public static class Colony
             if (!_booted)
             {
                 _booted = true;
+                _bootAt = File.Exists(GameConsole.LogPath) ? new FileInfo(GameConsole.LogPath).Length : 0;
                 Game.Boot(ModFolder());
                 StartLog = GameConsole.NewLogLines();
             }
@@ -42,6 +44,14 @@ public static class Colony
         var w = Game.NewColony();
         GameConsole.NewLogLines();
         return w;
+    }
+
+    /// <summary>Every line the add-on logged since it started, whoever read them already.</summary>
+    public static string LogSinceStart()
+    {
+        using var f = new FileStream(GameConsole.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        f.Seek(_bootAt, SeekOrigin.Begin);
+        return new StreamReader(f).ReadToEnd();
     }
 
     public static Human Named(string first) => World.Active.HomeMap.GetSpawnedEntities<Human>().First(h => h.Name.First == first);

@@ -20,10 +20,10 @@ public class StartTests
         Assert.Contains("46 dev commands registered", log);
         Assert.Equal(46, NativeLoader.DevCommands.Count);
         Assert.Equal(8, NativeLoader.Settings.Count);
-        // The dec seam check waits for the 15-tick job.
-        var later = Colony.Run("tick 15");
-        Assert.Contains("[seam] work category 'Doctor' found", later);
-        Assert.Contains("HumanBehavior has DecisionNode_WorkByPriority", later);
+        // The dec seam check waits for the 15-tick job, and runs once per process.
+        Colony.Run("tick 15");
+        Assert.Contains("[seam] work category 'Doctor' found", Colony.LogSinceStart());
+        Assert.Contains("HumanBehavior has DecisionNode_WorkByPriority", Colony.LogSinceStart());
     }
 
     [Fact]
