@@ -404,8 +404,8 @@ namespace Ascent.AI
         {
             if (clearPrevious)
             {
-                if (Current != null && Current.IsEquivalent(task)) { _tasks.RemoveRange(1, _tasks.Count - 1); return; }
-                _tasks.Clear();
+                if (Current != null && Current.IsEquivalent(task)) { Drop(_tasks.Skip(1).ToList()); return; }
+                Clear();
             }
             _tasks.Add(task);
         }
@@ -414,21 +414,40 @@ namespace Ascent.AI
         [MethodImpl(MethodImplOptions.NoInlining)]
         public void Insert(Task task) => _tasks.Insert(0, task);
 
-        public void Clear() => _tasks.Clear();
+        public void Clear() => Drop(_tasks.ToList());
+
+        /// <summary>Takes tasks off the queue; each one's reservations go with it.</summary>
+        private void Drop(List<Task> tasks)
+        {
+            foreach (var t in tasks) { _tasks.Remove(t); ReservationManager.ReleaseTask(t); }
+        }
 
         internal void Run(double dt)
         {
             var t = Current;
             if (t == null) return;
             t.Update(dt);
-            if (t.IsFinished) _tasks.Remove(t);
+            if (t.IsFinished) Drop(new List<Task> { t });
         }
     }
 
     public static class ReservationManager
     {
         private static readonly Dictionary<Entity, Agent> _by = new Dictionary<Entity, Agent>();
-        public static void ReserveFor(Entity target, Agent agent) { if (target != null && agent != null) _by[target] = agent; }
+        /// <summary>The task the agent was running when it reserved (null: none); it holds the reservation.</summary>
+        private static readonly Dictionary<Entity, Task> _heldBy = new Dictionary<Entity, Task>();
+        public static void ReserveFor(Entity target, Agent agent)
+        {
+            if (target == null || agent == null) return;
+            _by[target] = agent;
+            _heldBy[target] = agent.ActiveTask;
+        }
+        /// <summary>A task that leaves its agent's queue (done, dropped or replaced) gives up what it reserved.</summary>
+        internal static void ReleaseTask(Task task)
+        {
+            if (task == null) return;
+            foreach (var k in _heldBy.Where(kv => kv.Value == task).Select(kv => kv.Key).ToList()) { _by.Remove(k); _heldBy.Remove(k); }
+        }
         public static bool IsReservedBySomeoneElse(Entity target, Agent agent)
             => target != null && _by.TryGetValue(target, out var a) && a != agent && !a.IsDestroyed && !a.Health.IsDead;
         public static void CleanReservationForAgent(Entity target, Agent agent)
@@ -440,6 +459,6 @@ namespace Ascent.AI
             _by.Remove(e);
             foreach (var k in _by.Where(kv => kv.Value == e).Select(kv => kv.Key).ToList()) _by.Remove(k);
         }
-        public static void Clear() => _by.Clear();
+        public static void Clear() { _by.Clear(); _heldBy.Clear(); }
     }
 }

@@ -99,6 +99,7 @@ namespace Ascent
         {
             if (World.Active == null) return;
             NativeLoader.Emit("WorldClosed");
+            Ascent.UI.Selection.Clear(); // nothing of a closed world stays selected
             ReservationManager.Clear();
             RigRenderer.FreeAll();
             World.Active = null;
