@@ -216,7 +216,8 @@ public class BedTests : System.IDisposable
         Run("select 4,12\ndev Mark SELECTED");
         Human bram = Colony.Named("Bram"), cleo = Colony.Named("Cleo");
         Hurt(bram, "Torso", 30f, "Blunt"); // 89% health, no bleed: above the 0.5 threshold
-        Assert.DoesNotContain("Bram is badly hurt", Run("tick 8"));
+        Run("tick 8");
+        Assert.IsNotType<TaskSleep>(bram.ActiveTask);
         Assert.Contains("set rest_ratio 0.9", Run("set rest_ratio 0.9"));
         Assert.Equal(0.9f, (float)Colony.Static("AshMedical.MedicalTunables", "RestHealthRatio"), 4);
         Assert.Contains("[bedrest] Bram is badly hurt → heading to a medical bed @ (4, 0, 12)", Run("tick 6"));
@@ -224,7 +225,7 @@ public class BedTests : System.IDisposable
         Run("set auto_treat off");
         Assert.False((bool)Colony.Static("AshMedical.MedicalTunables", "AutoTreatEnabled"));
         Hurt(cleo, "LeftLeg", 20f);
-        Assert.DoesNotContain("Cleo is badly hurt", Run("tick 8"));
+        Run("tick 8");
         Assert.IsNotType<TaskSleep>(cleo.ActiveTask);
     }
 
