@@ -14,43 +14,9 @@ using Godot;
 using RenriMex.Loader;
 using Xunit;
 
-public class BedTests : System.IDisposable
+public class BedTests
 {
-    // The add-on checks the game's decs once a process, and StartTests looks for that check's
-    // lines: each test here leaves the latch as it found it, and the settings at their defaults.
-    private static System.Reflection.FieldInfo SeamsChecked =>
-        Game.ModAssemblies.Select(a => a.GetType("AshMedical.MedicalMod")).First(t => t != null)
-            .GetField("_decSeamsChecked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static);
-    private readonly object _seams;
-
-    public BedTests()
-    {
-        Colony.Fresh();
-        _seams = SeamsChecked.GetValue(null);
-    }
-
-    public void Dispose()
-    {
-        SeamsChecked.SetValue(null, _seams);
-        Defaults();
-    }
-
-    /// <summary>A fresh colony with the settings these rules read at their defaults.</summary>
-    private static World Start()
-    {
-        var w = Colony.Fresh();
-        Defaults();
-        // The add-on says some things once per session; each test here wants to hear them.
-        ((HashSet<string>)Colony.Static("AshMedical.MedicalMod", "_said")).Clear();
-        GameConsole.NewLogLines();
-        return w;
-    }
-
-    private static void Defaults()
-    {
-        foreach (var (key, value) in new[] { ("auto_treat", "on"), ("rest_ratio", "0.5"), ("bed_heal_mult", "2"), ("tier2_heal_mult", "2.5"), ("tier3_heal_mult", "3") })
-            Assert.True(NativeLoader.Set(key, value));
-    }
+    private static World Start() => Colony.Fresh();
 
     /// <summary>Console commands, one a line: their output and the add-on's new log lines.</summary>
     private static string Run(string lines) => string.Join("\n", lines.Split('\n').Select(Colony.Run));

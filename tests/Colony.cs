@@ -6,6 +6,7 @@ using System.Linq;
 using Ascent;
 using Ascent.Entities;
 using Ascent.Worlds;
+using RenriMex.Loader;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -15,6 +16,7 @@ public static class Colony
     private static readonly object Gate = new object();
     private static bool _booted;
     private static long _bootAt;
+    private static (string Key, string Value)[] _startSettings;
     /// <summary>The add-on's log lines written while it started.</summary>
     public static string StartLog { get; private set; }
 
@@ -39,8 +41,12 @@ public static class Colony
                 _bootAt = File.Exists(GameConsole.LogPath) ? new FileInfo(GameConsole.LogPath).Length : 0;
                 Game.Boot(ModFolder());
                 StartLog = GameConsole.NewLogLines();
+                _startSettings = NativeLoader.Settings.Select(x => (x.Key, x.Value.ToString(System.Globalization.CultureInfo.InvariantCulture))).ToArray();
             }
         }
+        // Each test starts from the settings the add-on started with, and hears its once-a-session lines again.
+        foreach (var (key, value) in _startSettings) NativeLoader.Set(key, value);
+        ((System.Collections.Generic.HashSet<string>)Static("AshMedical.MedicalMod", "_said")).Clear();
         var w = Game.NewColony();
         GameConsole.NewLogLines();
         return w;
