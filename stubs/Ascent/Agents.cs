@@ -108,6 +108,8 @@ namespace Ascent.Entities
             if (Health.IsDead) { Tasks.Clear(); return; }
             Needs.Tick(dt);
             if (Health.IsDowned) { if (!(ActiveTask is TaskPatient)) Tasks.Clear(); }
+            // A colonist in a mental state drops his work and takes none.
+            if (Mental.InMentalState) { Tasks.Clear(); return; }
             if (ActiveTask == null && !Health.IsDowned) Think();
             Tasks.Run(dt);
         }

@@ -104,6 +104,9 @@ namespace Ascent
             World.Active = null;
         }
 
+        private static readonly System.Diagnostics.Stopwatch _wall = System.Diagnostics.Stopwatch.StartNew();
+        private static double _lastTickWall = -1;
+
         public static void Tick(int n = 1)
         {
             for (int i = 0; i < n; i++)
@@ -115,6 +118,10 @@ namespace Ascent
                 foreach (var a in w.GetSpawnedEntities<Agent>()) a.Tick(SecondsPerTick);
                 foreach (var m in w.Maps) RigRenderer.UpdateAll(m, SecondsPerTick);
                 EntitySpawner.Flush();
+                // The loop runs as fast as it can: its speed is the game time of a tick over the real time since the last one.
+                double wall = _wall.Elapsed.TotalSeconds;
+                if (_lastTickWall >= 0) w.Time.TimeScale = (float)(SecondsPerTick / Math.Max(1e-6, wall - _lastTickWall));
+                _lastTickWall = wall;
                 NativeLoader.Tick();
                 // One engine frame: node processing, audio, queued frees and the frame counters.
                 (Godot.Engine.GetMainLoop() as SceneTree)?.Step(SecondsPerTick);

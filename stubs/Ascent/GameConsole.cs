@@ -24,6 +24,7 @@ namespace Ascent
         public const string Help =
             "tick N | devs | dev LABEL | settings | set KEY VALUE | status | beds | select NAME or X,Z | deselect\n" +
             "tabs | tab LABEL | window | press NAME | alerts | alert LABEL | wound NAME PART AMOUNT [TYPE]\n" +
+            "order NAME X,Z | draft NAME\n" +
             "save FILE | load FILE | log | help | quit";
 
         private static long _logRead;
@@ -58,6 +59,8 @@ namespace Ascent
                     case "alerts": return string.Join("\n", AlertsPanel.Shown().Select(a => $"{a.Label} ({a.DecName})"));
                     case "alert": return AlertsPanel.Click(arg) ? "clicked " + arg + "; selected " + string.Join(", ", Selection.Entities) : "no alert " + arg;
                     case "wound": return Wound(arg);
+                    case "order": return Order(arg);
+                    case "draft": return Draft(arg);
                     case "save": SaveGame.Save(arg); return "saved " + arg;
                     case "load": SaveGame.Load(arg); return "loaded " + arg;
                     case "log": return NewLogLines();
@@ -107,6 +110,27 @@ namespace Ascent
                 Type = Dec.Database<DamageTypeDec>.Get(a.Length > 3 ? a[3] : "Slashing"),
             });
             return Status();
+        }
+
+        /// <summary>The player's move order: the colonist drops what he does and walks to the tile.</summary>
+        private static string Order(string arg)
+        {
+            var a = arg.Split(' ', 2);
+            var h = Colonist(a[0]) ?? throw new InvalidOperationException("no colonist " + a[0]);
+            var xz = a.Length > 1 ? a[1].Split(',') : Array.Empty<string>();
+            if (xz.Length != 2 || !int.TryParse(xz[0], out int x) || !int.TryParse(xz[1], out int z)) return "order NAME X,Z";
+            var to = new Vector3I(x, Map.GetTerrainHeightAtPosition(x, z), z);
+            h.Tasks.Enqueue(new Ascent.AI.TaskMove(h, to.ToWorldSpace(), false, false), clearPrevious: true);
+            return $"{h.ShortNameOrLabel} ordered to {to}";
+        }
+
+        /// <summary>Drafts or releases a colonist; a drafted one drops his work.</summary>
+        private static string Draft(string arg)
+        {
+            var h = Colonist(arg) ?? throw new InvalidOperationException("no colonist " + arg);
+            h.Combat.IsDrafted = !h.Combat.IsDrafted;
+            if (h.Combat.IsDrafted) h.Tasks.Clear();
+            return $"{h.ShortNameOrLabel} {(h.Combat.IsDrafted ? "drafted" : "released")}";
         }
 
         public static string Status()

@@ -189,7 +189,7 @@ namespace Ascent.Worlds
     public class GameTime
     {
         public TimeSpan CurrentTime { get; internal set; }
-        /// <summary>Game seconds per real second: 0 paused, 1 normal speed.</summary>
+        /// <summary>Game seconds per real second: 0 paused, 1 normal speed (the game loop sets it from how fast it runs).</summary>
         public float TimeScale { get; set; } = 1f;
         public ulong Ticks { get; internal set; }
     }
