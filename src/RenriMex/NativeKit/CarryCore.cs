@@ -458,8 +458,10 @@ public static class CarryCore
         }
 
         // Counts only lifting or phase-1 jobs, so carriers still walking to their body leave this
-        // false.
+        // false. The sway is cleared on the step from carrying to idle.
+        bool wasCarrying = AnyCarrying;
         AnyCarrying = _jobs.Any(j => j.Phase == 1 || j.Lifting);
+        if (wasCarrying && !AnyCarrying) CarryWobble.Clear();
     }
 
     /// <summary>
