@@ -220,7 +220,9 @@ namespace Ascent.AI
         {
             completed = true;
             int skill = (Agent as Human)?.Skills.GetLevel(SkillDecOf.Medical) ?? 0;
-            float quality = Math.Clamp((medicine?.ItemDec?.TreatmentQuality ?? 0.3f) + skill * 0.03f, 0.05f, 1f);
+            // Medicine already used up by an earlier tend no longer counts.
+            var med = medicine != null && !medicine.IsDestroyed ? medicine : null;
+            float quality = Math.Clamp((med?.ItemDec?.TreatmentQuality ?? 0.3f) + skill * 0.03f, 0.05f, 1f);
             injury.Treat(quality);
             if (medicine != null && !medicine.IsDestroyed) EntitySpawner.DestroyDeferred(medicine.TakeQuantity(1));
         }

@@ -2,7 +2,8 @@
  * Stand-in for the game's developer console (namespace Ascent): typed commands that tick the
  * game, run the maker's loader's dev commands, change settings, select entities, open their
  * tabs, show and press the open window, click alerts, save and load, and print the add-on's new
- * log lines.
+ * log lines. Also spawns buildings and humans of any faction, sets work priorities, puts items in
+ * a colonist's inventory, and loads or takes out the combat core add-on (stubs/CombatCore).
  */
 using System;
 using System.Collections.Generic;
@@ -24,6 +25,7 @@ namespace Ascent
         public const string Help =
             "tick N | devs | dev LABEL | settings | set KEY VALUE | status | beds | select NAME or X,Z | deselect\n" +
             "tabs | tab LABEL | window | press NAME | alerts | alert LABEL | wound NAME PART AMOUNT [TYPE]\n" +
+            "spawn DEC X,Z or FACTION NAME X,Z | priority NAME WORK N | give NAME ITEM N | combat [on|off]\n" +
             "save FILE | load FILE | log | help | quit";
 
         private static long _logRead;
@@ -56,8 +58,12 @@ namespace Ascent
                     case "window": return UiConsole.Describe();
                     case "press": return UiConsole.Press(arg) ? "pressed " + arg + "\n" + UiConsole.Describe() : "no button " + arg;
                     case "alerts": return string.Join("\n", AlertsPanel.Shown().Select(a => $"{a.Label} ({a.DecName})"));
-                    case "alert": return AlertsPanel.Click(arg) ? "clicked " + arg + "; selected " + string.Join(", ", Selection.Entities) : "no alert " + arg;
+                    case "alert": return AlertsPanel.Click(arg) ? "clicked " + arg + "; selected " + string.Join(", ", Selection.Entities) + "; camera at " + CameraManager.Position.ToMapSpace() : "no alert " + arg;
                     case "wound": return Wound(arg);
+                    case "spawn": return Spawn(arg);
+                    case "priority": return Priority(arg);
+                    case "give": return Give(arg);
+                    case "combat": return Combat(arg);
                     case "save": SaveGame.Save(arg); return "saved " + arg;
                     case "load": SaveGame.Load(arg); return "loaded " + arg;
                     case "log": return NewLogLines();
@@ -107,6 +113,56 @@ namespace Ascent
                 Type = Dec.Database<DamageTypeDec>.Get(a.Length > 3 ? a[3] : "Slashing"),
             });
             return Status();
+        }
+
+        /// <summary>A building or item of a dec on a tile, or a human of a faction (outsiders do none of the colony's work).</summary>
+        private static string Spawn(string arg)
+        {
+            var a = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            var xz = a[^1].Split(',');
+            var at = new Vector3I(int.Parse(xz[0]), 0, int.Parse(xz[1])).ToWorldSpace();
+            var faction = Dec.Database<FactionDec>.Get(a[0]);
+            Entity e;
+            if (faction != null && a.Length == 3)
+            {
+                var h = new Human { Name = new HumanName { First = a[1], Last = a[0] }, Faction = faction };
+                if (faction != FactionDecOf.Player)
+                    foreach (var work in Dec.Database<Ascent.AI.WorkCategoryDec>.List) h.Priorities.SetPriority(work, 0);
+                e = h;
+            }
+            else e = (Dec.Database<EntityDec>.Get(a[0]) ?? throw new InvalidOperationException("no dec or faction " + a[0])).MakeEntity();
+            e.Spawn(Map, at, Vector3.Zero, true);
+            return "spawned " + e.ShortNameOrLabel + " @ " + e.PositionWorld.ToMapSpace();
+        }
+
+        private static string Priority(string arg)
+        {
+            var a = arg.Split(' ');
+            var h = Colonist(a[0]) ?? throw new InvalidOperationException("no colonist " + a[0]);
+            var work = Dec.Database<Ascent.AI.WorkCategoryDec>.Get(a[1]) ?? throw new InvalidOperationException("no work " + a[1]);
+            h.Priorities.SetPriority(work, int.Parse(a[2]));
+            return $"{h.Name.FullName}: {work.DecName} priority {h.Priorities.GetPriorityFor(work)}";
+        }
+
+        private static string Give(string arg)
+        {
+            var a = arg.Split(' ');
+            var h = Colonist(a[0]) ?? throw new InvalidOperationException("no colonist " + a[0]);
+            var dec = Dec.Database<ItemDec>.Get(a[1]) ?? throw new InvalidOperationException("no item " + a[1]);
+            h.Inventory.Add(new Item { Dec = dec, StackCount = a.Length > 2 ? int.Parse(a[2]) : 1 });
+            return h.Name.First + " carries " + string.Join(", ", h.Inventory.StoredItems.Select(i => i.ShortNameOrLabel));
+        }
+
+        /// <summary>Loads or takes out the combat core add-on; with no argument, who the enemy sees.</summary>
+        private static string Combat(string arg)
+        {
+            if (arg == "on") RenriMex.Combat.CombatCore.Install();
+            else if (arg == "off") RenriMex.Combat.CombatCore.Uninstall();
+            if (!RenriMex.Combat.CombatCore.Installed) return "combat core not loaded";
+            return $"combat core loaded; behaviours: {string.Join(", ", RenriMex.Combat.CombatCore.Behaviours)}; " +
+                   $"enemies: {string.Join(", ", RenriMex.Combat.CombatCore.KnownEnemies(Map).Select(e => e.Name.First + " @ " + e.PositionWorld.ToMapSpace()))}\n" +
+                   string.Join("\n", Map.GetSpawnedEntities<Human>().Where(h => h.Faction == FactionDecOf.Player).Select(h =>
+                       $"{h.Name.First}: {(RenriMex.Combat.CombatCore.Seen(Map, h.PositionWorld) ? "seen" : "unseen")}{(RenriMex.Combat.CombatCore.Sheltering(h) ? ", sheltering" : "")}"));
         }
 
         public static string Status()

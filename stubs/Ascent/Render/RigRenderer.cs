@@ -41,6 +41,8 @@ namespace Ascent.Entities
             this.agent = agent;
             Skeleton = HumanoidRig.Build();
             RenderNode = new RigNode(agent, Skeleton) { Name = "Rig" + agent.Id };
+            // A new render root starts where its agent stands, not at the origin.
+            RenderNode.GlobalTransform = new Transform3D(new Basis(Vector3.Up, agent.Rotation.Y), agent.PositionWorld);
             GameRoot.MainNode.AddChild(RenderNode);
             _live.Add(this);
         }
