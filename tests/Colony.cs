@@ -14,6 +14,7 @@ public static class Colony
 {
     private static readonly object Gate = new object();
     private static bool _booted;
+    private static long _bootOffset;
     /// <summary>The add-on's log lines written while it started.</summary>
     public static string StartLog { get; private set; }
 
@@ -35,6 +36,7 @@ public static class Colony
             if (!_booted)
             {
                 _booted = true;
+                _bootOffset = File.Exists(GameConsole.LogPath) ? new FileInfo(GameConsole.LogPath).Length : 0;
                 Game.Boot(ModFolder());
                 StartLog = GameConsole.NewLogLines();
             }
@@ -45,6 +47,14 @@ public static class Colony
     }
 
     public static Human Named(string first) => World.Active.HomeMap.GetSpawnedEntities<Human>().First(h => h.Name.First == first);
+
+    /// <summary>Every log line the add-on wrote since this process started it (once-only lines may come from any test).</summary>
+    public static string LogSinceBoot()
+    {
+        using var f = new FileStream(GameConsole.LogPath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+        f.Seek(_bootOffset, SeekOrigin.Begin);
+        return new StreamReader(f).ReadToEnd();
+    }
 
     /// <summary>Runs a console command and returns its output plus the add-on's new log lines.</summary>
     public static string Run(string command) => GameConsole.Execute(command) + "\n" + GameConsole.NewLogLines();

@@ -18,8 +18,9 @@ public class StartTests
         Assert.Contains("46 dev commands registered", log);
         Assert.Equal(46, NativeLoader.DevCommands.Count);
         Assert.Equal(8, NativeLoader.Settings.Count);
-        // The dec seam check waits for the 15-tick job.
-        var later = Colony.Run("tick 15");
+        // The dec seam check waits for the 15-tick job (once per process, whichever test ticks first).
+        Colony.Run("tick 15");
+        var later = Colony.LogSinceBoot();
         Assert.Contains("[seam] work category 'Doctor' found", later);
         Assert.Contains("HumanBehavior has DecisionNode_WorkByPriority", later);
     }
