@@ -71,6 +71,8 @@ namespace Ascent.Maps.Pathfinder
             if (map == null) return null;
             var start = agent.PositionWorld.ToMapSpace();
             var goal = target.ToMapSpace();
+            // A target off the map has no tile to reach.
+            if (!map.InBounds(goal.X, goal.Z)) return null;
             bool exact = end == PathEndBehavior.Exact;
             bool Done(Vector3I t) => t == goal || (!exact && t.IsNextTo(goal));
             if (Done(start)) return new List<Vector3I>();

@@ -233,10 +233,12 @@ namespace Godot
     public static class Time
     {
         private static readonly Stopwatch Clock = Stopwatch.StartNew();
+        /// <summary>The engine started with the process, not at the first look at the clock.</summary>
+        private static readonly long Since = (long)(DateTime.Now - Process.GetCurrentProcess().StartTime).TotalMilliseconds;
 
         /// <summary>Milliseconds since the engine started (real time).</summary>
-        public static ulong GetTicksMsec() => (ulong)Clock.ElapsedMilliseconds;
-        public static ulong GetTicksUsec() => (ulong)(Clock.ElapsedTicks * 1_000_000.0 / Stopwatch.Frequency);
+        public static ulong GetTicksMsec() => (ulong)(Since + Clock.ElapsedMilliseconds);
+        public static ulong GetTicksUsec() => (ulong)(Since * 1000 + Clock.ElapsedTicks * 1_000_000.0 / Stopwatch.Frequency);
         public static double GetUnixTimeFromSystem() => DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() / 1000.0;
         public static string GetDatetimeStringFromSystem(bool utc = false, bool useSpace = false) =>
             (utc ? DateTime.UtcNow : DateTime.Now).ToString(useSpace ? "yyyy-MM-dd HH:mm:ss" : "yyyy-MM-ddTHH:mm:ss");

@@ -42,6 +42,8 @@ namespace Ascent.Entities
             Skeleton = HumanoidRig.Build();
             RenderNode = new RigNode(agent, Skeleton) { Name = "Rig" + agent.Id };
             GameRoot.MainNode.AddChild(RenderNode);
+            // The render root stands where the agent is from the start, not at the origin until its first frame.
+            RenderNode.GlobalTransform = new Transform3D(new Basis(Vector3.Up, agent.Rotation.Y), agent.PositionWorld);
             _live.Add(this);
         }
 
