@@ -24,7 +24,7 @@ namespace Ascent
         public const string Help =
             "tick N | devs | dev LABEL | settings | set KEY VALUE | status | beds | select NAME or X,Z | deselect\n" +
             "tabs | tab LABEL | window | press NAME | alerts | alert LABEL | wound NAME PART AMOUNT [TYPE]\n" +
-            "save FILE | load FILE | log | help | quit";
+            "save FILE | load FILE | camera | log | help | quit";
 
         private static long _logRead;
         public static string LogPath => Path.Combine(Path.GetTempPath(), "ashmedical.log");
@@ -61,6 +61,7 @@ namespace Ascent
                     case "save": SaveGame.Save(arg); return "saved " + arg;
                     case "load": SaveGame.Load(arg); return "loaded " + arg;
                     case "log": return NewLogLines();
+                    case "camera": return $"camera at {CameraManager.Position}, rotation {CameraManager.Rotation}, zoom {CameraManager.Zoom}";
                     default: return "unknown command; " + Help;
                 }
             }
