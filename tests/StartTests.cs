@@ -18,8 +18,12 @@ public class StartTests
         Assert.Contains("46 dev commands registered", log);
         Assert.Equal(46, NativeLoader.DevCommands.Count);
         Assert.Equal(8, NativeLoader.Settings.Count);
-        // The dec seam check waits for the 15-tick job.
+        // The dec seam check waits for the 15-tick job. It runs once per process, so the test that
+        // ticks first gets its lines: they are looked for in the whole log.
         var later = Colony.Run("tick 15");
+        Assert.True((bool)Colony.Static("AshMedical.MedicalMod", "_decSeamsChecked"));
+        using (var f = new System.IO.FileStream(GameConsole.LogPath, System.IO.FileMode.Open, System.IO.FileAccess.Read, System.IO.FileShare.ReadWrite))
+            later += new System.IO.StreamReader(f).ReadToEnd();
         Assert.Contains("[seam] work category 'Doctor' found", later);
         Assert.Contains("HumanBehavior has DecisionNode_WorkByPriority", later);
     }
