@@ -27,7 +27,7 @@ namespace Ascent
             "tabs | tab LABEL | window | press NAME | alerts | alert LABEL | wound NAME PART AMOUNT [TYPE]\n" +
             "order NAME X,Z | draft NAME\n" +
             "spawn DEC X,Z or FACTION NAME X,Z | priority NAME WORK N | give NAME ITEM N | combat [on|off]\n" +
-            "save FILE | load FILE | log | help | quit";
+            "save FILE | load FILE | camera | log | help | quit";
 
         private static long _logRead;
         public static string LogPath => Path.Combine(Path.GetTempPath(), "ashmedical.log");
@@ -70,6 +70,7 @@ namespace Ascent
                     case "save": SaveGame.Save(arg); return "saved " + arg;
                     case "load": SaveGame.Load(arg); return "loaded " + arg;
                     case "log": return NewLogLines();
+                    case "camera": return $"camera at {CameraManager.Position}, rotation {CameraManager.Rotation}, zoom {CameraManager.Zoom}";
                     default: return "unknown command; " + Help;
                 }
             }
