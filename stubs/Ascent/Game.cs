@@ -55,6 +55,8 @@ namespace Ascent
                 if (typeof(Game).Assembly.GetReferencedAssemblies().Any(r => r.Name == name)) continue;
                 ModAssemblies.Add(loaded ?? Assembly.LoadFrom(dll));
             }
+            // The add-on's art is mounted at res:// (res://renrimex.medical/... is Textures/renrimex.medical/...).
+            ProjectSettings.LoadResourcePack(Path.Combine(modFolder, "Textures"));
             var decs = Path.Combine(modFolder, "Decs");
             if (Directory.Exists(decs))
                 foreach (var f in Directory.GetFiles(decs, "*.xml").OrderBy(f => f))
