@@ -122,8 +122,8 @@ namespace Ascent.Entities
 
     public class BedDec : StaticEntityDec
     {
-        /// <summary>Where the sleeper lies, from the bed's anchor, before rotation.</summary>
-        public Vector3 SleepSpot = new Vector3(0.5f, 0.4f, 0.5f);
+        /// <summary>Where the sleeper lies, from the bed's anchor (the middle of its first tile), before rotation; on the bed.</summary>
+        public Vector3 SleepSpot = new Vector3(0f, 0.4f, 0f);
         public override Entity MakeEntity() => new Bed { Dec = this };
     }
 
