@@ -108,7 +108,7 @@ public class StagingTests
         Assert.True(Math.Abs(turned - MathUtility.CalculateFacingTo(at, body)) > 0.3f, "faces the wound, not the body's root");
 
         Assert.Equal(Tools.Select(t => "AshMed_Tool" + t).Prepend("AshMed_ToolBandage"), w.Tools);
-        Assert.Equal(Tools.Select(t => "AshMed_Surgeon_" + t).Prepend("AshMed_Surgeon_Work"), w.Clips);
+        Assert.Equal(Tools.Select(t => "AshMed_Surgeon_" + t).Prepend("AshMed_Surgeon_Work").Prepend("AshMed_Medic_Wrap"), w.Clips); // the bedside wrap, then the operation
         Assert.Equal(new[] { "Work" }, w.Bench); // the bench clip at a table's height
         Assert.StartsWith("bandage_wrap_", w.Sounds[0]);
         Assert.Equal(7, w.Sounds.Count(s => Regex.IsMatch(s, "^tool_clink_[123]$")));

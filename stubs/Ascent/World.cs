@@ -30,7 +30,7 @@ namespace Ascent.Engine
 
     public static class MapSpace
     {
-        public static Vector3I ToMapSpace(this Vector3 v) => new Vector3I((int)MathF.Floor(v.X), (int)MathF.Round(v.Y), (int)MathF.Floor(v.Z));
+        public static Vector3I ToMapSpace(this Vector3 v) => new Vector3I((int)MathF.Floor(v.X), (int)MathF.Floor(v.Y + 0.01f), (int)MathF.Floor(v.Z));
         public static Vector3 ToWorldSpace(this Vector3I t) => new Vector3(t.X + 0.5f, t.Y, t.Z + 0.5f);
         /// <summary>One of the eight tiles around, at any height step of one.</summary>
         public static bool IsNextTo(this Vector3I a, Vector3I b)
