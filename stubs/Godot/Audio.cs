@@ -1,6 +1,6 @@
 // Stand-in for the Godot engine API (no renderer, no sound card): audio streams and players.
 // AudioStreamOggVorbis reads a real Ogg Vorbis file through NVorbis (length, channels, rate);
-// AudioStreamPlayer and AudioStreamPlayer3D keep their settings and a playback position that
+// AudioStreamPlayer3D keeps its settings and a playback position that
 // SceneTree.Step moves on by the frame's delta, stopping (and raising Finished) at the end of a
 // stream that does not loop.
 using System;
@@ -13,7 +13,6 @@ namespace Godot
     {
         /// <summary>Length in seconds; 0 when unknown.</summary>
         public virtual double GetLength() => 0.0;
-        public virtual bool IsMonophonic() => false;
     }
 
     public partial class AudioStreamOggVorbis : AudioStream
@@ -21,7 +20,6 @@ namespace Godot
         private double _length;
         public bool Loop { get; set; }
         public double LoopOffset { get; set; }
-        public double Bpm { get; set; }
         /// <summary>Stand-in: channels and sample rate as read from the file.</summary>
         public int Channels { get; private set; }
         public int MixRate { get; private set; }
@@ -87,78 +85,26 @@ namespace Godot
         }
     }
 
-    public partial class AudioStreamPlayer : Node
-    {
-        public new class SignalName : Node.SignalName
-        {
-            public static readonly StringName Finished = "finished";
-        }
-
-        private readonly PlaybackStandIn _pb = new();
-        public event Action Finished;
-
-        public AudioStream Stream { get; set; }
-        public float VolumeDb { get; set; }
-        public float VolumeLinear { get => Mathf.DbToLinear(VolumeDb); set => VolumeDb = Mathf.LinearToDb(value); }
-        public float PitchScale { get; set; } = 1f;
-        public bool Autoplay { get; set; }
-        public StringName Bus { get; set; } = "Master";
-        public bool StreamPaused { get => _pb.Paused; set => _pb.Paused = value; }
-        public bool Playing { get => _pb.Playing; set { if (value) Play(); else Stop(); } }
-
-        public void Play(float fromPosition = 0f)
-        {
-            if (Stream == null) return;
-            _pb.Playing = true; _pb.Paused = false; _pb.Position = fromPosition;
-        }
-        public void Stop() { _pb.Playing = false; _pb.Position = 0; }
-        public void Seek(float toPosition) => _pb.Position = toPosition;
-        public double GetPlaybackPosition() => _pb.Playing ? _pb.Position : 0.0;
-
-        internal override void OnEnterTreeStandIn() { if (Autoplay && !_pb.Playing) Play(); }
-        internal override void AdvanceStandIn(double delta) { if (_pb.Advance(Stream, delta, PitchScale)) Finished?.Invoke(); }
-
-        protected override bool RaiseSignal(string signal, Variant[] args)
-        {
-            if (signal == "finished") { Finished?.Invoke(); return true; }
-            return base.RaiseSignal(signal, args);
-        }
-    }
-
     public partial class AudioStreamPlayer3D : Node3D
     {
-        public enum AttenuationModelEnum { InverseDistance = 0, InverseSquareDistance = 1, Logarithmic = 2, Disabled = 3 }
-
-        public new class SignalName : Node3D.SignalName
-        {
-            public static readonly StringName Finished = "finished";
-        }
-
         private readonly PlaybackStandIn _pb = new();
         public event Action Finished;
 
         public AudioStream Stream { get; set; }
         public float VolumeDb { get; set; }
-        public float VolumeLinear { get => Mathf.DbToLinear(VolumeDb); set => VolumeDb = Mathf.LinearToDb(value); }
         public float UnitSize { get; set; } = 10f;
-        public float MaxDb { get; set; } = 3f;
         /// <summary>0 means no limit.</summary>
         public float MaxDistance { get; set; }
         public float PitchScale { get; set; } = 1f;
         public bool Autoplay { get; set; }
         public StringName Bus { get; set; } = "Master";
-        public AttenuationModelEnum AttenuationModel { get; set; } = AttenuationModelEnum.InverseDistance;
-        public bool StreamPaused { get => _pb.Paused; set => _pb.Paused = value; }
-        public bool Playing { get => _pb.Playing; set { if (value) Play(); else Stop(); } }
 
         public void Play(float fromPosition = 0f)
         {
             if (Stream == null) return;
             _pb.Playing = true; _pb.Paused = false; _pb.Position = fromPosition;
         }
-        public void Stop() { _pb.Playing = false; _pb.Position = 0; }
         public void Seek(float toPosition) => _pb.Position = toPosition;
-        public double GetPlaybackPosition() => _pb.Playing ? _pb.Position : 0.0;
 
         internal override void OnEnterTreeStandIn() { if (Autoplay && !_pb.Playing) Play(); }
         internal override void AdvanceStandIn(double delta) { if (_pb.Advance(Stream, delta, PitchScale)) Finished?.Invoke(); }

@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine API (no renderer): resources, images and textures. Resource,
-// Image (pixels kept as colours; create, fill, set/get pixel, blit/blend, convert; PNG/JPEG
+// Image (pixels kept as colours; create, fill, set/get pixel, copy; PNG/JPEG
 // read through StbImageSharp and written through StbImageWriteSharp), Rect2I, Texture2D,
 // ImageTexture, CompressedTexture2D (a texture read from an image file), ViewportTexture (the
 // viewport's 2D controls composed into an image: background, ColorRects, TextureRects,
@@ -16,8 +16,6 @@ namespace Godot
     public partial class Resource : GodotObject
     {
         public string ResourcePath { get; set; } = "";
-        public string ResourceName { get; set; } = "";
-        public bool ResourceLocalToScene { get; set; }
         public event Action Changed;
         public void EmitChanged() => Changed?.Invoke();
         /// <summary>A shallow copy (an Image copies its pixels).</summary>
@@ -33,13 +31,7 @@ namespace Godot
     {
         public Vector2I Position;
         public Vector2I Size;
-        public Rect2I(Vector2I position, Vector2I size) { Position = position; Size = size; }
-        public Rect2I(int x, int y, int width, int height) { Position = new Vector2I(x, y); Size = new Vector2I(width, height); }
         public Vector2I End { get => Position + Size; set => Size = value - Position; }
-        public bool HasPoint(Vector2I p) => p.X >= Position.X && p.Y >= Position.Y && p.X < End.X && p.Y < End.Y;
-        public int GetArea() => Size.X * Size.Y;
-        public static bool operator ==(Rect2I a, Rect2I b) => a.Equals(b);
-        public static bool operator !=(Rect2I a, Rect2I b) => !a.Equals(b);
         public bool Equals(Rect2I o) => Position == o.Position && Size == o.Size;
         public override bool Equals(object obj) => obj is Rect2I r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(Position, Size);
@@ -53,15 +45,11 @@ namespace Godot
             L8 = 0, La8 = 1, R8 = 2, Rg8 = 3, Rgb8 = 4, Rgba8 = 5, Rgba4444 = 6, Rgb565 = 7,
             Rf = 8, Rgf = 9, Rgbf = 10, Rgbaf = 11, Rh = 12, Rgh = 13, Rgbh = 14, Rgbah = 15,
         }
-        public enum Interpolation { Nearest = 0, Bilinear = 1, Cubic = 2, Trilinear = 3, Lanczos = 4 }
 
         private int _width;
         private int _height;
         private Format _format = Format.Rgba8;
         private Color[] _pixels = Array.Empty<Color>();
-
-        public const int MaxWidth = 16777216;
-        public const int MaxHeight = 16777216;
 
         /// <summary>A blank (transparent black) image.</summary>
         public static Image CreateEmpty(int width, int height, bool useMipmaps, Format format)
@@ -74,18 +62,6 @@ namespace Godot
 
         /// <summary>Same as CreateEmpty (the engine's older name).</summary>
         public static Image Create(int width, int height, bool useMipmaps, Format format) => CreateEmpty(width, height, useMipmaps, format);
-
-        /// <summary>From raw bytes in an 8-bit format (L8, La8, R8, Rg8, Rgb8, Rgba8).</summary>
-        public static Image CreateFromData(int width, int height, bool useMipmaps, Format format, byte[] data)
-        {
-            int comps = Components(format);
-            if (data == null || data.Length < width * height * comps) throw new ArgumentException("Not enough data for the image size.");
-            var px = new Color[width * height];
-            for (int i = 0; i < px.Length; i++) px[i] = FromBytes(format, data, i * comps);
-            var img = new Image();
-            img.SetData(width, height, format, px);
-            return img;
-        }
 
         /// <summary>Reads a PNG, JPEG, BMP or TGA file (res:// and user:// paths are mapped). Null if it can't be read.</summary>
         public static Image LoadFromFile(string path)
@@ -105,11 +81,6 @@ namespace Godot
             if (e == Error.Ok) ResourcePath = path;
             return e;
         }
-
-        public Error LoadPngFromBuffer(byte[] buffer) => LoadFromBuffer(buffer);
-        public Error LoadJpgFromBuffer(byte[] buffer) => LoadFromBuffer(buffer);
-        public Error LoadBmpFromBuffer(byte[] buffer) => LoadFromBuffer(buffer);
-        public Error LoadTgaFromBuffer(byte[] buffer) => LoadFromBuffer(buffer);
 
         private Error LoadFromBuffer(byte[] buffer)
         {
@@ -149,31 +120,15 @@ namespace Godot
         public Vector2I GetSize() => new(_width, _height);
         public Format GetFormat() => _format;
         public bool IsEmpty() => _width == 0 || _height == 0;
-        public bool HasMipmaps() => false;
-        public bool IsCompressed() => false;
 
         public Color GetPixel(int x, int y) { Check(x, y); return _pixels[y * _width + x]; }
-        public Color GetPixelv(Vector2I point) => GetPixel(point.X, point.Y);
         public void SetPixel(int x, int y, Color color) { Check(x, y); _pixels[y * _width + x] = Stored(color); }
-        public void SetPixelv(Vector2I point, Color color) => SetPixel(point.X, point.Y, color);
 
         public void Fill(Color color)
         {
             var c = Stored(color);
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = c;
         }
-
-        public void FillRect(Rect2I rect, Color color)
-        {
-            var c = Stored(color);
-            Clip(rect, out int x0, out int y0, out int x1, out int y1);
-            for (int y = y0; y < y1; y++) for (int x = x0; x < x1; x++) _pixels[y * _width + x] = c;
-        }
-
-        /// <summary>Copies a rectangle of src onto this image at dst, replacing the pixels.</summary>
-        public void BlitRect(Image src, Rect2I srcRect, Vector2I dst) => Copy(src, srcRect, dst, false);
-        /// <summary>Draws a rectangle of src onto this image at dst, blended by src's alpha.</summary>
-        public void BlendRect(Image src, Rect2I srcRect, Vector2I dst) => Copy(src, srcRect, dst, true);
 
         private void Copy(Image src, Rect2I srcRect, Vector2I dst, bool blend)
         {
@@ -189,12 +144,6 @@ namespace Godot
                 }
         }
 
-        public void Convert(Format format)
-        {
-            _format = format;
-            for (int i = 0; i < _pixels.Length; i++) _pixels[i] = Stored(_pixels[i]);
-        }
-
         public void CopyFrom(Image src)
         {
             _width = src._width; _height = src._height; _format = src._format; _pixels = (Color[])src._pixels.Clone();
@@ -207,83 +156,12 @@ namespace Godot
             return img;
         }
 
-        /// <summary>Nearest-neighbour or bilinear resampling to a new size.</summary>
-        public void Resize(int width, int height, Interpolation interpolation = Interpolation.Bilinear)
-        {
-            var px = new Color[width * height];
-            for (int y = 0; y < height; y++)
-                for (int x = 0; x < width; x++)
-                {
-                    float fx = (x + 0.5f) * _width / width - 0.5f, fy = (y + 0.5f) * _height / height - 0.5f;
-                    if (interpolation == Interpolation.Nearest)
-                        px[y * width + x] = _pixels[Math.Clamp((int)MathF.Round(fy), 0, _height - 1) * _width + Math.Clamp((int)MathF.Round(fx), 0, _width - 1)];
-                    else
-                    {
-                        int x0 = Math.Clamp((int)MathF.Floor(fx), 0, _width - 1), y0 = Math.Clamp((int)MathF.Floor(fy), 0, _height - 1);
-                        int x1 = Math.Min(x0 + 1, _width - 1), y1 = Math.Min(y0 + 1, _height - 1);
-                        float tx = Math.Clamp(fx - x0, 0f, 1f), ty = Math.Clamp(fy - y0, 0f, 1f);
-                        var top = _pixels[y0 * _width + x0].Lerp(_pixels[y0 * _width + x1], tx);
-                        var bottom = _pixels[y1 * _width + x0].Lerp(_pixels[y1 * _width + x1], tx);
-                        px[y * width + x] = top.Lerp(bottom, ty);
-                    }
-                }
-            SetData(width, height, _format, px);
-        }
-
-        public void FlipX()
-        {
-            for (int y = 0; y < _height; y++) Array.Reverse(_pixels, y * _width, _width);
-        }
-
-        public void FlipY()
-        {
-            for (int y = 0; y < _height / 2; y++)
-                for (int x = 0; x < _width; x++)
-                    (_pixels[y * _width + x], _pixels[(_height - 1 - y) * _width + x]) = (_pixels[(_height - 1 - y) * _width + x], _pixels[y * _width + x]);
-        }
-
-        /// <summary>The smallest rectangle holding every pixel that is not fully transparent.</summary>
-        public Rect2I GetUsedRect()
-        {
-            int x0 = _width, y0 = _height, x1 = -1, y1 = -1;
-            for (int y = 0; y < _height; y++)
-                for (int x = 0; x < _width; x++)
-                    if (_pixels[y * _width + x].A > 0f) { x0 = Math.Min(x0, x); y0 = Math.Min(y0, y); x1 = Math.Max(x1, x); y1 = Math.Max(y1, y); }
-            return x1 < 0 ? new Rect2I(0, 0, 0, 0) : new Rect2I(x0, y0, x1 - x0 + 1, y1 - y0 + 1);
-        }
-
-        public bool IsInvisible() => _pixels.All(p => p.A == 0f);
-
-        /// <summary>The pixels as bytes in the image's format (8-bit formats).</summary>
-        public byte[] GetData()
-        {
-            int comps = Components(_format);
-            var data = new byte[_pixels.Length * comps];
-            for (int i = 0; i < _pixels.Length; i++) ToBytes(_format, _pixels[i], data, i * comps);
-            return data;
-        }
-
         public Error SavePng(string path) => Save(path, (w, s) => w.WritePng(Bytes(out var c), _width, _height, c, s));
 
         /// <summary>JPEG at a quality from 0.01 to 1 (the alpha channel is dropped).</summary>
         public Error SaveJpg(string path, float quality = 0.75f) =>
             Save(path, (w, s) => w.WriteJpg(Rgb(), _width, _height, StbImageWriteSharp.ColorComponents.RedGreenBlue, s,
                 Math.Clamp((int)MathF.Round(quality * 100f), 1, 100)));
-
-        public byte[] SavePngToBuffer()
-        {
-            using var ms = new MemoryStream();
-            new StbImageWriteSharp.ImageWriter().WritePng(Bytes(out var c), _width, _height, c, ms);
-            return ms.ToArray();
-        }
-
-        public byte[] SaveJpgToBuffer(float quality = 0.75f)
-        {
-            using var ms = new MemoryStream();
-            new StbImageWriteSharp.ImageWriter().WriteJpg(Rgb(), _width, _height, StbImageWriteSharp.ColorComponents.RedGreenBlue, ms,
-                Math.Clamp((int)MathF.Round(quality * 100f), 1, 100));
-            return ms.ToArray();
-        }
 
         private Error Save(string path, Action<StbImageWriteSharp.ImageWriter, Stream> write)
         {
@@ -339,38 +217,6 @@ namespace Godot
             x1 = Math.Min(_width, r.End.X); y1 = Math.Min(_height, r.End.Y);
         }
 
-        private static int Components(Format f) => f switch
-        {
-            Format.L8 or Format.R8 => 1,
-            Format.La8 or Format.Rg8 => 2,
-            Format.Rgb8 => 3,
-            Format.Rgba8 => 4,
-            _ => throw new NotSupportedException($"This stand-in keeps raw bytes for 8-bit formats only, not {f}."),
-        };
-
-        private static Color FromBytes(Format f, byte[] d, int o) => f switch
-        {
-            Format.L8 => Color.Color8(d[o], d[o], d[o]),
-            Format.La8 => Color.Color8(d[o], d[o], d[o], d[o + 1]),
-            Format.R8 => Color.Color8(d[o], 0, 0),
-            Format.Rg8 => Color.Color8(d[o], d[o + 1], 0),
-            Format.Rgb8 => Color.Color8(d[o], d[o + 1], d[o + 2]),
-            _ => Color.Color8(d[o], d[o + 1], d[o + 2], d[o + 3]),
-        };
-
-        private static void ToBytes(Format f, Color c, byte[] d, int o)
-        {
-            switch (f)
-            {
-                case Format.L8: d[o] = (byte)c.R8; break;
-                case Format.La8: d[o] = (byte)c.R8; d[o + 1] = (byte)c.A8; break;
-                case Format.R8: d[o] = (byte)c.R8; break;
-                case Format.Rg8: d[o] = (byte)c.R8; d[o + 1] = (byte)c.G8; break;
-                case Format.Rgb8: d[o] = (byte)c.R8; d[o + 1] = (byte)c.G8; d[o + 2] = (byte)c.B8; break;
-                default: d[o] = (byte)c.R8; d[o + 1] = (byte)c.G8; d[o + 2] = (byte)c.B8; d[o + 3] = (byte)c.A8; break;
-            }
-        }
-
         /// <summary>A colour as this format keeps it: 8-bit steps, missing channels dropped.</summary>
         private Color Stored(Color c)
         {
@@ -418,7 +264,6 @@ namespace Godot
 
         public void SetImage(Image image) => _image = (Image)image.Duplicate();
         public void Update(Image image) => SetImage(image);
-        public Image.Format GetFormat() => _image?.GetFormat() ?? Image.Format.Rgba8;
         public override int GetWidth() => _image?.GetWidth() ?? 0;
         public override int GetHeight() => _image?.GetHeight() ?? 0;
         public override bool HasAlpha() => _image != null && _image.GetFormat() is Image.Format.La8 or Image.Format.Rgba8;
@@ -553,27 +398,13 @@ namespace Godot
         }
 
         public bool GetBit(int x, int y) => x >= 0 && y >= 0 && x < _width && y < _height && _bits[y * _width + x];
-        public bool GetBitv(Vector2I position) => GetBit(position.X, position.Y);
-        public void SetBit(int x, int y, bool bit)
-        {
-            if (x < 0 || y < 0 || x >= _width || y >= _height) throw new ArgumentOutOfRangeException($"Bit ({x}, {y}) is outside the bitmap.");
-            _bits[y * _width + x] = bit;
-        }
-        public void SetBitv(Vector2I position, bool bit) => SetBit(position.X, position.Y, bit);
-        public void SetBitRect(Rect2I rect, bool bit)
-        {
-            for (int y = Math.Max(0, rect.Position.Y); y < Math.Min(_height, rect.End.Y); y++)
-                for (int x = Math.Max(0, rect.Position.X); x < Math.Min(_width, rect.End.X); x++)
-                    _bits[y * _width + x] = bit;
-        }
         public Vector2I GetSize() => new(_width, _height);
-        public int GetTrueBitCount() => _bits.Count(b => b);
     }
 
     /// <summary>Loads resources by path: images as CompressedTexture2D, .ogg as AudioStreamOggVorbis.</summary>
     public static class ResourceLoader
     {
-        public enum CacheMode { Ignore = 0, Reuse = 1, Replace = 2, IgnoreDeep = 3, ReplaceDeep = 4 }
+        public enum CacheMode { Reuse = 1, Replace = 2, ReplaceDeep = 4 }
 
         private static readonly Dictionary<string, Resource> Cache = new(StringComparer.Ordinal);
 
@@ -611,9 +442,6 @@ namespace Godot
                 lock (Cache) Cache[key] = res;
             return res;
         }
-
-        public static bool Exists(string path, string typeHint = null) => ProjectSettings.FileExists(path);
-        public static bool HasCached(string path) { lock (Cache) return Cache.ContainsKey(ProjectSettings.LocalizePath(path)); }
     }
 
     /// <summary>

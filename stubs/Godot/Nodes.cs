@@ -1,8 +1,8 @@
 // Stand-in for the Godot engine API (no renderer): the scene tree. Node (name, parent and
-// children, enter/ready/exit calls, groups, paths, free and queue-free), SceneTree (a root
+// children, enter/ready/exit calls, free and queue-free), SceneTree (a root
 // Window; Step(delta) runs one frame: _Process on every node, audio playback, queued frees,
-// frame counters), Viewport/Window/SubViewport/CanvasLayer, and Node3D (position, Euler YXZ
-// rotation, scale; global transform chained through Node3D parents), Camera3D, MeshInstance3D.
+// frame counters), Viewport/Window/CanvasLayer, and Node3D (position, Euler YXZ
+// rotation, scale; global transform chained through Node3D parents), MeshInstance3D.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -11,8 +11,8 @@ namespace Godot
 {
     public partial class Node : GodotObject
     {
-        public enum InternalMode { Disabled = 0, Front = 1, Back = 2 }
-        public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
+        public enum InternalMode { Disabled = 0 }
+        public enum ProcessModeEnum { Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
 
         public new class SignalName : GodotObject.SignalName
         {
@@ -28,7 +28,6 @@ namespace Godot
         private StringName _name = new StringName("");
         private Node _parent;
         private readonly List<Node> _children = new();
-        private readonly HashSet<string> _groups = new();
         internal SceneTree _treeOfRoot; // set only on a tree's root
         private SceneTree _tree;        // the tree this node is inside, or null
         private bool _readyDone;
@@ -58,34 +57,19 @@ namespace Godot
         /// <summary>The node that saved this one in a scene; code-made nodes have none unless set.</summary>
         public Node Owner { get; set; }
         public ProcessModeEnum ProcessMode { get; set; }
-        public string SceneFilePath { get; set; } = "";
 
         // ---- lifecycle (overridable, as in the engine) ----
         public virtual void _EnterTree() { }
         public virtual void _ExitTree() { }
         public virtual void _Ready() { }
         public virtual void _Process(double delta) { }
-        public virtual void _PhysicsProcess(double delta) { }
 
-        public void SetProcess(bool enable) => _processing = enable;
         public bool IsProcessing() => _processing;
 
         // ---- tree ----
         public Node GetParent() => _parent;
-        public T GetParent<T>() where T : class => (T)(object)_parent;
-        public T GetParentOrNull<T>() where T : class => _parent as T;
         public SceneTree GetTree() => _tree;
         public bool IsInsideTree() => _tree != null;
-        public Viewport GetViewport()
-        {
-            for (var n = _parent; n != null; n = n._parent) if (n is Viewport v) return v;
-            return null;
-        }
-        public Window GetWindow()
-        {
-            for (var n = _parent; n != null; n = n._parent) if (n is Window w) return w;
-            return null;
-        }
 
         public void AddChild(Node node, bool forceReadableName = false, InternalMode @internal = InternalMode.Disabled)
         {
@@ -105,13 +89,6 @@ namespace Godot
             }
         }
 
-        public void AddSibling(Node sibling, bool forceReadableName = false)
-        {
-            if (_parent == null) throw new InvalidOperationException("Can't add a sibling to a node without a parent.");
-            _parent.AddChild(sibling, forceReadableName);
-            _parent.MoveChild(sibling, GetIndex() + 1);
-        }
-
         public void RemoveChild(Node node)
         {
             if (node == null || node._parent != this) throw new InvalidOperationException("Cannot remove a node that is not a child of this one.");
@@ -124,18 +101,8 @@ namespace Godot
             node._parent = null;
         }
 
-        public void Reparent(Node newParent, bool keepGlobalTransform = true)
-        {
-            Transform3D? keep = keepGlobalTransform && this is Node3D n3 ? n3.GlobalTransform : null;
-            _parent?.RemoveChild(this);
-            newParent.AddChild(this);
-            if (keep.HasValue) ((Node3D)this).GlobalTransform = keep.Value;
-        }
-
         public Godot.Collections.Array<Node> GetChildren(bool includeInternal = false) => new(_children);
         public int GetChildCount(bool includeInternal = false) => _children.Count;
-        public Node GetChild(int idx, bool includeInternal = false) => _children[idx < 0 ? _children.Count + idx : idx];
-        public T GetChild<T>(int idx, bool includeInternal = false) where T : class => (T)(object)GetChild(idx, includeInternal);
         public int GetIndex(bool includeInternal = false) => _parent == null ? -1 : _parent._children.IndexOf(this);
 
         /// <summary>Moves a child to another place among its siblings; a negative index counts from the end.</summary>
@@ -153,83 +120,6 @@ namespace Godot
             for (var n = node?._parent; n != null; n = n._parent) if (n == this) return true;
             return false;
         }
-
-        /// <summary>Finds a descendant by name pattern ('*' and '?'). With owned, only nodes that have an Owner count.</summary>
-        public Node FindChild(string pattern, bool recursive = true, bool owned = true)
-        {
-            foreach (var c in _children)
-            {
-                if ((!owned || c.Owner != null) && Matches(c._name.ToString(), pattern)) return c;
-                if (recursive && c.FindChild(pattern, true, owned) is { } r) return r;
-            }
-            return null;
-        }
-
-        public Godot.Collections.Array<Node> FindChildren(string pattern, string type = "", bool recursive = true, bool owned = true)
-        {
-            var found = new Godot.Collections.Array<Node>();
-            void Walk(Node n)
-            {
-                foreach (var c in n._children)
-                {
-                    if ((!owned || c.Owner != null) && Matches(c._name.ToString(), pattern) && (string.IsNullOrEmpty(type) || c.IsClass(type))) found.Add(c);
-                    if (recursive) Walk(c);
-                }
-            }
-            Walk(this);
-            return found;
-        }
-
-        private static bool Matches(string name, string pattern)
-        {
-            bool M(int i, int j)
-            {
-                if (j == pattern.Length) return i == name.Length;
-                if (pattern[j] == '*') return M(i, j + 1) || (i < name.Length && M(i + 1, j));
-                return i < name.Length && (pattern[j] == '?' || pattern[j] == name[i]) && M(i + 1, j + 1);
-            }
-            return M(0, 0);
-        }
-
-        public Node GetNodeOrNull(NodePath path)
-        {
-            var p = path?.ToString() ?? "";
-            Node n = this;
-            if (p.StartsWith("/", StringComparison.Ordinal))
-            {
-                while (n._parent != null) n = n._parent;
-                var parts = p.Split('/', StringSplitOptions.RemoveEmptyEntries);
-                if (parts.Length == 0 || parts[0] != n._name) return null;
-                p = string.Join("/", parts.Skip(1));
-            }
-            foreach (var part in p.Split('/', StringSplitOptions.RemoveEmptyEntries))
-            {
-                if (part == ".") continue;
-                n = part == ".." ? n._parent : n._children.FirstOrDefault(c => c._name == part);
-                if (n == null) return null;
-            }
-            return n;
-        }
-
-        public T GetNodeOrNull<T>(NodePath path) where T : class => GetNodeOrNull(path) as T;
-        public Node GetNode(NodePath path) =>
-            GetNodeOrNull(path) ?? throw new InvalidOperationException($"Node not found: \"{path}\" (relative to \"{GetPath()}\").");
-        public T GetNode<T>(NodePath path) where T : class => (T)(object)GetNode(path);
-        public bool HasNode(NodePath path) => GetNodeOrNull(path) != null;
-
-        public NodePath GetPath()
-        {
-            var names = new List<string>();
-            for (var n = this; n != null; n = n._parent) names.Add(n._name.ToString());
-            names.Reverse();
-            return (_tree != null ? "/" : "") + string.Join("/", names);
-        }
-
-        // ---- groups ----
-        public void AddToGroup(StringName group, bool persistent = false) => _groups.Add(group.ToString());
-        public void RemoveFromGroup(StringName group) => _groups.Remove(group.ToString());
-        public bool IsInGroup(StringName group) => _groups.Contains(group.ToString());
-        public Godot.Collections.Array<StringName> GetGroups() => new(_groups.Select(g => new StringName(g)));
 
         // ---- freeing ----
         /// <summary>Frees the node at the end of the current frame (when SceneTree.Step finishes).</summary>
@@ -346,17 +236,10 @@ namespace Godot
         private static readonly List<Node> FreeQueue = new();
         private ulong _frame;
 
-        public new class SignalName : GodotObject.SignalName
-        {
-            public static readonly StringName ProcessFrame = "process_frame";
-            public static readonly StringName NodeAdded = "node_added";
-        }
-
         public event Action ProcessFrame;
 
         public Window Root { get; }
         public bool Paused { get; set; }
-        public Node CurrentScene { get; set; }
         /// <summary>Set by Quit; the host decides what to do with it.</summary>
         public int? QuitRequested { get; private set; }
 
@@ -372,12 +255,6 @@ namespace Godot
         internal static void Queue(Node n) { lock (FreeQueue) FreeQueue.Add(n); }
 
         public void Quit(int exitCode = 0) => QuitRequested = exitCode;
-
-        public Godot.Collections.Array<Node> GetNodesInGroup(StringName group) =>
-            new(Root.SelfAndDescendants().Where(n => n.IsInGroup(group)));
-
-        public int GetNodeCount() => Root.SelfAndDescendants().Count();
-        public ulong GetFrame() => _frame;
 
         /// <summary>
         /// Stand-in for one engine frame: the process_frame signal, _Process(delta) on every node in
@@ -438,33 +315,21 @@ namespace Godot
         internal virtual Vector2I PixelSize => new(512, 512);
 
         public ViewportTexture GetTexture() => _texture ??= new ViewportTexture(this);
-        public Rect2 GetVisibleRect() => new(Vector2.Zero, PixelSize);
-        public Camera3D GetCamera3D() =>
-            SelfAndDescendants().OfType<Camera3D>().FirstOrDefault(c => c.Current && c.GetViewport() == this);
     }
 
     public partial class Window : Viewport
     {
-        public new class SignalName : Node.SignalName
-        {
-            public static readonly StringName CloseRequested = "close_requested";
-            public static readonly StringName VisibilityChanged = "visibility_changed";
-        }
-
         private bool _visible = true;
         public event Action CloseRequested;
         public event Action VisibilityChanged;
 
         public string Title { get; set; } = "";
         public Vector2I Size { get; set; } = new(1152, 648);
-        public Vector2I Position { get; set; }
         public bool Visible
         {
             get => _visible;
             set { if (_visible == value) return; _visible = value; VisibilityChanged?.Invoke(); }
         }
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
         internal override Vector2I PixelSize => Size;
 
         protected override bool RaiseSignal(string signal, Variant[] args)
@@ -475,29 +340,15 @@ namespace Godot
         }
     }
 
-    public partial class SubViewport : Viewport
-    {
-        public Vector2I Size { get; set; } = new(512, 512);
-        internal override Vector2I PixelSize => Size;
-    }
-
     /// <summary>A 2D layer; hiding it hides the controls under it.</summary>
     public partial class CanvasLayer : Node
     {
-        public int Layer { get; set; } = 1;
         public bool Visible { get; set; } = true;
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
     }
 
     /// <summary>A node in 3D space: local position, Euler rotation (YXZ), scale.</summary>
     public partial class Node3D : Node
     {
-        public new class SignalName : Node.SignalName
-        {
-            public static readonly StringName VisibilityChanged = "visibility_changed";
-        }
-
         private Vector3 _position;
         private Vector3 _rotation;
         private Vector3 _scale = Vector3.One;
@@ -505,20 +356,8 @@ namespace Godot
 
         public event Action VisibilityChanged;
 
-        public Vector3 Position { get => _position; set => _position = value; }
         /// <summary>Euler angles in radians, applied Z, then X, then Y.</summary>
         public Vector3 Rotation { get => _rotation; set => _rotation = value; }
-        public Vector3 RotationDegrees
-        {
-            get => new(Mathf.RadToDeg(_rotation.X), Mathf.RadToDeg(_rotation.Y), Mathf.RadToDeg(_rotation.Z));
-            set => _rotation = new Vector3(Mathf.DegToRad(value.X), Mathf.DegToRad(value.Y), Mathf.DegToRad(value.Z));
-        }
-        public Vector3 Scale { get => _scale; set => _scale = value; }
-        public Quaternion Quaternion
-        {
-            get => Basis.FromEuler(_rotation).GetQuaternion();
-            set => _rotation = new Basis(value.Normalized()).GetEuler();
-        }
         public bool TopLevel { get; set; }
 
         public Basis Basis
@@ -545,60 +384,11 @@ namespace Godot
             set { var g = GlobalTransform; g.Origin = value; GlobalTransform = g; }
         }
 
-        public Vector3 GlobalRotation
-        {
-            get => GlobalTransform.Basis.GetEuler();
-            set { var g = GlobalTransform; g.Basis = Basis.FromEuler(value).ScaledLocal(g.Basis.Scale); GlobalTransform = g; }
-        }
-
-        public Basis GlobalBasis
-        {
-            get => GlobalTransform.Basis;
-            set { var g = GlobalTransform; g.Basis = value; GlobalTransform = g; }
-        }
-
         public bool Visible
         {
             get => _visible;
             set { if (_visible == value) return; _visible = value; VisibilityChanged?.Invoke(); }
         }
-        public void Show() => Visible = true;
-        public void Hide() => Visible = false;
-        public bool IsVisibleInTree()
-        {
-            if (!IsInsideTree()) return false;
-            for (Node n = this; n is Node3D n3; n = n.GetParent()) if (!n3.Visible) return false;
-            return true;
-        }
-
-        public Node3D GetParentNode3D() => GetParent() as Node3D;
-
-        /// <summary>Turns about a normalized axis (in the parent's space) by an angle in radians.</summary>
-        public void Rotate(Vector3 axis, float angle)
-        {
-            var t = Transform; t.Basis = new Basis(axis, angle) * t.Basis; Transform = t;
-        }
-        public void RotateX(float angle) => Rotate(Vector3.Right, angle);
-        public void RotateY(float angle) => Rotate(Vector3.Up, angle);
-        public void RotateZ(float angle) => Rotate(Vector3.Back, angle);
-        public void RotateObjectLocal(Vector3 axis, float angle)
-        {
-            var t = Transform; t.Basis = t.Basis * new Basis(axis, angle); Transform = t;
-        }
-        /// <summary>Moves along the node's own axes.</summary>
-        public void Translate(Vector3 offset) => _position += Transform.Basis.Orthonormalized() * offset;
-        public void GlobalTranslate(Vector3 offset) => GlobalPosition += offset;
-
-        /// <summary>Turns so -Z (or +Z with useModelFront) points at a global target.</summary>
-        public void LookAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
-        {
-            var g = GlobalTransform;
-            var b = Basis.LookingAt(target - g.Origin, up, useModelFront).Scaled(Vector3.One);
-            GlobalTransform = new Transform3D(b.ScaledLocal(g.Basis.Scale), g.Origin);
-        }
-
-        public Vector3 ToLocal(Vector3 globalPoint) => GlobalTransform.AffineInverse() * globalPoint;
-        public Vector3 ToGlobal(Vector3 localPoint) => GlobalTransform * localPoint;
 
         protected override bool RaiseSignal(string signal, Variant[] args)
         {
@@ -607,68 +397,20 @@ namespace Godot
         }
     }
 
-    public partial class Camera3D : Node3D
-    {
-        private bool _current;
-        public float Fov { get; set; } = 75f;
-        public float Near { get; set; } = 0.05f;
-        public float Far { get; set; } = 4000f;
-        /// <summary>Making one camera current makes the others in its viewport not current.</summary>
-        public bool Current
-        {
-            get => _current;
-            set
-            {
-                if (value)
-                {
-                    var vp = GetViewport();
-                    if (vp != null)
-                        foreach (var c in vp.SelfAndDescendants().OfType<Camera3D>())
-                            if (c != this && c.GetViewport() == vp) c._current = false;
-                }
-                _current = value;
-            }
-        }
-        public void MakeCurrent() => Current = true;
-        public void ClearCurrent(bool enableNext = true) => Current = false;
-        public bool IsCurrent() => _current;
-
-        /// <summary>Where a world point falls on the viewport, in pixels (perspective projection).</summary>
-        public Vector2 UnprojectPosition(Vector3 worldPoint)
-        {
-            var size = (Vector2)(GetViewport()?.PixelSize ?? new Vector2I(1152, 648));
-            var p = ToLocal(worldPoint);
-            float f = 1f / MathF.Tan(Mathf.DegToRad(Fov) * 0.5f); // Fov is vertical
-            float depth = -p.Z;
-            if (depth == 0f) depth = 1e-6f;
-            float ndcX = p.X * f / (size.X / size.Y) / depth, ndcY = p.Y * f / depth;
-            return new Vector2((ndcX + 1f) * 0.5f * size.X, (1f - ndcY) * 0.5f * size.Y);
-        }
-
-        public bool IsPositionBehind(Vector3 worldPoint) => ToLocal(worldPoint).Z > -Near;
-    }
-
     public partial class VisualInstance3D : Node3D
     {
-        public uint Layers { get; set; } = 1;
         public virtual Aabb GetAabb() => default;
     }
 
     public partial class GeometryInstance3D : VisualInstance3D
     {
         public Material MaterialOverride { get; set; }
-        public float Transparency { get; set; }
     }
 
     public partial class MeshInstance3D : GeometryInstance3D
     {
-        private readonly Dictionary<int, Material> _overrides = new();
         public Mesh Mesh { get; set; }
         public NodePath Skeleton { get; set; } = "..";
         public override Aabb GetAabb() => Mesh?.GetAabb() ?? default;
-        public int GetSurfaceOverrideMaterialCount() => Mesh?.GetSurfaceCount() ?? 0;
-        public void SetSurfaceOverrideMaterial(int surface, Material material) => _overrides[surface] = material;
-        public Material GetSurfaceOverrideMaterial(int surface) => _overrides.TryGetValue(surface, out var m) ? m : null;
-        public Material GetActiveMaterial(int surface) => MaterialOverride ?? GetSurfaceOverrideMaterial(surface) ?? Mesh?.SurfaceGetMaterial(surface);
     }
 }

@@ -1,12 +1,12 @@
 // Stand-in for the Godot engine API (no renderer): rotations and frames with real math:
 // Quaternion (shortest arc, axis-angle, Hamilton product, slerp), Basis (3x3 matrix by columns,
 // rotation from axis/quaternion/Euler YXZ, inverse, orthonormalize, quaternion out), Transform3D
-// (basis + origin, compose, affine inverse), and the boxes Aabb and Rect2.
+// (basis + origin, compose, affine inverse), and the box Aabb.
 using System;
 
 namespace Godot
 {
-    public enum EulerOrder { Xyz = 0, Xzy = 1, Yxz = 2, Yzx = 3, Zxy = 4, Zyx = 5 }
+    public enum EulerOrder { Xyz = 0, Xzy = 1, Yxz = 2, Yzx = 3, Zxy = 4 }
 
     public struct Quaternion : IEquatable<Quaternion>
     {
@@ -45,25 +45,14 @@ namespace Godot
             X = c.X / s; Y = c.Y / s; Z = c.Z / s; W = s * 0.5f;
         }
 
-        public Quaternion(Basis basis) { this = basis.GetQuaternion(); }
-
         public static Quaternion Identity => new(0f, 0f, 0f, 1f);
 
         public float Length() => MathF.Sqrt(LengthSquared());
         public float LengthSquared() => X * X + Y * Y + Z * Z + W * W;
         public float Dot(Quaternion b) => X * b.X + Y * b.Y + Z * b.Z + W * b.W;
         public Quaternion Normalized() { var l = Length(); return l == 0f ? this : new Quaternion(X / l, Y / l, Z / l, W / l); }
-        public bool IsNormalized() => Math.Abs(LengthSquared() - 1f) < Mathf.Epsilon;
         /// <summary>The conjugate, which undoes a normalized rotation.</summary>
         public Quaternion Inverse() => new(-X, -Y, -Z, W);
-        public float GetAngle() => 2f * MathF.Acos(Math.Clamp(W, -1f, 1f));
-        public Vector3 GetAxis()
-        {
-            float s = MathF.Sqrt(Math.Max(0f, 1f - W * W));
-            return s < 1e-6f ? Vector3.Right : new Vector3(X / s, Y / s, Z / s);
-        }
-        public Vector3 GetEuler(EulerOrder order = EulerOrder.Yxz) => new Basis(this).GetEuler(order);
-        public static Quaternion FromEuler(Vector3 euler) => Basis.FromEuler(euler).GetQuaternion();
 
         public Quaternion Slerp(Quaternion to, float weight)
         {
@@ -81,29 +70,11 @@ namespace Godot
             return new Quaternion(s0 * X + s1 * end.X, s0 * Y + s1 * end.Y, s0 * Z + s1 * end.Z, s0 * W + s1 * end.W);
         }
 
-        public bool IsEqualApprox(Quaternion o) =>
-            Mathf.IsEqualApprox(X, o.X) && Mathf.IsEqualApprox(Y, o.Y) && Mathf.IsEqualApprox(Z, o.Z) && Mathf.IsEqualApprox(W, o.W);
-
         public static Quaternion operator *(Quaternion a, Quaternion b) => new(
             a.W * b.X + a.X * b.W + a.Y * b.Z - a.Z * b.Y,
             a.W * b.Y + a.Y * b.W + a.Z * b.X - a.X * b.Z,
             a.W * b.Z + a.Z * b.W + a.X * b.Y - a.Y * b.X,
             a.W * b.W - a.X * b.X - a.Y * b.Y - a.Z * b.Z);
-
-        public static Vector3 operator *(Quaternion q, Vector3 v)
-        {
-            var u = new Vector3(q.X, q.Y, q.Z);
-            var t = u.Cross(v) * 2f;
-            return v + t * q.W + u.Cross(t);
-        }
-
-        public static Vector3 operator *(Vector3 v, Quaternion q) => q.Inverse() * v;
-        public static Quaternion operator *(Quaternion q, float s) => new(q.X * s, q.Y * s, q.Z * s, q.W * s);
-        public static Quaternion operator +(Quaternion a, Quaternion b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z, a.W + b.W);
-        public static Quaternion operator -(Quaternion a, Quaternion b) => new(a.X - b.X, a.Y - b.Y, a.Z - b.Z, a.W - b.W);
-        public static Quaternion operator -(Quaternion q) => new(-q.X, -q.Y, -q.Z, -q.W);
-        public static bool operator ==(Quaternion a, Quaternion b) => a.Equals(b);
-        public static bool operator !=(Quaternion a, Quaternion b) => !a.Equals(b);
 
         public bool Equals(Quaternion o) => X == o.X && Y == o.Y && Z == o.Z && W == o.W;
         public override bool Equals(object obj) => obj is Quaternion q && Equals(q);
@@ -204,7 +175,6 @@ namespace Godot
         }
 
         public Basis ScaledLocal(Vector3 scale) => this * FromScale(scale);
-        public Basis Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
 
         public static Basis FromScale(Vector3 scale) =>
             new(new Vector3(scale.X, 0f, 0f), new Vector3(0f, scale.Y, 0f), new Vector3(0f, 0f, scale.Z));
@@ -279,21 +249,6 @@ namespace Godot
             return m.GetQuaternion();
         }
 
-        /// <summary>A basis whose -Z looks at target (or +Z with useModelFront), with up kept near up.</summary>
-        public static Basis LookingAt(Vector3 target, Vector3? up = null, bool useModelFront = false)
-        {
-            var u = up ?? Vector3.Up;
-            var z = -target.Normalized();
-            if (useModelFront) z = -z;
-            var x = u.Cross(z);
-            if (x.LengthSquared() < 1e-10f) x = Vector3.Right.Cross(z);
-            x = x.Normalized();
-            var y = z.Cross(x);
-            return new Basis(x, y, z);
-        }
-
-        public bool IsEqualApprox(Basis b) => Row0.IsEqualApprox(b.Row0) && Row1.IsEqualApprox(b.Row1) && Row2.IsEqualApprox(b.Row2);
-
         public static Basis operator *(Basis a, Basis b)
         {
             var bt0 = b.Column0; var bt1 = b.Column1; var bt2 = b.Column2;
@@ -305,8 +260,6 @@ namespace Godot
         }
 
         public static Vector3 operator *(Basis b, Vector3 v) => new(b.Row0.Dot(v), b.Row1.Dot(v), b.Row2.Dot(v));
-        /// <summary>The transposed product, which undoes an orthonormal basis.</summary>
-        public static Vector3 operator *(Vector3 v, Basis b) => new(b.Column0.Dot(v), b.Column1.Dot(v), b.Column2.Dot(v));
         public static bool operator ==(Basis a, Basis b) => a.Equals(b);
         public static bool operator !=(Basis a, Basis b) => !a.Equals(b);
 
@@ -322,10 +275,6 @@ namespace Godot
         public Vector3 Origin;
 
         public Transform3D(Basis basis, Vector3 origin) { Basis = basis; Origin = origin; }
-        public Transform3D(Vector3 column0, Vector3 column1, Vector3 column2, Vector3 origin)
-        {
-            Basis = new Basis(column0, column1, column2); Origin = origin;
-        }
 
         public static Transform3D Identity => new(Basis.Identity, Vector3.Zero);
 
@@ -343,41 +292,15 @@ namespace Godot
             return new Transform3D(t, t * -Origin);
         }
 
-        public Transform3D Orthonormalized() => new(Basis.Orthonormalized(), Origin);
-        public Transform3D Translated(Vector3 offset) => new(Basis, Origin + offset);
-        public Transform3D TranslatedLocal(Vector3 offset) => new(Basis, Origin + Basis * offset);
-        public Transform3D Rotated(Vector3 axis, float angle) { var r = new Basis(axis, angle); return new Transform3D(r * Basis, r * Origin); }
-        public Transform3D RotatedLocal(Vector3 axis, float angle) => new(Basis * new Basis(axis, angle), Origin);
-        public Transform3D Scaled(Vector3 scale) => new(Basis.Scaled(scale), Origin * scale);
-        public Transform3D LookingAt(Vector3 target, Vector3? up = null, bool useModelFront = false) =>
-            new(Basis.LookingAt(target - Origin, up, useModelFront), Origin);
         public Transform3D InterpolateWith(Transform3D to, float weight)
         {
             var s = Basis.Scale.Lerp(to.Basis.Scale, weight);
             var q = Basis.GetRotationQuaternion().Slerp(to.Basis.GetRotationQuaternion(), weight);
             return new Transform3D(new Basis(q).ScaledLocal(s), Origin.Lerp(to.Origin, weight));
         }
-        public bool IsEqualApprox(Transform3D t) => Basis.IsEqualApprox(t.Basis) && Origin.IsEqualApprox(t.Origin);
 
         public static Transform3D operator *(Transform3D a, Transform3D b) => new(a.Basis * b.Basis, a.Basis * b.Origin + a.Origin);
         public static Vector3 operator *(Transform3D t, Vector3 v) => t.Basis * v + t.Origin;
-        /// <summary>The inverse transform of an orthonormal transform, applied to a point.</summary>
-        public static Vector3 operator *(Vector3 v, Transform3D t) => (v - t.Origin) * t.Basis;
-        public static Aabb operator *(Transform3D t, Aabb box)
-        {
-            var min = new Vector3(float.MaxValue, float.MaxValue, float.MaxValue);
-            var max = -min;
-            for (int i = 0; i < 8; i++)
-            {
-                var c = t * new Vector3((i & 1) == 0 ? box.Position.X : box.End.X,
-                    (i & 2) == 0 ? box.Position.Y : box.End.Y, (i & 4) == 0 ? box.Position.Z : box.End.Z);
-                min = new Vector3(Math.Min(min.X, c.X), Math.Min(min.Y, c.Y), Math.Min(min.Z, c.Z));
-                max = new Vector3(Math.Max(max.X, c.X), Math.Max(max.Y, c.Y), Math.Max(max.Z, c.Z));
-            }
-            return new Aabb(min, max - min);
-        }
-        public static bool operator ==(Transform3D a, Transform3D b) => a.Equals(b);
-        public static bool operator !=(Transform3D a, Transform3D b) => !a.Equals(b);
 
         public bool Equals(Transform3D o) => Basis == o.Basis && Origin == o.Origin;
         public override bool Equals(object obj) => obj is Transform3D t && Equals(t);
@@ -393,50 +316,8 @@ namespace Godot
 
         public Aabb(Vector3 position, Vector3 size) { Position = position; Size = size; }
 
-        public Vector3 End { get => Position + Size; set => Size = value - Position; }
-        public Vector3 GetCenter() => Position + Size * 0.5f;
-        public float GetVolume() => Size.X * Size.Y * Size.Z;
-        public bool HasPoint(Vector3 p) =>
-            p.X >= Position.X && p.Y >= Position.Y && p.Z >= Position.Z && p.X <= End.X && p.Y <= End.Y && p.Z <= End.Z;
-        public bool Intersects(Aabb with) =>
-            Position.X < with.End.X && End.X > with.Position.X && Position.Y < with.End.Y && End.Y > with.Position.Y
-            && Position.Z < with.End.Z && End.Z > with.Position.Z;
-        public Aabb Merge(Aabb with)
-        {
-            var min = new Vector3(Math.Min(Position.X, with.Position.X), Math.Min(Position.Y, with.Position.Y), Math.Min(Position.Z, with.Position.Z));
-            var max = new Vector3(Math.Max(End.X, with.End.X), Math.Max(End.Y, with.End.Y), Math.Max(End.Z, with.End.Z));
-            return new Aabb(min, max - min);
-        }
-        public Aabb Expand(Vector3 to) => Merge(new Aabb(to, Vector3.Zero));
-        public Aabb Grow(float by) => new(Position - Vector3.One * by, Size + Vector3.One * (by * 2f));
-
-        public static bool operator ==(Aabb a, Aabb b) => a.Equals(b);
-        public static bool operator !=(Aabb a, Aabb b) => !a.Equals(b);
         public bool Equals(Aabb o) => Position == o.Position && Size == o.Size;
         public override bool Equals(object obj) => obj is Aabb a && Equals(a);
-        public override int GetHashCode() => HashCode.Combine(Position, Size);
-        public override string ToString() => $"[P: {Position}, S: {Size}]";
-    }
-
-    /// <summary>A 2D rectangle: a corner and a size.</summary>
-    public struct Rect2 : IEquatable<Rect2>
-    {
-        public Vector2 Position;
-        public Vector2 Size;
-
-        public Rect2(Vector2 position, Vector2 size) { Position = position; Size = size; }
-        public Rect2(float x, float y, float width, float height) { Position = new Vector2(x, y); Size = new Vector2(width, height); }
-
-        public Vector2 End { get => Position + Size; set => Size = value - Position; }
-        public Vector2 GetCenter() => Position + Size * 0.5f;
-        public float GetArea() => Size.X * Size.Y;
-        public bool HasPoint(Vector2 p) => p.X >= Position.X && p.Y >= Position.Y && p.X < End.X && p.Y < End.Y;
-        public bool Intersects(Rect2 b) => Position.X < b.End.X && End.X > b.Position.X && Position.Y < b.End.Y && End.Y > b.Position.Y;
-
-        public static bool operator ==(Rect2 a, Rect2 b) => a.Equals(b);
-        public static bool operator !=(Rect2 a, Rect2 b) => !a.Equals(b);
-        public bool Equals(Rect2 o) => Position == o.Position && Size == o.Size;
-        public override bool Equals(object obj) => obj is Rect2 r && Equals(r);
         public override int GetHashCode() => HashCode.Combine(Position, Size);
         public override string ToString() => $"[P: {Position}, S: {Size}]";
     }
