@@ -398,7 +398,6 @@ namespace Ascent.AI
         private readonly List<Task> _tasks = new List<Task>();
         public TaskQueue(Agent owner) { this.owner = owner; }
         public Task Current => _tasks.Count > 0 ? _tasks[0] : null;
-        public IReadOnlyList<Task> All => _tasks;
 
         /// <summary>Adds a task at the end, or makes it the only one with clearPrevious.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -250,16 +250,6 @@ namespace Ascent.Entities
     {
         public EntityDec Builds => (Dec as BuildSiteDec)?.Builds;
         public Dictionary<ItemDec, int> GetBuildCosts() => (Builds as StaticEntityDec)?.Costs ?? new Dictionary<ItemDec, int>();
-
-        /// <summary>Finishes the plan: the building takes its place.</summary>
-        public Entity Complete()
-        {
-            var map = Map; var at = PositionWorld; var rot = Rotation;
-            Destroy();
-            var e = Builds.MakeEntity();
-            e.Spawn(map, at, rot, false);
-            return e;
-        }
     }
 
     public static class EntitySelector

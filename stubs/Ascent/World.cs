@@ -55,7 +55,7 @@ namespace Ascent.Maps.Pathfinder
 {
     using Ascent.Engine;
 
-    public enum PathEndBehavior { Exact, Adjacent, EndRouteAtAdjacent, INTERACT }
+    public enum PathEndBehavior { Exact, Adjacent, EndRouteAtAdjacent }
 
     public class PathFinder
     {

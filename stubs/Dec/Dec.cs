@@ -54,8 +54,6 @@ namespace Dec
 
         public static IEnumerable<Dec> All()
             => _byType.TryGetValue(typeof(Dec), out var map) ? map.Values : Enumerable.Empty<Dec>();
-
-        public static void Clear() => _byType.Clear();
     }
 
     /// <summary>Reads decs from XML files; resolves dec references and lists, then runs PostLoad.</summary>

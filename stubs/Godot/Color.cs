@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine API (no renderer): Color (float RGBA, lerp, blend, 8-bit
-// conversion, HTML hex) and the named Colors the code and the game use.
+// conversion) and the named Colors the code and the game use.
 using System;
 using System.Globalization;
 
@@ -15,8 +15,6 @@ namespace Godot
         public Color(float r, float g, float b, float a = 1f) { R = r; G = g; B = b; A = a; }
         /// <summary>The same colour with another alpha.</summary>
         public Color(Color c, float a) { R = c.R; G = c.G; B = c.B; A = a; }
-        /// <summary>From an HTML hex code: "#rgb", "#rgba", "#rrggbb" or "#rrggbbaa".</summary>
-        public Color(string code) { this = FromHtml(code); }
 
         public int R8 { get => To8(R); set => R = value / 255f; }
         public int G8 { get => To8(G); set => G = value / 255f; }
@@ -26,20 +24,6 @@ namespace Godot
         private static int To8(float v) => (int)MathF.Round(Math.Clamp(v, 0f, 1f) * 255f);
 
         public static Color Color8(byte r8, byte g8, byte b8, byte a8 = 255) => new(r8 / 255f, g8 / 255f, b8 / 255f, a8 / 255f);
-
-        public static Color FromHtml(string rgba)
-        {
-            var s = (rgba ?? "").TrimStart('#');
-            if (s.Length == 3 || s.Length == 4)
-            {
-                var e = "";
-                foreach (var ch in s) e += new string(ch, 2);
-                s = e;
-            }
-            if (s.Length != 6 && s.Length != 8) throw new ArgumentException("Invalid HTML color code: " + rgba, nameof(rgba));
-            byte P(int i) => byte.Parse(s.Substring(i, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
-            return Color8(P(0), P(2), P(4), s.Length == 8 ? P(6) : (byte)255);
-        }
 
         public Color Lerp(Color to, float weight) =>
             new(R + (to.R - R) * weight, G + (to.G - G) * weight, B + (to.B - B) * weight, A + (to.A - A) * weight);

@@ -24,8 +24,6 @@ namespace Godot
     {
         public new class SignalName : Node.SignalName
         {
-            public static readonly StringName VisibilityChanged = "visibility_changed";
-            public static readonly StringName Draw = "draw";
         }
 
         private bool _visible = true;
@@ -72,12 +70,6 @@ namespace Godot
 
         public new class SignalName : CanvasItem.SignalName
         {
-            public static readonly StringName MouseEntered = "mouse_entered";
-            public static readonly StringName MouseExited = "mouse_exited";
-            public static readonly StringName Resized = "resized";
-            public static readonly StringName MinimumSizeChanged = "minimum_size_changed";
-            public static readonly StringName FocusEntered = "focus_entered";
-            public static readonly StringName FocusExited = "focus_exited";
         }
 
         private Vector2 _size;
@@ -120,7 +112,6 @@ namespace Godot
         public SizeFlags SizeFlagsVertical { get; set; } = SizeFlags.Fill;
         public MouseFilterEnum MouseFilter { get; set; } = MouseFilterEnum.Stop;
         public StringName ThemeTypeVariation { get; set; } = new StringName("");
-        public float Rotation { get; set; }
 
         /// <summary>The size the control's own content needs; 0 for a plain control.</summary>
         public virtual Vector2 _GetMinimumSize() => Vector2.Zero;
@@ -161,9 +152,6 @@ namespace Godot
         public new class SignalName : Control.SignalName
         {
             public static readonly StringName Pressed = "pressed";
-            public static readonly StringName Toggled = "toggled";
-            public static readonly StringName ButtonDown = "button_down";
-            public static readonly StringName ButtonUp = "button_up";
         }
 
         public delegate void ToggledEventHandler(bool toggledOn);
@@ -238,7 +226,7 @@ namespace Godot
 
     public partial class TextureButton : BaseButton
     {
-        public enum StretchModeEnum { Tile = 1, Keep = 2, KeepCentered = 3 }
+        public enum StretchModeEnum { Keep = 2, KeepCentered = 3 }
 
         public Texture2D TextureNormal { get; set; }
         public Texture2D TexturePressed { get; set; }

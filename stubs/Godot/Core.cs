@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine API (no renderer): the object core. GodotObject (instance ids,
-// free, signals raised by name, properties set/read by name), StringName, NodePath,
+// free, signals raised by name, properties set by name), StringName, NodePath,
 // Variant (a plain boxed value), the Error enum, Engine and Time (frame counters and clocks that
 // SceneTree.Step advances), GD error printing, and Godot.Collections.Array<T>.
 using System;
@@ -18,7 +18,6 @@ namespace Godot
         FileNotFound = 7, FileBadPath = 9, FileNoPermission = 10,
         FileCantWrite = 13,
         FileCorrupt = 16,
-        Timeout = 24,
         InvalidParameter = 31,
     }
 
@@ -57,9 +56,6 @@ namespace Godot
     public readonly struct Variant
     {
         public object Obj { get; }
-        private Variant(object o) { Obj = o; }
-        public static Variant From<T>(T value) => new(value);
-        public static Variant CreateFrom(object value) => new(value);
         public T As<T>() => Obj is T t ? t : Obj == null ? default : (T)Convert.ChangeType(Obj, typeof(T));
         public bool AsBool() => As<bool>();
         public override string ToString() => Obj?.ToString() ?? "<null>";
@@ -119,13 +115,6 @@ namespace Godot
                 return;
             }
             (_bag ??= new Dictionary<string, Variant>())[property.ToString()] = value;
-        }
-
-        public Variant Get(StringName property)
-        {
-            var p = FindProperty(property);
-            if (p != null && p.CanRead) return Variant.CreateFrom(p.GetValue(this));
-            return _bag != null && _bag.TryGetValue(property.ToString(), out var v) ? v : default;
         }
 
         private PropertyInfo FindProperty(StringName property)

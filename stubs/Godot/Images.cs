@@ -60,9 +60,6 @@ namespace Godot
             return img;
         }
 
-        /// <summary>Same as CreateEmpty (the engine's older name).</summary>
-        public static Image Create(int width, int height, bool useMipmaps, Format format) => CreateEmpty(width, height, useMipmaps, format);
-
         /// <summary>Reads a PNG, JPEG, BMP or TGA file (res:// and user:// paths are mapped). Null if it can't be read.</summary>
         public static Image LoadFromFile(string path)
         {
@@ -128,20 +125,6 @@ namespace Godot
         {
             var c = Stored(color);
             for (int i = 0; i < _pixels.Length; i++) _pixels[i] = c;
-        }
-
-        private void Copy(Image src, Rect2I srcRect, Vector2I dst, bool blend)
-        {
-            src.Clip(srcRect, out int sx0, out int sy0, out int sx1, out int sy1);
-            for (int sy = sy0; sy < sy1; sy++)
-                for (int sx = sx0; sx < sx1; sx++)
-                {
-                    int dx = dst.X + sx - srcRect.Position.X, dy = dst.Y + sy - srcRect.Position.Y;
-                    if (dx < 0 || dy < 0 || dx >= _width || dy >= _height) continue;
-                    var s = src._pixels[sy * src._width + sx];
-                    int i = dy * _width + dx;
-                    _pixels[i] = Stored(blend ? _pixels[i].Blend(s) : s);
-                }
         }
 
         public void CopyFrom(Image src)

@@ -9,7 +9,6 @@ namespace Godot
         public const float Pi = MathF.PI;
         public const float Tau = MathF.PI * 2f;
         public const float Epsilon = 1e-06f;
-        public const float NaN = float.NaN;
 
         public static float Abs(float s) => Math.Abs(s);
         public static int Sign(float s) => Math.Sign(s);

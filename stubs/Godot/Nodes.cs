@@ -16,13 +16,6 @@ namespace Godot
 
         public new class SignalName : GodotObject.SignalName
         {
-            public static readonly StringName Ready = "ready";
-            public static readonly StringName Renamed = "renamed";
-            public static readonly StringName TreeEntered = "tree_entered";
-            public static readonly StringName TreeExiting = "tree_exiting";
-            public static readonly StringName TreeExited = "tree_exited";
-            public static readonly StringName ChildEnteredTree = "child_entered_tree";
-            public static readonly StringName ChildExitingTree = "child_exiting_tree";
         }
 
         private StringName _name = new StringName("");
@@ -356,8 +349,6 @@ namespace Godot
 
         public event Action VisibilityChanged;
 
-        /// <summary>Euler angles in radians, applied Z, then X, then Y.</summary>
-        public Vector3 Rotation { get => _rotation; set => _rotation = value; }
         public bool TopLevel { get; set; }
 
         public Basis Basis

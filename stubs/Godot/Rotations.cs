@@ -144,8 +144,6 @@ namespace Godot
             - Row0.Y * (Row1.X * Row2.Z - Row1.Z * Row2.X)
             + Row0.Z * (Row1.X * Row2.Y - Row1.Y * Row2.X);
 
-        public Basis Transposed() => new(Row0, Row1, Row2);
-
         public Basis Inverse()
         {
             float det = Determinant();
@@ -283,13 +281,6 @@ namespace Godot
         {
             var inv = Basis.Inverse();
             return new Transform3D(inv, inv * -Origin);
-        }
-
-        /// <summary>The inverse of a transform without scale (rotation and translation only).</summary>
-        public Transform3D Inverse()
-        {
-            var t = Basis.Transposed();
-            return new Transform3D(t, t * -Origin);
         }
 
         public Transform3D InterpolateWith(Transform3D to, float weight)

@@ -19,7 +19,6 @@ namespace Godot
             public Vector3 Position;
             public Quaternion Rotation = Quaternion.Identity;
             public Vector3 Scale = Vector3.One;
-            public bool Enabled = true;
         }
 
         private readonly List<Bone> _bones = new();
@@ -165,7 +164,6 @@ namespace Godot
     /// <summary>Plays animations into nodes. Parameters are kept by name through Set/Get.</summary>
     public partial class AnimationMixer : Node
     {
-        public bool Active { get; set; } = true;
     }
 
     /// <summary>Blends animations by a tree of nodes; its "parameters/..." are set and read with Set/Get.</summary>

@@ -14,9 +14,7 @@ namespace Godot
         public Vector2(float x, float y) { X = x; Y = y; }
 
         public static Vector2 Zero => new(0f, 0f);
-        public static Vector2 One => new(1f, 1f);
         public static Vector2 Up => new(0f, -1f);
-        public static Vector2 Down => new(0f, 1f);
         public static Vector2 Left => new(-1f, 0f);
         public static Vector2 Right => new(1f, 0f);
 
@@ -43,10 +41,6 @@ namespace Godot
 
         public Vector2I(int x, int y) { X = x; Y = y; }
 
-        public static Vector2I One => new(1, 1);
-
-        public float Length() => MathF.Sqrt(X * X + Y * Y);
-
         public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
         public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
         public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
@@ -69,7 +63,6 @@ namespace Godot
         public static Vector3 Zero => new(0f, 0f, 0f);
         public static Vector3 One => new(1f, 1f, 1f);
         public static Vector3 Up => new(0f, 1f, 0f);
-        public static Vector3 Down => new(0f, -1f, 0f);
         public static Vector3 Right => new(1f, 0f, 0f);
         public static Vector3 Left => new(-1f, 0f, 0f);
         /// <summary>Godot's forward is -Z.</summary>
@@ -117,13 +110,9 @@ namespace Godot
 
         public Vector3I(int x, int y, int z) { X = x; Y = y; Z = z; }
 
-        public static Vector3I One => new(1, 1, 1);
         public static Vector3I Up => new(0, 1, 0);
-        public static Vector3I Down => new(0, -1, 0);
         public static Vector3I Right => new(1, 0, 0);
         public static Vector3I Left => new(-1, 0, 0);
-
-        public float Length() => MathF.Sqrt(X * X + Y * Y + Z * Z);
 
         public static Vector3I operator +(Vector3I a, Vector3I b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static bool operator ==(Vector3I a, Vector3I b) => a.Equals(b);

@@ -65,7 +65,6 @@ namespace RenriMex.Loader
 
         public static IReadOnlyList<Setting> Settings => _settings;
         public static IReadOnlyList<Command> DevCommands => _devCommands;
-        public static IReadOnlyList<Command> PlayerCommands => _playerCommands;
 
         /// <summary>Publishes the host surface; a second call leaves the first in place.</summary>
         public static void Install()

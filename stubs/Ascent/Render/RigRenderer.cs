@@ -47,9 +47,6 @@ namespace Ascent.Entities
             _live.Add(this);
         }
 
-        /// <summary>The renderers whose nodes are in the scene.</summary>
-        public static IReadOnlyList<RigRenderer> Live => _live;
-
         /// <summary>
         /// The game's frame for one map: renderers of agents that left their map are freed, then
         /// every spawned agent of the map is updated once.

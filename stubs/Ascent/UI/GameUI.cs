@@ -43,7 +43,6 @@ namespace Ascent.UI
     public static class MainMenu
     {
         public static bool IsOpen { get; private set; }
-        public static void Open() => IsOpen = true;
         public static void Close() => IsOpen = false;
     }
 
