@@ -104,7 +104,6 @@ namespace Godot
             if (Stream == null) return;
             _pb.Playing = true; _pb.Paused = false; _pb.Position = fromPosition;
         }
-        public void Seek(float toPosition) => _pb.Position = toPosition;
 
         internal override void OnEnterTreeStandIn() { if (Autoplay && !_pb.Playing) Play(); }
         internal override void AdvanceStandIn(double delta) { if (_pb.Advance(Stream, delta, PitchScale)) Finished?.Invoke(); }

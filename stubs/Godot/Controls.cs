@@ -2,7 +2,7 @@
 // (visibility, modulate), Control (position, size kept at least the minimum size, size flags,
 // mouse filter, hit test), Label (text), buttons
 // (BaseButton with Pressed/Toggled events and a Press() helper, Button, CheckButton,
-// TextureButton with its click mask), TextureRect, ColorRect, Panel and the containers (box,
+// TextureButton with its click mask), TextureRect, ColorRect and the containers (box,
 // scroll, panel), separators, and the TextServer/alignment enums. There is no
 // layout engine: containers keep their children as added, positions and sizes are as set.
 using System;
@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 
 namespace Godot
 {
-    public enum VerticalAlignment { Top = 0, Center = 1, Fill = 3 }
+    public enum VerticalAlignment { Top = 0, Center = 1 }
 
     public partial class TextServer : GodotObject
     {
@@ -210,7 +210,6 @@ namespace Godot
     {
         public string Text { get; set; } = "";
         public Texture2D Icon { get; set; }
-        public bool Flat { get; set; }
         public bool ExpandIcon { get; set; }
 
         public Button() { }
@@ -284,8 +283,6 @@ namespace Godot
     {
         public Color Color { get; set; } = Colors.White;
     }
-
-    public partial class Panel : Control { }
 
     /// <summary>A control that holds others. No layout pass runs here.</summary>
     public partial class Container : Control

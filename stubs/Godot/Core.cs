@@ -1,5 +1,5 @@
 // Stand-in for the Godot engine API (no renderer): the object core. GodotObject (instance ids,
-// free, signals raised by name, properties set by name), StringName, NodePath,
+// free, signals raised by name), StringName,
 // Variant (a plain boxed value), the Error enum, Engine and Time (frame counters and clocks that
 // SceneTree.Step advances), GD error printing, and Godot.Collections.Array<T>.
 using System;
@@ -14,7 +14,7 @@ namespace Godot
 {
     public enum Error
     {
-        Ok = 0, Failed = 1, Unavailable = 2,
+        Ok = 0, Unavailable = 2,
         FileNotFound = 7, FileBadPath = 9, FileNoPermission = 10,
         FileCantWrite = 13,
         FileCorrupt = 16,
@@ -39,19 +39,6 @@ namespace Godot
         public override string ToString() => _value;
     }
 
-    /// <summary>A path to a node: names joined by '/', ".." for the parent.</summary>
-    public sealed class NodePath : IEquatable<NodePath>
-    {
-        private readonly string _path;
-        public NodePath() { _path = ""; }
-        public NodePath(string path) { _path = path ?? ""; }
-        public static implicit operator NodePath(string from) => from == null ? null : new NodePath(from);
-        public bool Equals(NodePath other) => other is not null && other._path == _path;
-        public override bool Equals(object obj) => obj is NodePath p && Equals(p);
-        public override int GetHashCode() => _path.GetHashCode();
-        public override string ToString() => _path;
-    }
-
     /// <summary>A value of any engine type, kept as the boxed .NET value.</summary>
     public readonly struct Variant
     {
@@ -66,7 +53,6 @@ namespace Godot
     {
         private static long _nextId = 1000;
         private readonly ulong _id = (ulong)Interlocked.Increment(ref _nextId);
-        private Dictionary<string, Variant> _bag;
         internal bool _freed;
 
         public class SignalName { }
@@ -99,33 +85,6 @@ namespace Godot
 
         /// <summary>Stand-in hook: the engine names of the signals this class can raise.</summary>
         protected virtual HashSet<string> SignalNames() => new();
-
-        /// <summary>
-        /// Sets a property by its engine name ("visible" or "Visible"); a name that is no C#
-        /// property (like an AnimationTree's "parameters/...") is kept and read back by Get.
-        /// </summary>
-        public void Set(StringName property, Variant value)
-        {
-            var p = FindProperty(property);
-            if (p != null && p.CanWrite)
-            {
-                var v = value.Obj;
-                if (v != null && !p.PropertyType.IsInstanceOfType(v)) v = Convert.ChangeType(v, p.PropertyType);
-                p.SetValue(this, v);
-                return;
-            }
-            (_bag ??= new Dictionary<string, Variant>())[property.ToString()] = value;
-        }
-
-        private PropertyInfo FindProperty(StringName property)
-        {
-            var name = property?.ToString() ?? "";
-            if (name.Contains('/')) return null;
-            var sb = new StringBuilder();
-            foreach (var part in name.Split('_', StringSplitOptions.RemoveEmptyEntries))
-                sb.Append(char.ToUpperInvariant(part[0])).Append(part, 1, part.Length - 1);
-            return GetType().GetProperty(sb.ToString(), BindingFlags.Public | BindingFlags.Instance);
-        }
 
         public string GetClass()
         {

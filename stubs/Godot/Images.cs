@@ -246,7 +246,6 @@ namespace Godot
         }
 
         public void SetImage(Image image) => _image = (Image)image.Duplicate();
-        public void Update(Image image) => SetImage(image);
         public override int GetWidth() => _image?.GetWidth() ?? 0;
         public override int GetHeight() => _image?.GetHeight() ?? 0;
         public override bool HasAlpha() => _image != null && _image.GetFormat() is Image.Format.La8 or Image.Format.Rgba8;

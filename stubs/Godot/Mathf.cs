@@ -15,13 +15,9 @@ namespace Godot
         public static float Min(float a, float b) => Math.Min(a, b);
         public static float Max(float a, float b) => Math.Max(a, b);
         public static float Clamp(float value, float min, float max) => value < min ? min : value > max ? max : value;
-        public static double Clamp(double value, double min, double max) => value < min ? min : value > max ? max : value;
-        public static int Clamp(int value, int min, int max) => value < min ? min : value > max ? max : value;
         public static float Sin(float s) => MathF.Sin(s);
         public static float Cos(float s) => MathF.Cos(s);
         public static float Atan2(float y, float x) => MathF.Atan2(y, x);
-        public static float Log(float s) => MathF.Log(s);
-        public static float Floor(float s) => MathF.Floor(s);
         public static float DegToRad(float deg) => deg * (MathF.PI / 180f);
         public static float RadToDeg(float rad) => rad * (180f / MathF.PI);
         /// <summary>Linear amplitude to decibels: 20·log10(linear). 1 gives 0 dB, 0.5 about -6 dB.</summary>

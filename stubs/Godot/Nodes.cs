@@ -47,8 +47,6 @@ namespace Godot
             }
         }
 
-        /// <summary>The node that saved this one in a scene; code-made nodes have none unless set.</summary>
-        public Node Owner { get; set; }
         public ProcessModeEnum ProcessMode { get; set; }
 
         // ---- lifecycle (overridable, as in the engine) ----
@@ -233,8 +231,6 @@ namespace Godot
 
         public Window Root { get; }
         public bool Paused { get; set; }
-        /// <summary>Set by Quit; the host decides what to do with it.</summary>
-        public int? QuitRequested { get; private set; }
 
         public SceneTree()
         {
@@ -246,8 +242,6 @@ namespace Godot
         }
 
         internal static void Queue(Node n) { lock (FreeQueue) FreeQueue.Add(n); }
-
-        public void Quit(int exitCode = 0) => QuitRequested = exitCode;
 
         /// <summary>
         /// Stand-in for one engine frame: the process_frame signal, _Process(delta) on every node in
@@ -316,7 +310,6 @@ namespace Godot
         public event Action CloseRequested;
         public event Action VisibilityChanged;
 
-        public string Title { get; set; } = "";
         public Vector2I Size { get; set; } = new(1152, 648);
         public bool Visible
         {
@@ -401,7 +394,6 @@ namespace Godot
     public partial class MeshInstance3D : GeometryInstance3D
     {
         public Mesh Mesh { get; set; }
-        public NodePath Skeleton { get; set; } = "..";
         public override Aabb GetAabb() => Mesh?.GetAabb() ?? default;
     }
 }

@@ -2,7 +2,7 @@
 // transforms and poses kept as position/rotation/scale; global poses and rests computed by
 // chaining through the parents; a global pose set is turned back into the bone's local pose),
 // and the 3D resources nodes refer to: Mesh (BoxMesh with its real
-// bounds), Material/StandardMaterial3D, and AnimationMixer/AnimationTree (parameters kept by name).
+// bounds) and Material/StandardMaterial3D.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -159,15 +159,5 @@ namespace Godot
     {
         public Vector3 Size { get; set; } = Vector3.One;
         public override Aabb GetAabb() => new(-Size * 0.5f, Size);
-    }
-
-    /// <summary>Plays animations into nodes. Parameters are kept by name through Set/Get.</summary>
-    public partial class AnimationMixer : Node
-    {
-    }
-
-    /// <summary>Blends animations by a tree of nodes; its "parameters/..." are set and read with Set/Get.</summary>
-    public partial class AnimationTree : AnimationMixer
-    {
     }
 }

@@ -14,13 +14,9 @@ namespace Godot
         public Vector2(float x, float y) { X = x; Y = y; }
 
         public static Vector2 Zero => new(0f, 0f);
-        public static Vector2 Up => new(0f, -1f);
-        public static Vector2 Left => new(-1f, 0f);
-        public static Vector2 Right => new(1f, 0f);
 
         public float Length() => MathF.Sqrt(X * X + Y * Y);
         public Vector2 Normalized() { var l = Length(); return l == 0f ? this : new Vector2(X / l, Y / l); }
-        public Vector2 Floor() => new(MathF.Floor(X), MathF.Floor(Y));
 
         public static Vector2 operator +(Vector2 a, Vector2 b) => new(a.X + b.X, a.Y + b.Y);
         public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.X - b.X, a.Y - b.Y);
@@ -64,7 +60,6 @@ namespace Godot
         public static Vector3 One => new(1f, 1f, 1f);
         public static Vector3 Up => new(0f, 1f, 0f);
         public static Vector3 Right => new(1f, 0f, 0f);
-        public static Vector3 Left => new(-1f, 0f, 0f);
         /// <summary>Godot's forward is -Z.</summary>
         public static Vector3 Forward => new(0f, 0f, -1f);
         public static Vector3 Back => new(0f, 0f, 1f);
@@ -76,7 +71,6 @@ namespace Godot
         public float DistanceTo(Vector3 to) => (to - this).Length();
         public float DistanceSquaredTo(Vector3 to) => (to - this).LengthSquared();
         public Vector3 Normalized() { var l = Length(); return l == 0f ? this : new Vector3(X / l, Y / l, Z / l); }
-        public Vector3 Floor() => new(MathF.Floor(X), MathF.Floor(Y), MathF.Floor(Z));
         public Vector3 Lerp(Vector3 to, float weight) => this + (to - this) * weight;
         /// <summary>Rotated about a normalized axis by an angle in radians (right-handed).</summary>
         public Vector3 Rotated(Vector3 axis, float angle) => new Basis(axis, angle) * this;
@@ -109,10 +103,6 @@ namespace Godot
         public int Z;
 
         public Vector3I(int x, int y, int z) { X = x; Y = y; Z = z; }
-
-        public static Vector3I Up => new(0, 1, 0);
-        public static Vector3I Right => new(1, 0, 0);
-        public static Vector3I Left => new(-1, 0, 0);
 
         public static Vector3I operator +(Vector3I a, Vector3I b) => new(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static bool operator ==(Vector3I a, Vector3I b) => a.Equals(b);
