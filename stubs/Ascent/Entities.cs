@@ -216,7 +216,6 @@ namespace Ascent.Entities
     public class Bill
     {
         public ItemDec OutputItem;
-        public Recipe Recipe = new Recipe();
         public BillTargetMode TargetMode { get; private set; } = BillTargetMode.Forever;
         public int TargetQuantity { get; set; } = 1;
         /// <summary>Work done on the current item, and who does it.</summary>

@@ -1,6 +1,6 @@
 // Stand-in for the Godot engine API (no renderer): resources, images and textures. Resource,
 // Image (pixels kept as colours; create, fill, set/get pixel, copy; PNG/JPEG
-// read through StbImageSharp and written through StbImageWriteSharp), Rect2I, Texture2D,
+// read through StbImageSharp and written through StbImageWriteSharp), Texture2D,
 // ImageTexture, CompressedTexture2D (a texture read from an image file), ViewportTexture (the
 // viewport's 2D controls composed into an image: background, ColorRects, TextureRects,
 // TextureButtons and button icons, tinted by Modulate; no text, no 3D), Bitmap (click masks),
@@ -25,17 +25,6 @@ namespace Godot
             r.ResourcePath = "";
             return r;
         }
-    }
-
-    public struct Rect2I : IEquatable<Rect2I>
-    {
-        public Vector2I Position;
-        public Vector2I Size;
-        public Vector2I End { get => Position + Size; set => Size = value - Position; }
-        public bool Equals(Rect2I o) => Position == o.Position && Size == o.Size;
-        public override bool Equals(object obj) => obj is Rect2I r && Equals(r);
-        public override int GetHashCode() => HashCode.Combine(Position, Size);
-        public override string ToString() => $"[P: {Position}, S: {Size}]";
     }
 
     public partial class Image : Resource
@@ -192,12 +181,6 @@ namespace Godot
         {
             if (x < 0 || y < 0 || x >= _width || y >= _height)
                 throw new ArgumentOutOfRangeException($"Pixel ({x}, {y}) is outside the {_width}x{_height} image.");
-        }
-
-        private void Clip(Rect2I r, out int x0, out int y0, out int x1, out int y1)
-        {
-            x0 = Math.Max(0, r.Position.X); y0 = Math.Max(0, r.Position.Y);
-            x1 = Math.Min(_width, r.End.X); y1 = Math.Min(_height, r.End.Y);
         }
 
         /// <summary>A colour as this format keeps it: 8-bit steps, missing channels dropped.</summary>

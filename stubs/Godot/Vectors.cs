@@ -37,11 +37,6 @@ namespace Godot
 
         public Vector2I(int x, int y) { X = x; Y = y; }
 
-        public static Vector2I operator +(Vector2I a, Vector2I b) => new(a.X + b.X, a.Y + b.Y);
-        public static Vector2I operator -(Vector2I a, Vector2I b) => new(a.X - b.X, a.Y - b.Y);
-        public static bool operator ==(Vector2I a, Vector2I b) => a.Equals(b);
-        public static bool operator !=(Vector2I a, Vector2I b) => !a.Equals(b);
-
         public bool Equals(Vector2I other) => X == other.X && Y == other.Y;
         public override bool Equals(object obj) => obj is Vector2I v && Equals(v);
         public override int GetHashCode() => HashCode.Combine(X, Y);
