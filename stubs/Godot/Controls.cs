@@ -6,8 +6,6 @@
 // scroll, panel), separators, and the TextServer/alignment enums. There is no
 // layout engine: containers keep their children as added, positions and sizes are as set.
 using System;
-using System.Collections.Generic;
-using System.Text.RegularExpressions;
 
 namespace Godot
 {

@@ -5,7 +5,6 @@
 // bounds) and Material/StandardMaterial3D.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace Godot
 {
