@@ -12,7 +12,7 @@ namespace Godot
     public partial class Node : GodotObject
     {
         public enum InternalMode { Disabled = 0 }
-        public enum ProcessModeEnum { Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
+        public enum ProcessModeEnum { Inherit = 0, Pausable = 1, WhenPaused = 2, Always = 3, Disabled = 4 }
 
         public new class SignalName : GodotObject.SignalName
         {
