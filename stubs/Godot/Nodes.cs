@@ -298,7 +298,7 @@ namespace Godot
         private ViewportTexture _texture;
         public bool TransparentBg { get; set; }
 
-        /// <summary>Stand-in: the size in pixels (Window.Size or SubViewport.Size).</summary>
+        /// <summary>Stand-in: the size in pixels (Window.Size).</summary>
         internal virtual Vector2I PixelSize => new(512, 512);
 
         public ViewportTexture GetTexture() => _texture ??= new ViewportTexture(this);
