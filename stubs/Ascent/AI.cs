@@ -236,10 +236,7 @@ namespace Ascent.AI
         public override bool DoWork(double deltaTime)
         {
             if (item.IsDestroyed && item.Holder == null) return true;
-            var one = item.TakeQuantity(1);
-            if (one == item) { if (item.Holder is StorageContainer c) c.Contents.Remove(item); item.Map?.Remove(item); }
-            one.Holder = Agent.Haul;
-            Agent.Haul.HauledItem = one;
+            Agent.Haul.TakeOne(item);
             return true;
         }
     }
@@ -382,11 +379,7 @@ namespace Ascent.AI
         private void HaulBestInventoryMedicine(int count)
         {
             var best = Agent.Inventory.StoredItems.Where(i => i.IsMedicine && i.StackCount > 0).OrderByDescending(i => i.ItemDec.TreatmentQuality).FirstOrDefault();
-            if (best == null) return;
-            var one = best.TakeQuantity(1);
-            if (one == best) Agent.Inventory.StoredItems.Remove(best);
-            one.Holder = Agent.Haul;
-            Agent.Haul.HauledItem = one;
+            if (best != null) Agent.Haul.TakeOne(best);
         }
 
         public override bool IsEquivalent(Task other) => other is TaskTendInjuries t && t.patient == patient;

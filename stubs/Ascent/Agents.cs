@@ -29,7 +29,18 @@ namespace Ascent.Entities
 
     public class MentalTracker { public bool InMentalState { get; set; } }
     public class CombatTracker { public bool IsDrafted { get; set; } }
-    public class HaulTracker { public Item HauledItem { get; set; } }
+    public class HaulTracker
+    {
+        public Item HauledItem { get; set; }
+        /// <summary>Takes one of the stack into the hands, from wherever it lies.</summary>
+        internal void TakeOne(Item item)
+        {
+            var one = item.TakeQuantity(1);
+            if (one == item) item.Detach();
+            one.Holder = this;
+            HauledItem = one;
+        }
+    }
     public class InventoryTracker
     {
         public readonly List<Item> StoredItems = new List<Item>();

@@ -62,16 +62,10 @@ namespace Ascent.Entities
         /// <summary>Whether every footprint tile has ground and no obstruction or other building.</summary>
         public bool CanSpawnAt(Map map, Vector3 position, Vector3 rotation, bool snapToGround)
         {
-            var at = position.ToMapSpace();
-            var size = Dec?.Size ?? new Vector3I(1, 1, 1);
             var taken = map.GetSpawnedEntities<StaticEntity>().SelectMany(e => e.GetOccupiedTiles()).ToHashSet();
-            for (int x = 0; x < Math.Max(1, size.X); x++)
-                for (int z = 0; z < Math.Max(1, size.Z); z++)
-                {
-                    var t = new Vector3I(at.X + x, map.GetTerrainHeightAtPosition(at.X + x, at.Z + z), at.Z + z);
-                    if (!map.IsWalkable(t) || taken.Contains(t)) return false;
-                }
-            return true;
+            return FootprintAt(position, rotation.Y)
+                .Select(t => new Vector3I(t.X, map.GetTerrainHeightAtPosition(t.X, t.Z), t.Z))
+                .All(t => map.IsWalkable(t) && !taken.Contains(t));
         }
 
         public void MoveTo(Vector3 position) => PositionWorld = position;
@@ -86,15 +80,18 @@ namespace Ascent.Entities
         }
 
         /// <summary>The tiles this entity stands on: its footprint turned by its Y rotation.</summary>
-        public Vector3I[] GetOccupiedTiles()
+        public Vector3I[] GetOccupiedTiles() => FootprintAt(PositionWorld, Rotation.Y);
+
+        /// <summary>The footprint of this entity's dec at a position, turned by a yaw.</summary>
+        private Vector3I[] FootprintAt(Vector3 position, float yaw)
         {
-            var at = PositionWorld.ToMapSpace();
+            var at = position.ToMapSpace();
             var size = Dec?.Size ?? new Vector3I(1, 1, 1);
             var tiles = new List<Vector3I>();
             for (int x = 0; x < Math.Max(1, size.X); x++)
                 for (int z = 0; z < Math.Max(1, size.Z); z++)
                 {
-                    var off = new Vector3(x, 0, z).Rotated(Vector3.Up, Rotation.Y);
+                    var off = new Vector3(x, 0, z).Rotated(Vector3.Up, yaw);
                     tiles.Add(new Vector3I(at.X + (int)Math.Round(off.X), at.Y, at.Z + (int)Math.Round(off.Z)));
                 }
             return tiles.ToArray();
@@ -160,7 +157,8 @@ namespace Ascent.Entities
             return new Item { Dec = Dec, StackCount = count };
         }
 
-        public override void Destroy()
+        /// <summary>Takes the item out of wherever it is: a container, an inventory, a hand or the ground.</summary>
+        internal void Detach()
         {
             switch (Holder)
             {
@@ -169,6 +167,12 @@ namespace Ascent.Entities
                 case HaulTracker h when h.HauledItem == this: h.HauledItem = null; break;
             }
             Holder = null;
+            Map?.Remove(this);
+        }
+
+        public override void Destroy()
+        {
+            Detach();
             base.Destroy();
         }
     }

@@ -46,8 +46,7 @@ namespace Ascent.Engine
     {
         /// <summary>Run by the game once every mod's decs are loaded.</summary>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void InitializeDecs() => Initialized = true;
-        public static bool Initialized { get; private set; }
+        public static void InitializeDecs() { }
     }
 }
 
