@@ -73,6 +73,21 @@ public class CarryTests
     }
 
     [Fact]
+    public void TheMedicalBedOfAPatientWhoIsUpAndAwayIsFreeForTheNextDowned()
+    {
+        Colony.Fresh();
+        Colony.Run("dev Mark the bed nearest the colonists medical");
+        Colony.Run("dev Knock out nearest colonist (carry test)");
+        Assert.Contains("[carry] Cleo laid Ada in bed at (4, 0, 12)", Colony.Run("tick 60"));
+        Colony.Run("dev Heal all colonists (reset test)");
+        Colony.Run("tick 20");
+        Colony.Run("order Ada 9,8");
+        Colony.Run("tick 30");
+        Colony.Run("wound Cleo LeftLeg 40 Blunt");
+        Assert.Contains("[carry] Ada laid Cleo in bed at (4, 0, 12)", Colony.Run("tick 60"));
+    }
+
+    [Fact]
     public void APlayerOrderToTheCarrierAbortsTheCarryAndTheBodyStaysWhereItIsWithTheClaimsReleased()
     {
         Colony.Fresh();
@@ -241,6 +256,8 @@ public class CarryTests
         try
         {
             Colony.Run("set auto_treat 0");
+            // Bram holds every bed for the task he is on (a walk).
+            Colony.Run("order Bram 9,8");
             foreach (var bed in World.Active.HomeMap.GetSpawnedEntities<Bed>()) ReservationManager.ReserveFor(bed, Colony.Named("Bram"));
             Colony.Run("dev Knock out nearest colonist (carry test)");
             var log = Colony.Run("tick 1");

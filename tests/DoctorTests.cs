@@ -77,6 +77,18 @@ public class DoctorTests
     }
 
     [Fact]
+    public void AutoTend_ADraftedDoctorTakesNoWorkUntilReleased()
+    {
+        Start();
+        Colony.Run("draft Ada");
+        Colony.Run("priority Cleo Doctor 0");
+        Colony.Run("wound Bram LeftLeg 8");
+        Assert.DoesNotContain("[autotend]", Colony.Run("tick 30"));
+        Colony.Run("draft Ada");
+        Assert.Contains("[autotend] Ada → treating Bram", Colony.Run("tick 30"));
+    }
+
+    [Fact]
     public void AutoTend_SkipsUnwelcomeClaimedAndBedBoundPatients()
     {
         Start();

@@ -47,7 +47,7 @@ namespace Ascent.AI
         public override bool TryGetTaskFor(Agent agent, out Task task)
         {
             task = null;
-            if (agent is not Human h) return false;
+            if (agent is not Human h || h.Combat.IsDrafted) return false;
             foreach (var cat in Dec.Database<WorkCategoryDec>.List
                          .Select(c => (c, p: h.Priorities.GetPriorityFor(c))).Where(x => x.p > 0).OrderBy(x => x.p).Select(x => x.c))
                 foreach (var w in cat.Workers)
@@ -402,11 +402,12 @@ namespace Ascent.AI
                 Clear();
             }
             _tasks.Add(task);
+            ReservationManager.ReleaseUntasked(owner);
         }
 
         /// <summary>Puts a task at the head, before the current one.</summary>
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public void Insert(Task task) => _tasks.Insert(0, task);
+        public void Insert(Task task) { _tasks.Insert(0, task); ReservationManager.ReleaseUntasked(owner); }
 
         public void Clear() => Drop(_tasks.ToList());
 
@@ -428,7 +429,7 @@ namespace Ascent.AI
     public static class ReservationManager
     {
         private static readonly Dictionary<Entity, Agent> _by = new Dictionary<Entity, Agent>();
-        /// <summary>The task the agent was running when it reserved (null: none); it holds the reservation.</summary>
+        /// <summary>The task the agent was running when it reserved; it holds the reservation (null: none, held until he is up and takes one).</summary>
         private static readonly Dictionary<Entity, Task> _heldBy = new Dictionary<Entity, Task>();
         public static void ReserveFor(Entity target, Agent agent)
         {
@@ -439,8 +440,16 @@ namespace Ascent.AI
         /// <summary>A task that leaves its agent's queue (done, dropped or replaced) gives up what it reserved.</summary>
         internal static void ReleaseTask(Task task)
         {
-            if (task == null) return;
-            foreach (var k in _heldBy.Where(kv => kv.Value == task).Select(kv => kv.Key).ToList()) { _by.Remove(k); _heldBy.Remove(k); }
+            if (task != null) Release(kv => kv.Value == task);
+        }
+        /// <summary>What a body reserved with no task (lying downed) is free once he is up and takes a task.</summary>
+        internal static void ReleaseUntasked(Agent agent)
+        {
+            if (!agent.Health.IsDowned) Release(kv => kv.Value == null && _by.TryGetValue(kv.Key, out var a) && a == agent);
+        }
+        private static void Release(Func<KeyValuePair<Entity, Task>, bool> held)
+        {
+            foreach (var k in _heldBy.Where(held).Select(kv => kv.Key).ToList()) { _by.Remove(k); _heldBy.Remove(k); }
         }
         public static bool IsReservedBySomeoneElse(Entity target, Agent agent)
             => target != null && _by.TryGetValue(target, out var a) && a != agent && !a.IsDestroyed && !a.Health.IsDead;
