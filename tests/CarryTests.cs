@@ -327,6 +327,64 @@ public class CarryTests
         Assert.True(Colony.Named("Ada").Health.IsDowned);
     }
 
+    [Fact]
+    public void ACarryCancelledOrReplacedDuringTheTimedLiftLetsTheParkedCarrierGoAndPutsTheBodyDown()
+    {
+        // The lift runs on a clock the test holds, half way up.
+        Colony.Fresh();
+        var clock = Game.ModAssemblies.Select(a => a.GetType("RenriMex.NativeKit.CarryCore")).First(t => t != null).GetField("OwnClock");
+        var own = clock.GetValue(null);
+        double now = 0;
+        clock.SetValue(null, (Func<double>)(() => now));
+        try
+        {
+            foreach (bool cancel in new[] { true, false })
+            {
+                Colony.Fresh();
+                Colony.Run("dev Knock out nearest colonist (carry test)");
+                Human ada = Colony.Named("Ada"), bram = Colony.Named("Bram"), cleo = Colony.Named("Cleo");
+                now = 0;
+                TickUntil(() => Job is { } j && j.Lifting, 40);
+                now = 2.5;
+                Colony.Run("tick 1");
+                var parked = cleo.ActiveTask;
+                Assert.Same(Job.Move, parked);
+                var root = (Node3D)Call("RenriMex.NativeKit.CarryVisualPatch", "GetCarrierRoot", ada);
+                RigRenderer.UpdateAll(World.Active.HomeMap, 0.0);
+                Assert.NotEqual(ada.PositionWorld, root.GlobalTransform.Origin);
+                if (cancel) Call("RenriMex.NativeKit.CarryCore", "CancelFor", ada);
+                else Call("RenriMex.NativeKit.CarryCore", "Start", bram, ada, new Vector3I(7, 0, 12), false, null, null, true);
+                Assert.NotSame(parked, cleo.ActiveTask);
+                Assert.Equal(ada.PositionWorld, root.GlobalTransform.Origin);
+            }
+        }
+        finally { clock.SetValue(null, own); }
+    }
+
+    [Fact]
+    public void APatientInABedWaitingOnATableAnotherCarryHoldsIsNotCarriedIntoABedAgain()
+    {
+        Colony.Fresh();
+        Colony.Run("dev Surgery: place an operating table");
+        var table = World.Active.HomeMap.GetSpawnedEntities<Bed>().Single(b => b.Dec.DecName == "AshMed_OperatingTable");
+        // Bram downed on the floor and Dan in a plain bed, their wounds bandaged.
+        Colony.Run("spawn Player Dan 9,9");
+        foreach (var name in new[] { "Dan", "Bram" })
+        {
+            Colony.Run($"wound {name} LeftLeg 20"); Colony.Run($"wound {name} Torso 32 Burn");
+            foreach (var i in ((ComplexHealthTracker)Colony.Named(name).Health).AllInjuries) i.Treat(0.25f);
+        }
+        Colony.Named("Dan").MoveTo(BedAt(4, 12).SleepPosition);
+        // Bram is carried to the table, the only medical bed.
+        TickUntil(() => Job != null, 3);
+        Assert.Equal(table.PositionWorld.ToMapSpace(), (Vector3I)Job.PlaceTile);
+        // An operation for Dan: the table is taken, so he is not carried into a bed again.
+        Assert.Contains("repair the left leg of Dan", Colony.Run("dev Surgery: queue every operable wound"));
+        var log = Colony.Run("tick 20");
+        Assert.DoesNotContain("carrying Dan", log);
+        Assert.Contains("[carry] Dan not carried for now: no free bed to carry them to", log);
+    }
+
     private static Dictionary<object, string> SharedClaims(string key)
     {
         if (AppDomain.CurrentDomain.GetData(key) == null) AppDomain.CurrentDomain.SetData(key, new Dictionary<object, string>());

@@ -224,13 +224,16 @@ namespace AshMedical
             {
                 // Keeps beds that are not destroyed, not reserved by anyone but this patient, not
                 // claimed by a carry, not occupied by someone else, and that hold a colonist or
-                // medical role.
+                // medical role. A man already lying in a bed is moved only to one that suits him
+                // (the table he waits on), never into his own bed or another like it.
+                bool inBed = MedicalBedSleep.BedUnder(patient) != null;
                 IEnumerable<Bed> all = EntitySelector.GetSpawned<Bed>(b =>
                     b != null && !b.IsDestroyed
                     && !ReservationManager.IsReservedBySomeoneElse(b, patient)
                     && !CarryCore.IsBedClaimed(b)
                     && !Occupied(b, patient)
-                    && IsColonistBed(b));
+                    && IsColonistBed(b)
+                    && (!inBed || MedicalBeds.Suits(b, patient)));
 
                 // Reachable from where the medic stands.
                 bool Suits(Bed b)

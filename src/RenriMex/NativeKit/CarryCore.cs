@@ -133,9 +133,17 @@ public static class CarryCore
         }
     }
 
-    // Removes a job AND releases its claims.
+    // Removes a job AND releases its claims, and a carrier still parked for its lift.
     private static void Drop(int i)
     {
+        // Abort has already released its own; a job dropped by Start or CancelFor mid-lift has not.
+        var job = _jobs[i];
+        try
+        {
+            if (job.Lifting && job.Carrier?.ActiveTask == job.Move)
+                CarryOrders.Give(job.Carrier, new TaskMove(job.Carrier, job.Carrier.PositionWorld, false, false));
+        }
+        catch {}
         // Must run before RemoveAt, because Unmark reads the job through index i.
         Unmark(_jobs[i]);
         _jobs.RemoveAt(i);
@@ -228,7 +236,7 @@ public static class CarryCore
 
         // A carrier holds ONE body, and a body has ONE carrier.
         for (int i = _jobs.Count - 1; i >= 0; i--)
-            if (_jobs[i].Carrier == carrier || _jobs[i].Body == body) Drop(i);
+            if (_jobs[i].Carrier == carrier || _jobs[i].Body == body) { CarryVisualPatch.ResetToGround(_jobs[i].Body); Drop(i); }
 
         // WasDrafted is a snapshot; any later change in the carrier's draft state counts as an
         // override.
