@@ -224,8 +224,8 @@ namespace AshMedical
             {
                 // Keeps beds that are not destroyed, not reserved by anyone but this patient, not
                 // claimed by a carry, not occupied by someone else, and that hold a colonist or
-                // medical role. A man already lying in a bed is moved only to one that suits him
-                // (the table he waits on), never into his own bed or another like it.
+                // medical role. A man already lying in a bed (let through only when he waits on a
+                // table) is moved only to a table, never into his own bed or another like it.
                 bool inBed = MedicalBedSleep.BedUnder(patient) != null;
                 IEnumerable<Bed> all = EntitySelector.GetSpawned<Bed>(b =>
                     b != null && !b.IsDestroyed
@@ -233,7 +233,7 @@ namespace AshMedical
                     && !CarryCore.IsBedClaimed(b)
                     && !Occupied(b, patient)
                     && IsColonistBed(b)
-                    && (!inBed || MedicalBeds.Suits(b, patient)));
+                    && (!inBed || BedTiers.IsTable(b)));
 
                 // Reachable from where the medic stands.
                 bool Suits(Bed b)
