@@ -38,7 +38,7 @@ public static class CarryCore
     /// <summary>
     /// Distance per tick the carrier slides toward LiftAt during a timed lift.
     /// </summary>
-    private const float LiftStepPerFrame = 0.012f;
+    private const float LiftStepPerTick = 0.012f;
     /// <summary>
     /// Key of the shared dictionary mapping each claimed body to the ModId that claimed it.
     /// </summary>
@@ -271,11 +271,11 @@ public static class CarryCore
     {
         // An approach point set by the caller always wins over the computed stand tile.
         if (job.Approach.HasValue) return job.Approach.Value;
-        var bodyTile = ((Entity)job.Body).PositionWorld.ToMapSpace();
+        var bodyTile = job.Body.PositionWorld.ToMapSpace();
         var stand = StandBeside(bodyTile);
         // When the body's own tile is walkable, the carrier heads for the body's exact world
         // position rather than the tile's centre.
-        return stand == bodyTile ? ((Entity)job.Body).PositionWorld
+        return stand == bodyTile ? job.Body.PositionWorld
                                  : stand.ToWorldSpace();
     }
 
@@ -444,8 +444,7 @@ public static class CarryCore
                 // Reached when the carrier left its move task or a foreign order was seen; only
                 // Overridden decides between abort and re-issue.
                 bool real = Overridden(job);
-                var ap = job.Carrier.ActiveTask;
-                Log($"[carry] {job.Word} interrupted: active={ap?.GetType().Name ?? "null"} "
+                Log($"[carry] {job.Word} interrupted: active={job.Carrier.ActiveTask?.GetType().Name ?? "null"} "
                   + $"foreignOrder={job.ForeignOrder} "
                   + $"drafted={job.Carrier.Combat?.IsDrafted} reissues={job.Reissues} "
                   + $"-> {(real ? "ABORT (real override)" : "re-issue")}");
@@ -547,10 +546,10 @@ public static class CarryCore
             if (++job.Reissues > MaxReissues) return "the carrier would not stay to lift";
             HoldStill(job);
         }
-        // The carrier slides toward LiftAt by at most LiftStepPerFrame per tick and stops once
+        // The carrier slides toward LiftAt by at most LiftStepPerTick per tick and stops once
         // within 0.01.
         if (job.LiftAt.HasValue && Flat(a.PositionWorld, job.LiftAt.Value) > 0.01f)
-            a.MoveTo(a.PositionWorld.MoveToward(job.LiftAt.Value, LiftStepPerFrame));
+            a.MoveTo(a.PositionWorld.MoveToward(job.LiftAt.Value, LiftStepPerTick));
         if (job.LiftFace.HasValue)
             a.Rotate(new Vector3(0f, MathUtility.CalculateFacingTo(a.PositionWorld, job.LiftFace.Value), 0f));
         // Elapsed time over LiftSeconds, clamped to 0–1: with LiftSeconds 2 and 1 s elapsed, LiftT

@@ -17,13 +17,13 @@ internal sealed class LoaderCopy
     private static Assembly OwnHarmony => typeof(Harmony).Assembly;
 
     private readonly object _harmony;
-    private readonly ConstructorInfo _method;
+    private readonly ConstructorInfo _wrap;
     private readonly MethodInfo _patch;
 
-    private LoaderCopy(object harmony, ConstructorInfo method, MethodInfo patch)
+    private LoaderCopy(object harmony, ConstructorInfo wrap, MethodInfo patch)
     {
         _harmony = harmony;
-        _method = method;
+        _wrap = wrap;
         _patch = patch;
     }
 
@@ -85,7 +85,7 @@ internal sealed class LoaderCopy
         args[0] = target;
         for (int i = 0; i < 4; i++)
             if (methods != null && i < methods.Length && methods[i] != null)
-                args[i + 1] = _method.Invoke(new object[] { methods[i] });
+                args[i + 1] = _wrap.Invoke(new object[] { methods[i] });
         try { _patch.Invoke(_harmony, args); }
         catch (TargetInvocationException e) when (e.InnerException != null)
         {
