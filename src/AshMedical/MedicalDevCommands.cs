@@ -434,7 +434,7 @@ internal static class MedicalDevCommands
         // The largest injury on the part is taken as the new wound; it is treated at quality 0.25
         // only if nothing has treated it yet.
         var wnd = tracker.Injuries[part].OrderByDescending(i => i.Amount).First();
-        if (!wnd.IsTreated) wnd.Treat(0.25f);
+        if (!wnd.IsTreated) wnd.Treat(Surgery.SevereQuality);
         MedicalMod.Log($"[dev] {h.ShortNameOrLabel}: severe wound on the {part} ({wnd.Amount:0} of {max:0}), bandaged at {wnd.TreatmentQuality:0.00}");
         // KnockOut skips any hit that would push a part past 70%; this limb already stands at 55%,
         // so it can take at most one more 10% hit.
@@ -871,8 +871,8 @@ internal static class MedicalDevCommands
     /// </summary>
     public static void ProofBegin()
     {
-        var h0 = Colonists.FirstOrDefault();
-        var map = h0?.Map;
+        var h = Colonists.FirstOrDefault();
+        var map = h?.Map;
         if (map == null) { MedicalMod.Log("[proof] no colony"); return; }
 
         // Everyone builds, hauls and crafts, and does nothing else.
@@ -884,7 +884,6 @@ internal static class MedicalDevCommands
                     w.DecName == "Crafting"     ? 3 : 0);
         // c is the first colonist's cell; plans, the bench and the material piles are all placed
         // relative to it.
-        var h = h0;
         var c = h.PositionWorld.ToMapSpace();
 
         int planned = 0;
@@ -1188,9 +1187,9 @@ internal static class MedicalDevCommands
             int lvl = Surgery.SkillOf(h);
             // Colonists whose Medicine skill is below 3 are left out; the rest are scored with a
             // fixed factor of 0.85, medicine present and death kept 1.0.
-            if (lvl >= 3)
+            if (lvl >= Surgery.MinSkill)
             {
-                var od = Surgery.Odds(lvl, 0.85, true, 1.0);
+                var od = Surgery.Odds(lvl, Surgery.MedicalBedFactor, true, 1.0);
                 MedicalMod.Log($"[dev]   surgeon {h.ShortNameOrLabel} Medicine {lvl}: medical bed with medicine " +
                                $"{od.Item1:P0}/{od.Item2:P0}/{od.Item3:P0}/{od.Item4:P1}");
             }
@@ -1302,8 +1301,7 @@ internal static class MedicalDevCommands
         if (h?.Map == null) { MedicalMod.Log("[dev] no colonist to measure from"); return; }
         var beds = h.Map.GetSpawnedEntities<Bed>();
         // Squared distance gives the same order as distance.
-        var all = beds.OrderBy(b => b.PositionWorld.DistanceSquaredTo(h.PositionWorld));
-        var bed = all.FirstOrDefault();
+        var bed = beds.OrderBy(b => b.PositionWorld.DistanceSquaredTo(h.PositionWorld)).FirstOrDefault();
         if (bed == null) { MedicalMod.Log("[dev] no bed on the map"); return; }
         // Always sets true, so running this twice leaves the bed medical.
         MedicalBeds.SetMedical(bed, true);

@@ -88,11 +88,11 @@ namespace AshMedical
                 // A non-null marker means some copy already started, so this call returns without
                 // patching. It logs only when the route differs, so a repeat call through the same
                 // route is silent.
-                var done = AppDomain.CurrentDomain.GetData(AppliedKey) as string;
-                if (done != null)
+                var startedRoute = AppDomain.CurrentDomain.GetData(AppliedKey) as string;
+                if (startedRoute != null)
                 {
-                    if (done != host.Route)
-                        Log($"already started through the {done}; the copy loaded through the {host.Route} stands down.");
+                    if (startedRoute != host.Route)
+                        Log($"already started through the {startedRoute}; the copy loaded through the {host.Route} stands down.");
                     return;
                 }
                 // The scan runs only while no marker exists. A hit sets the marker to "older
@@ -119,11 +119,11 @@ namespace AshMedical
                 // Caught on its own, so that MedicalTunables keeps its field defaults and the rest
                 // of initialisation still runs.
                 try { MedicalSettings.Declare(host); Log("settings declared (ESC ▸ Mod Settings)."); }
-                catch (Exception sex) { Log("[settings] declare failed — running on defaults: " + sex.Message); }
+                catch (Exception ex) { Log("[settings] declare failed — running on defaults: " + ex.Message); }
                 // Beds and surgery save under separate keys, both at version 1, so each loads or
                 // fails apart from the other.
-                host.RegisterSaveData(ModId, 1, MedicalBeds.Save, MedicalBeds.Load);
-                host.RegisterSaveData("renrimex.medical.surgery", 1, Surgery.Save, Surgery.Load);
+                host.RegisterSaveData(ModId, MedicalBeds.BlobVersion, MedicalBeds.Save, MedicalBeds.Load);
+                host.RegisterSaveData(Surgery.SaveKey, Surgery.BlobVersion, Surgery.Save, Surgery.Load);
                 // This job also keeps retrying CheckDecSeamsOnce until the behavior tree exists.
                 // Reconcile and Ensure each have their own try, so a bed failure doesn't skip the
                 // alerts.

@@ -68,13 +68,13 @@ internal static class ModSound
             try
             {
                 var location = typeof(ModSound).Assembly.Location;
-                var modDir = System.IO.Path.GetDirectoryName(location);
+                var assemblyDir = System.IO.Path.GetDirectoryName(location);
                 // Goes up one level from the assembly's folder. For example, an assembly in
                 // Mod/Assemblies gives Mod/Assets/Sounds.
-                return string.IsNullOrEmpty(modDir)
+                return string.IsNullOrEmpty(assemblyDir)
                     ? ""
                     : System.IO.Path.GetFullPath(System.IO.Path.Combine(
-                        modDir, "..", "Assets", "Sounds"));
+                        assemblyDir, "..", "Assets", "Sounds"));
             }
             catch
             {
