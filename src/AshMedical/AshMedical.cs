@@ -30,7 +30,7 @@ namespace AshMedical
         /// </summary>
         internal const float StarvingBelow = 0.15f;
         internal static float RestHealthRatio => MedicalTunables.RestHealthRatio;
-                                         private const double RepropseCooldownSeconds = 60.0;
+        private const double ReproposeCooldownSeconds = 60.0;
         /// <summary>
         /// Weak tables hold entries only as long as their key agent or map is alive, so nothing has
         /// to remove them.
@@ -84,7 +84,7 @@ namespace AshMedical
                 var box = _lastProposed.GetOrCreateValue(a);
                 // Example: a colonist proposed at 100 s gets true at 130 s, and the stamp stays
                 // unchanged. At 161 s the check passes and the stamp becomes 161.
-                if (box.Value > 0 && now - box.Value < RepropseCooldownSeconds) return true;
+                if (box.Value > 0 && now - box.Value < ReproposeCooldownSeconds) return true;
                 box.Value = now;
                 return false;
             }
@@ -195,7 +195,7 @@ namespace AshMedical
     [GamePatch(typeof(TaskWorker_Sleep), "TryGetTaskFor")]
     static class Patch_WoundedSeekMedicalBed
     {
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         public static void Postfix(Agent agent, ref Task task, ref bool __result)
         {
             try
@@ -287,7 +287,7 @@ namespace AshMedical
     [GamePatch(typeof(TaskWorker_Sleep), "TryGetTaskFor")]
     internal static class Patch_HealthyAvoidMedicalBed
     {
-        [HarmonyPriority(600)]
+        [HarmonyPriority(Priority.High)]
         public static void Postfix(Agent agent, ref Task task, ref bool __result)
         {
             try

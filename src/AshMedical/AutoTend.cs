@@ -135,10 +135,7 @@ internal static class AutoTend
         var claimed = new HashSet<Agent>();
         foreach (var h in map.GetSpawnedEntities<Human>())
         {
-            // The null-forgiving operator only quiets the compiler; the property pattern below
-            // still rejects a null task or a null Patient.
-            var ta = (h.ActiveTask as TaskTendInjuries)!;
-            if (ta is { Patient: { } patient })
+            if (h.ActiveTask is TaskTendInjuries { Patient: { } patient })
                 claimed.Add(patient);
         }
         // The set includes the patient of any active TaskTendInjuries, the asking doctor's own

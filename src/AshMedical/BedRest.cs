@@ -27,7 +27,7 @@ internal static class BedRest
     internal const float StarvingBelow = 0.15f;
 
     /// <summary>Seconds a proposed patient is left alone before being asked again.</summary>
-    private const double RepropseCooldownSeconds = 60;
+    private const double ReproposeCooldownSeconds = 60;
 
     /// <summary>
     /// Maps each agent reference to the game-seconds time it was last proposed; entries are removed
@@ -77,7 +77,7 @@ internal static class BedRest
             // Example: proposed at 100 s and asked at 130 s, the 30 s gap is under 60, so this
             // returns true without refreshing the stamp. Asked at 170 s, the stamp becomes 170 and
             // the method returns false.
-            if (_lastProposed.TryGetValue(a!, out var then) && now - then < RepropseCooldownSeconds)
+            if (_lastProposed.TryGetValue(a!, out var then) && now - then < ReproposeCooldownSeconds)
                 return true;
 
             // The first call for an agent records the time and returns false, so the caller
@@ -86,7 +86,7 @@ internal static class BedRest
 
             // Bounded: dropping expired entries keeps memory flat over a long session.
             if (_lastProposed.Count > 32)
-                foreach (var gone in _lastProposed.Where(kv => now - kv.Value > RepropseCooldownSeconds).Select(kv => kv.Key).ToList())
+                foreach (var gone in _lastProposed.Where(kv => now - kv.Value > ReproposeCooldownSeconds).Select(kv => kv.Key).ToList())
                     _lastProposed.Remove(gone);
 
             return false;

@@ -100,7 +100,7 @@ namespace AshMedical
         internal static WoundTier TierOf(Human h)
         {
             // A missing human or a health tracker of another type counts as unwounded.
-            if ((h?.Health as ComplexHealthTracker) is not { } hc) return WoundTier.None;
+            if (h?.Health is not ComplexHealthTracker hc) return WoundTier.None;
             // No injuries, or only treated ones, give None.
             if (!hc.AllInjuries.Any(i => !i.IsTreated)) return WoundTier.None;
             // Any bleeding gives Fatal, however high the health ratio is.
@@ -150,7 +150,7 @@ namespace AshMedical
             // is 2; with the third selected, it is 0; with none selected, it stays at 0.
             if (sel != null) curIdx = (Array.IndexOf(list, sel) + 1) % list.Length;
 
-            var target = (Entity)list[curIdx];
+            var target = list[curIdx];
             Selection.Clear();
             Selection.Select(target);
             // Only the position is given. Both null arguments are left to the camera manager.

@@ -59,12 +59,12 @@ internal static class MedicalBeds
     // Anchor == world-position->map-space tile: the bed's designation key.
     internal static Vector3I Anchor(Bed bed) => bed.PositionWorld.ToMapSpace();
 
-    private static bool OnHomeMap(Entity? t)
+    private static bool OnHomeMap(Entity? entity)
     {
         try
         {
-            Map? h = World.Active?.HomeMap;
-            return t?.Map == h;
+            Map? home = World.Active?.HomeMap;
+            return entity?.Map == home;
         }
         catch { return false; }
     }
@@ -241,8 +241,8 @@ internal static class MedicalBeds
             foreach (Human h in map.GetSpawnedEntities<Human>())
             {
                 if (ReferenceEquals(h, asker)) continue;
-                if (h.ActiveTask is TaskSleep ts2
-                    && ReferenceEquals(SleepBedF.GetValue(ts2) as Bed, bed))
+                if (h.ActiveTask is TaskSleep sleep
+                    && ReferenceEquals(SleepBedF.GetValue(sleep) as Bed, bed))
                     return true;
             }
         }
@@ -315,7 +315,7 @@ internal static class MedicalBeds
         if (_pending is null) return;
         if (World.Active?.HomeMap is null) return;
         var byKey = AllBeds().ToDictionary(b => Key(Anchor(b)), b => b, StringComparer.Ordinal);
-        int ok = 0, pending = 0;
+        int ok = 0, dropped = 0;
         foreach (KeyValuePair<string, string> p in _pending)
         {
             if (byKey.TryGetValue(p.Key, out Bed? b) && b.Dec?.DecName == p.Value)
@@ -323,11 +323,11 @@ internal static class MedicalBeds
                 _medical[p.Key] = p.Value;
                 ok++;
             }
-            else pending++;
+            else dropped++;
         }
         _pending = null;
         Invalidate();
-        MedicalMod.Log($"[bed] reconciled — {ok} kept, {pending} dropped (bed gone or replaced)");
+        MedicalMod.Log($"[bed] reconciled — {ok} kept, {dropped} dropped (bed gone or replaced)");
     }
 
     // Drop designations whose anchor tile no longer holds a live bed.

@@ -123,13 +123,13 @@ namespace AshMedical
             {
                 if (h == null || h == medic || h.IsDestroyed) continue;
                 if (h.Faction != FactionDecOf.Player) continue;
-                ComplexHealthTracker h2 = h.Health as ComplexHealthTracker;
-                if (h2 == null || !h2.IsDowned) continue;
+                ComplexHealthTracker ht = h.Health as ComplexHealthTracker;
+                if (ht == null || !ht.IsDowned) continue;
 
                 // Why he does not come this pass: null is a silent skip while
                 // a retry is pending, empty means he is carried.
                 string why =
-                    EmergencyTend.IsEmergency(h2) ? "bleeding badly: bandaged where they lie first"
+                    EmergencyTend.IsEmergency(ht) ? "bleeding badly: bandaged where they lie first"
                     : claimed.Contains(h) ? "a medic is treating them where they lie"
                     : CarryCore.IsHeldByAnyMod(h) ? "already being carried"
                     : _retryAt.TryGetValue(h, out double t) && now < t ? null
@@ -236,7 +236,7 @@ namespace AshMedical
                     && (!inBed || BedTiers.IsTable(b)));
 
                 // Reachable from where the medic stands.
-                bool Suits(Bed b)
+                bool Reachable(Bed b)
                     => medic.PathFinder.IsPathReachable(b.PositionWorld, Ascent.Maps.Pathfinder.PathEndBehavior.Adjacent);
 
                 // Medical beds that suit the man first, then any medical bed,
@@ -246,11 +246,11 @@ namespace AshMedical
                 // group nearest to the patient and reachable by the medic. A reachable suitable
                 // medical bed 50 away beats one 30 away that cannot be reached, and both beat a
                 // plain bed 5 away.
-                Bed bed = Closest(medical.Where(b => MedicalBeds.Suits(b, patient)).ToList(), patient.PositionWorld, Suits)
-                          ?? Closest(medical, patient.PositionWorld, Suits);
+                Bed bed = Closest(medical.Where(b => MedicalBeds.Suits(b, patient)).ToList(), patient.PositionWorld, Reachable)
+                          ?? Closest(medical, patient.PositionWorld, Reachable);
                 if (bed != null) return bed;
 
-                return Closest(all.Where(b => !MedicalBeds.IsMedical(b)).ToList(), patient.PositionWorld, Suits);
+                return Closest(all.Where(b => !MedicalBeds.IsMedical(b)).ToList(), patient.PositionWorld, Reachable);
             }
             catch (System.Exception ex)
             {

@@ -22,7 +22,7 @@ namespace AshMedical;
 [GamePatch(typeof(TaskWorker_Sleep), nameof(TaskWorker_Sleep.TryGetTaskFor))]
 internal static class Patch_HealthyAvoidMedicalBed
 {
-    [HarmonyPriority(600)]
+    [HarmonyPriority(Priority.High)]
     public static void Postfix(Agent agent, ref Task? task, ref bool __result)
     {
         try

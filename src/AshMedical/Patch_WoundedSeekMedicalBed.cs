@@ -25,7 +25,7 @@ internal static class Patch_WoundedSeekMedicalBed
     /// <summary>
     /// Runs ahead of any postfixes on this method that use Harmony's default priority.
     /// </summary>
-    [HarmonyPriority(600)]
+    [HarmonyPriority(Priority.High)]
     public static void Postfix(Agent agent, ref Task? task, ref bool __result)
     {
         try

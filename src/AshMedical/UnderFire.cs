@@ -82,10 +82,10 @@ namespace AshMedical
 				lock (caps) caps.TryGetValue(SurfaceKey, out get);
 				if (get?.Invoke() is not System.Collections.Generic.Dictionary<string, object> surface) return;
 
-				_seen = surface.TryGetValue("SeenByKnownEnemy", out var s)
-					? s as Func<object, bool> : null;
-				_sheltering = surface.TryGetValue("Sheltering", out var he)
-					? he as Func<object, bool> : null;
+				_seen = surface.TryGetValue("SeenByKnownEnemy", out var seen)
+					? seen as Func<object, bool> : null;
+				_sheltering = surface.TryGetValue("Sheltering", out var sheltering)
+					? sheltering as Func<object, bool> : null;
 
 				// An older core without either answer: bleed-out under fire stays off.
 				if (_seen == null || _sheltering == null)
