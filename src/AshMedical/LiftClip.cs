@@ -59,22 +59,22 @@ namespace AshMedical
             job.RiseFrom = RiseFrom;
             job.RiseTo = RiseTo;
 
-            Vector3 spot, at;
+            Vector3 spot, mid;
             // When neither side spot is walkable, Approach is left unset.
-            if (TryPlace(medic, patient, out spot, out at))
+            if (TryPlace(medic, patient, out spot, out mid))
                 job.Approach = spot; // the approach ends at this point, not at the feet
 
             // On arrival: lift from the side spot when the carrier stands close to it, otherwise
             // just face the body where it lies.
             job.OnReach = delegate(CarryJob j)
             {
-                Vector3 a, b;
+                Vector3 liftAt, liftFace;
                 // Placement is recomputed from current positions on arrival. The side spot is used
                 // only when the carrier is within 1.6 units of it.
-                if (TryPlace(j.Carrier, j.Body, out a, out b) && a.DistanceTo(j.Carrier.PositionWorld) < 1.6f)
+                if (TryPlace(j.Carrier, j.Body, out liftAt, out liftFace) && liftAt.DistanceTo(j.Carrier.PositionWorld) < 1.6f)
                 {
-                    j.LiftAt = a;
-                    j.LiftFace = b;
+                    j.LiftAt = liftAt;
+                    j.LiftFace = liftFace;
                 }
                 else j.LiftFace = j.Body.PositionWorld;
                 return null;
@@ -88,18 +88,18 @@ namespace AshMedical
             at = default(Vector3);
             try
             {
-                Vector3 baseline, shaft;
-                // mid and baseline come from FloorTend.TryBody. The shaft it returns is discarded
+                Vector3 across, shaft;
+                // mid and across come from FloorTend.TryBody. The shaft it returns is discarded
                 // and the variable is reused for the carrier's offset.
-                if (!FloorTend.TryBody(patient, out mid, out shaft, out baseline)) return false;
+                if (!FloorTend.TryBody(patient, out mid, out shaft, out across)) return false;
 
                 shaft = medic.PositionWorld - mid;
-                // A non-negative dot product puts the carrier on the +baseline side. For example,
-                // a dot of 0.4 tries +0.72 along baseline first, then −0.72.
-                float side = shaft.Dot(baseline) >= 0f ? 1f : -1f;
+                // A non-negative dot product puts the carrier on the +across side. For example,
+                // a dot of 0.4 tries +0.72 across first, then −0.72.
+                float side = shaft.Dot(across) >= 0f ? 1f : -1f;
                 foreach (float s in new float[] { side, -side })
                 {
-                    at = mid + baseline * (s * Beside);
+                    at = mid + across * (s * Beside);
                     if (RenriMex.NativeKit.CarryCore.Walkable(patient.Map, at.ToMapSpace())) return true;
                 }
             }

@@ -210,8 +210,8 @@ namespace AshMedical
             var away = new Vector3(side * Mathf.Sin(r), -Mathf.Cos(r), 0f).Normalized();
             var want = new Quaternion(along, away) * RestOf(i, ref rig).Basis.GetRotationQuaternion();
             var p = rig.skel.GetBoneParent(i);
-            var up = p < 0 ? Quaternion.Identity : RestOf(p, ref rig).Basis.GetRotationQuaternion();
-            rig.limbs[i] = (up.Inverse() * want).Normalized();
+            var parentRest = p < 0 ? Quaternion.Identity : RestOf(p, ref rig).Basis.GetRotationQuaternion();
+            rig.limbs[i] = (parentRest.Inverse() * want).Normalized();
         }
 
         /// <summary>
@@ -238,29 +238,29 @@ namespace AshMedical
 
             // The foot-to-toe offset with its height removed gives the direction the toes point on
             // the ground.
-            var chart = RestOf(toe, ref rig).Origin - RestOf(foot, ref rig).Origin;
-            chart.Y = 0;
+            var facing = RestOf(toe, ref rig).Origin - RestOf(foot, ref rig).Origin;
+            facing.Y = 0;
             var body = new Body
             {
                 Hips = hips,
                 HipsRest = RestOf(hips, ref rig).Basis,
                 HipsRestAt = RestOf(hips, ref rig).Origin,
                 Middle = new Vector3(0f, RestOf(head, ref rig).Origin.Y * 0.54f, 0f),
-                Facing = chart.Normalized(),
+                Facing = facing.Normalized(),
             };
 
             // The arms lie 9 degrees out from the body and the legs 2, in the sideways
             // plane. Which side the left arm is on depends on the rig.
             rig.limbs = new Dictionary<int, Quaternion>();
-            var shRest = Find("DEF-upper_arm.L", ref rig);
+            var upperArmL = Find("DEF-upper_arm.L", ref rig);
             // If the left upper arm rests at negative X, arSide is -1, so the left limbs tilt
             // toward -X, further out on their own side. The right limbs take the opposite sign. A
             // missing upper arm gives +1.
-            var arSide = shRest >= 0 && RestOf(shRest, ref rig).Origin.X < 0 ? -1f : 1f;
-            Lay("DEF-upper_arm.L", "DEF-forearm.L", arSide, 9f, ref rig);
-            Lay("DEF-upper_arm.R", "DEF-forearm.R", -arSide, 9f, ref rig);
-            Lay("DEF-thigh.L", "DEF-shin.L", arSide, 2f, ref rig);
-            Lay("DEF-thigh.R", "DEF-shin.R", -arSide, 2f, ref rig);
+            var arSide = upperArmL >= 0 && RestOf(upperArmL, ref rig).Origin.X < 0 ? -1f : 1f;
+            Lay("DEF-upper_arm.L", "DEF-forearm.L", arSide, ArmsOut, ref rig);
+            Lay("DEF-upper_arm.R", "DEF-forearm.R", -arSide, ArmsOut, ref rig);
+            Lay("DEF-thigh.L", "DEF-shin.L", arSide, LegsOut, ref rig);
+            Lay("DEF-thigh.R", "DEF-shin.R", -arSide, LegsOut, ref rig);
 
             // Every DEF- bone except the hips and the skipped hand bones takes its Lay override if
             // it has one, else its own local rest rotation, so the body goes to its rest pose with
@@ -276,7 +276,7 @@ namespace AshMedical
                 body.Bones.Add((i, rig.limbs.TryGetValue(i, out var q) ? q : skel.GetBoneRest(i).Basis.GetRotationQuaternion()));
             }
             MedicalMod.Log($"[bed] lying flat worked out for a rig of {skel.GetBoneCount()} bones: facing {body.Facing}, " +
-                           $"upper arm rest along {(RestOf(Find("DEF-forearm.L", ref rig), ref rig).Origin - RestOf(shRest, ref rig).Origin).Normalized()}");
+                           $"upper arm rest along {(RestOf(Find("DEF-forearm.L", ref rig), ref rig).Origin - RestOf(upperArmL, ref rig).Origin).Normalized()}");
             return _bodies[id] = body;
         }
 
@@ -295,20 +295,19 @@ namespace AshMedical
             var toBone = skel.GlobalTransform.AffineInverse();
             var turn = table.Rotation.Y;
             // The table's rotated Back axis, in skeleton space.
-            var legs = (toBone.Basis * Vector3.Back.Rotated(Vector3.Up, turn)).Normalized();
+            var headward = (toBone.Basis * Vector3.Back.Rotated(Vector3.Up, turn)).Normalized();
             var up = (toBone.Basis * Vector3.Up).Normalized();
             // The rig's own standing frame, and the same frame lying on the table.
             var sideways = Vector3.Up.Cross(body.Facing);
-            var chart = new Basis(sideways, Vector3.Up, body.Facing);
-            // mapped sends the rig's standing frame onto the lying one. Sideways goes to legs ×
+            var standing = new Basis(sideways, Vector3.Up, body.Facing);
+            // mapped sends the rig's standing frame onto the lying one. Sideways goes to headward ×
             // up, the rig's up (feet to head) goes to the table's Back axis, and the toe direction
             // goes to world up, so the front faces up and the back down.
-            var mapped = new Basis(legs.Cross(up), legs, up) * chart.Inverse();
+            var mapped = new Basis(headward.Cross(up), headward, up) * standing.Inverse();
 
-            var dec = table.BedDec;
             // The spot is the bed's position raised by its sleep-spot height (0.9 when the bed has
             // no BedDec) plus BackAboveTop. A sleep spot at 0.5 gives 0.63 above the bed.
-            var spot = table.PositionWorld + Vector3.Up * ((dec?.SleepSpot.Y ?? 0.9f) + BackAboveTop);
+            var spot = table.PositionWorld + Vector3.Up * ((table.BedDec?.SleepSpot.Y ?? 0.9f) + BackAboveTop);
             // The spot, moved TowardsHead along the head axis, goes into skeleton space. The hips'
             // rest offset from Middle is then turned by mapped and added, so Middle, not the hips,
             // lands on the spot.

@@ -52,7 +52,7 @@ internal static class OperationsPanel
     {
         // Starts hidden. Only the Odds callback below sets Visible, from whether any order exists.
         var root = WidgetMaker.MakeBoxContainer("Operations", parent, WidgetMaker.Orientation.Vertical);
-        root.SizeFlagsHorizontal = (Control.SizeFlags)3 /*Fill|Expand*/;
+        root.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
         root.Visible = false; // shown once there is something to operate on
 
         WidgetMaker.MakeSubHeader("Operations Header", "Operations", root);
@@ -68,12 +68,12 @@ internal static class OperationsPanel
         var scroll = WidgetMaker.MakeScrollContainer("Rows Scroll", root,
                 WidgetMaker.ScrollType.AutohideHorizontal);
         // With no expand flag, the CustomMinimumSize the callback sets alone decides the height.
-        scroll.SizeFlagsVertical = (Control.SizeFlags)0 /*nothing*/;
+        scroll.SizeFlagsVertical = Control.SizeFlags.ShrinkBegin;
         var rows = WidgetMaker.MakeBoxContainer("Rows", scroll,
                 WidgetMaker.Orientation.Vertical);
-        rows.SizeFlagsHorizontal = (Control.SizeFlags)3 /*Fill|Expand*/;
+        rows.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 
-        var odd = WidgetMaker.MakeText("Odds", () =>
+        var oddsLabel = WidgetMaker.MakeText("Odds", () =>
         {
             try
             {
@@ -123,10 +123,10 @@ internal static class OperationsPanel
                 return "";
             }
         }, root);
-        odd.AutowrapMode = TextServer.AutowrapMode.WordSmart;
+        oddsLabel.AutowrapMode = TextServer.AutowrapMode.WordSmart;
 
         // Odds above the rows.
-        root.MoveChild(odd, scroll.GetIndex());
+        root.MoveChild(oddsLabel, scroll.GetIndex());
     }
 
     /// <summary>One row per order: the wound, and the button that queues it.</summary>
@@ -144,7 +144,7 @@ internal static class OperationsPanel
             var f = o;
             var row = WidgetMaker.MakeBoxContainer(f.Part + " " + f.Kind, rows,
                 WidgetMaker.Orientation.Horizontal);
-            row.SizeFlagsHorizontal = (Control.SizeFlags)3 /*Fill|Expand*/;
+            row.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 
             var button = WidgetMaker.MakeButton("Operate", () =>
                     Surgery.Queued(f.Patient, f.Part, f.Kind) ? "Cancel" : "Operate",
@@ -165,11 +165,11 @@ internal static class OperationsPanel
                 WidgetMaker.ButtonSize.Small);
             // Zero flags keep the button at its own width, so the text beside it takes the rest of
             // the row.
-            button.SizeFlagsHorizontal = (Control.SizeFlags)0; // keep its own width
+            button.SizeFlagsHorizontal = Control.SizeFlags.ShrinkBegin; // keep its own width
 
             var what = WidgetMaker.MakeText("What", () => RowText(f), row,
                 TextServer.OverrunBehavior.TrimEllipsis);
-            what.SizeFlagsHorizontal = (Control.SizeFlags)3 /*Fill|Expand*/;
+            what.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
             what.VerticalAlignment = VerticalAlignment.Center;
         }
     }
@@ -190,7 +190,7 @@ internal static class OperationsPanel
         var surgeon = Surgery.BestSurgeon(patient);
         if (surgeon == null)
         {
-            return $"Nobody here can operate: a surgeon needs Medicine {3} or higher "
+            return $"Nobody here can operate: a surgeon needs Medicine {Surgery.MinSkill} or higher "
                 + "and Doctor work enabled.";
         }
         if (!Surgery.KitAvailable())
@@ -201,13 +201,13 @@ internal static class OperationsPanel
         var med = Surgery.MedicineAvailable(surgeon);
         // A patient not on a bed has a null BedFactor and is scored at 0.85, so odds still show
         // before the patient reaches one.
-        var (ok, stumble, fail, death) = Surgery.Odds(
-            Surgery.SkillOf(surgeon), Surgery.BedFactor(patient) ?? 0.85,
+        var (success, failure, badFailure, death) = Surgery.Odds(
+            Surgery.SkillOf(surgeon), Surgery.BedFactor(patient) ?? Surgery.MedicalBedFactor,
             med, Surgery.DeathKept(patient));
         var line = $"Best surgeon: {surgeon.ShortNameOrLabel}, "
             + $"Medicine {Surgery.SkillOf(surgeon)}, {Surgery.PlaceName(patient)}, "
             + (med ? "with medicine" : "NO MEDICINE")
-            + $"\n{ok:P0} success, {stumble:P0} failure, {fail:P0} bad failure, {death:P1} death";
+            + $"\n{success:P0} success, {failure:P0} failure, {badFailure:P0} bad failure, {death:P1} death";
         var waiting = WaitingFor(patient);
         // A third line is added only when something is queued and still blocked.
         return waiting == null ? line : line + "\n" + waiting;

@@ -98,7 +98,7 @@ public class PatientChartInfo : EntityInfo
             WidgetMaker.Orientation.Horizontal);
 
         var cols = WidgetMaker.MakeBoxContainer("Columns", Content, WidgetMaker.Orientation.Horizontal);
-        cols.SizeFlagsVertical = (Control.SizeFlags)3; // Fill|Expand
+        cols.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
 
         // Opens on the most damaged part.
         var selected = ht.Props.Body.AllParts.Keys
@@ -112,7 +112,7 @@ public class PatientChartInfo : EntityInfo
         WidgetMaker.MakeSeparator("Column Separator", cols, WidgetMaker.Orientation.Vertical);
 
         var right = WidgetMaker.MakeBoxContainer("Right Column", cols, WidgetMaker.Orientation.Vertical);
-        right.SizeFlagsHorizontal = (Control.SizeFlags)3; // Fill|Expand
+        right.SizeFlagsHorizontal = Control.SizeFlags.ExpandFill;
 
         WidgetMaker.MakeSubHeader("Patient Header", patient.ShortNameOrLabel, right);
         Wrap(WidgetMaker.MakeText("Vitals", () => Vitals(ht), right));
@@ -130,7 +130,7 @@ public class PatientChartInfo : EntityInfo
         // Pushes the legend to the foot of the column.
         var fill = WidgetMaker.MakeSpacer("Fill", right, new Vector2(0f, 0f));
         // Fill|Expand takes all leftover height, which is what pushes the legend down.
-        fill.SizeFlagsVertical = (Control.SizeFlags)3; // Fill|Expand
+        fill.SizeFlagsVertical = Control.SizeFlags.ExpandFill;
 
         var legend = Wrap(WidgetMaker.MakeText("Legend",
             "Diamond: a fragment left in the wound. " + "Ring: a severe wound. Red parts are close to fatal.",
@@ -159,7 +159,7 @@ public class PatientChartInfo : EntityInfo
             CustomMinimumSize = new Vector2(300f, 540f),
         };
         // Zero flags keep the figure at its minimum height, so the column does not stretch it.
-        figure.SizeFlagsVertical = (Control.SizeFlags)0; // keep its own height
+        figure.SizeFlagsVertical = Control.SizeFlags.ShrinkBegin; // keep its own height
         parent.AddChild(figure);
 
         // Every button is added at the figure's origin, and the buttons overlap. Later parts draw

@@ -184,7 +184,7 @@ namespace AshMedical
                 // towards StepTo; the surgeon stops within 0.01 of it.
                 if (op.Stretched && op.HasStand && surgeon.ActiveTask is TaskTendInjuries
                     && surgeon.PositionWorld.DistanceTo(op.StepTo) > 0.01f)
-                    surgeon.MoveTo(surgeon.PositionWorld.MoveToward(op.StepTo, 1.2f / 100f));
+                    surgeon.MoveTo(surgeon.PositionWorld.MoveToward(op.StepTo, SurgeryStand.StepPerFrame));
                 // Stretching happens once, on the first call in which the surgeon's current tend
                 // toil is working on this very wound.
                 if (!op.Stretched && surgeon.ActiveTask is TaskTendInjuries task
@@ -451,7 +451,7 @@ namespace AshMedical
             switch (MedicalBeds.TierUnder(patient))
             {
                 case 0:  return null;
-                case 4:  return GearFactor(MedicalBeds.MedicalBedUnder(patient)) * ScreenFactor(patient);
+                case BedTiers.OperatingTable: return GearFactor(MedicalBeds.MedicalBedUnder(patient)) * ScreenFactor(patient);
                 case 2:  return GearBonus * ScreenFactor(patient);
                 case 3:  return 1.12 * ScreenFactor(patient);
                 default: return MedicalBedFactor * ScreenFactor(patient);
@@ -466,7 +466,7 @@ namespace AshMedical
             // live order who is not yet on a table.
             if (!HasQueued(patient)) return false;
             if (!(patient.Health?.IsDowned ?? false)) return false;
-            if (MedicalBeds.TierUnder(patient) == 4) return false;
+            if (MedicalBeds.TierUnder(patient) == BedTiers.OperatingTable) return false;
             return MedicalBeds.FreeTableFor(patient) != null;
         }
 
@@ -529,7 +529,7 @@ namespace AshMedical
             string extras = _gearScreen && _gearDrip ? ", screened, on a drip"
                 : _gearScreen ? ", screened"
                 : _gearDrip ? ", on a drip" : "";
-            if (MedicalBeds.TierUnder(patient) != 4) return "medical bed" + extras;
+            if (MedicalBeds.TierUnder(patient) != BedTiers.OperatingTable) return "medical bed" + extras;
             return (_gearTray && _gearLamp ? "operating table with tray and lamp"
                 : _gearTray ? "operating table with tray"
                 : _gearLamp ? "operating table under a lamp" : "operating table") + extras;
@@ -592,8 +592,8 @@ namespace AshMedical
         /// computed once per process frame for the same patient.</summary>
         internal static Human BestSurgeon(Agent patient)
         {
-            var world = patient?.Map;
-            if (world == null) return null;
+            var map = patient?.Map;
+            if (map == null) return null;
             // The cache key is the process frame, not the drawn frame that Look uses.
             ulong tick = Engine.GetProcessFrames();
             // A repeat call in the same process frame for the same patient returns the stored
@@ -601,12 +601,11 @@ namespace AshMedical
             if (tick == _surgeonFrame && ReferenceEquals(patient, _surgeonFor)) return _surgeon;
             Human best = null;
             int bestSkill = 0;
-            foreach (var h in world.GetSpawnedEntities<Human>())
+            foreach (var h in map.GetSpawnedEntities<Human>())
             {
                 if (ReferenceEquals(h, patient) || h.IsDestroyed) continue;
                 if (h.Faction != FactionDecOf.Player) continue;
-                bool down = h.Health?.IsDowned ?? false;
-                if (down) continue;
+                if (h.Health?.IsDowned ?? false) continue;
                 // A medic whose Doctor.Priority(h, 1) is not positive is skipped.
                 if (Doctor.Priority(h, 1) <= 0) continue;
                 int s = SkillOf(h);

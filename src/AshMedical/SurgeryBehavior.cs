@@ -65,8 +65,8 @@ internal static class Patch_ToilTend_Operate
     try
     {
       if (___injury == null || !___injury.IsTreated || Surgery.WasOperated(___injury)) return;
-      // At 0.25 or below, the wound keeps whatever quality the bandage gave it.
-      if (___injury.TreatmentQuality <= 0.25f) return;
+      // At SevereQuality or below, the wound keeps whatever quality the bandage gave it.
+      if (___injury.TreatmentQuality <= Surgery.SevereQuality) return;
       if (___patient is not Agent patient || patient.Health is not ComplexHealthTracker health) return;
       // Searches for the body part holding this injury. The first part containing it decides, and
       // a wound that isn't severe there ends the check without searching further.
@@ -262,7 +262,7 @@ internal static class SurgeonClip
   /// Clip names looked up in the Dec database. A tool clip is ToolClipPrefix plus a ToolCycles key,
   /// with "_Lean" appended for the leaning variant, e.g. "AshMed_Surgeon_Scalpel_Lean".
   /// </summary>
-  private const string TypeName = "AshMed_Surgeon_Work";
+  private const string WorkName = "AshMed_Surgeon_Work";
   private const string KneelName = "AshMed_Surgeon_Kneel";
   private const string LeanName = "AshMed_Surgeon_Lean";
   private const string WrapName = "AshMed_Medic_Wrap";
@@ -303,7 +303,7 @@ internal static class SurgeonClip
     if (now == null) return null;
     string name = now.DecName;
     bool abreast;
-    if (name == TypeName) abreast = false;
+    if (name == WorkName) abreast = false;
     else if (name == LeanName) abreast = true;
     else if (name.StartsWith(ToolClipPrefix, StringComparison.Ordinal) && ToolCycles.ContainsKey(name.Substring(ToolClipPrefix.Length).Replace("_Lean", "")))
       abreast = name.EndsWith("_Lean", StringComparison.Ordinal);
@@ -313,7 +313,7 @@ internal static class SurgeonClip
     // the tree, this falls back to the plain work or lean clip, which is itself null if absent.
     // E.g. the lean clip with "AshMed_ToolClamp" gives "AshMed_Surgeon_Clamp_Lean".
     return (key != null && ToolCycles.ContainsKey(key) ? Type(ToolClipPrefix + key + (abreast ? "_Lean" : "")) : null)
-      ?? Type(abreast ? LeanName : TypeName);
+      ?? Type(abreast ? LeanName : WorkName);
   }
 
   /// Whether the clip is one of the tools' own clips.
@@ -339,7 +339,7 @@ internal static class SurgeonClip
     if (name.StartsWith(ToolClipPrefix, StringComparison.Ordinal) &&
         ToolCycles.TryGetValue(name.Substring(ToolClipPrefix.Length).Replace("_Lean", ""), out seconds)) return true;
     if (name == WrapName || name == WrapKneelName || name == WrapLeanName ||
-        name == TypeName || name == KneelName || name == LeanName)
+        name == WorkName || name == KneelName || name == LeanName)
     {
       seconds = 4.0;
       return true;
@@ -364,7 +364,7 @@ internal static class SurgeonClip
     float spot = bed.BedDec.SleepSpot.Y;
     // The sleep spot's height sets the clip: 0.75 or more is table height, 0.5 or less kneels, and
     // anything between leans. E.g. 0.6 picks the lean clip.
-    return Type(spot >= LowestSpot ? TypeName : spot <= HighestKneelingSpot ? KneelName : LeanName);
+    return Type(spot >= LowestSpot ? WorkName : spot <= HighestKneelingSpot ? KneelName : LeanName);
   }
 
   /// Whether a bench clip plays at that bed.
@@ -695,8 +695,8 @@ internal static class FloorTend
         // clamped to ±0.42, keeps a head or foot end, but anything under 0.2 snaps to the waist.
         Vector3 offset = medic.PositionWorld - live;
         float sign = offset.Dot(side) >= 0.0f ? 1f : -1f;
-        float roll = claim == null ? 0f : Mathf.Clamp((claim.At - claim.Mid).Dot(along), -0.42f, 0.42f);
-        Vector3 candidate = live + side * (sign * Beside) + along * (Mathf.Abs(roll) < 0.2f ? 0f : roll);
+        float claimedAlong = claim == null ? 0f : Mathf.Clamp((claim.At - claim.Mid).Dot(along), -0.42f, 0.42f);
+        Vector3 candidate = live + side * (sign * Beside) + along * (Mathf.Abs(claimedAlong) < 0.2f ? 0f : claimedAlong);
         // The re-aimed spot is used only when walkable and within 1.6 of the medic; otherwise the
         // given spot and the claimed Mid stay.
         if (CarryCore.Walkable(patient.Map, candidate.ToMapSpace()) && candidate.DistanceTo(medic.PositionWorld) < 1.6f)

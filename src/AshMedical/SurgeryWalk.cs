@@ -62,7 +62,7 @@ namespace AshMedical
 			// in the same enumeration.
 			bool atBedside = false;
 			Vector3 bedside = default;
-			bool nearby = false;
+			bool onFloor = false;
 			// A move is recognised as the walk to the body only by its target matching the
 			// patient's current position. Walks anywhere else pass through untouched.
 			foreach (var toil in toils)
@@ -79,10 +79,10 @@ namespace AshMedical
 					}
 					// Floor is the last resort, tried only when neither an operation nor a bedside
 					// stand was found.
-					nearby = !operation && !atBedside && FloorTend.TryStand(medic, patient, out spot);
+					onFloor = !operation && !atBedside && FloorTend.TryStand(medic, patient, out spot);
 					// The replacement move asks the pathfinder to end exactly on the spot and is
 					// flagged with HasPurpose. With no spot at all, the game's own walk is kept.
-					yield return operation || atBedside || nearby
+					yield return operation || atBedside || onFloor
 						? new ToilMove(medic, spot, Ascent.Maps.Pathfinder.PathEndBehavior.Exact)
 						  { HasPurpose = true }
 						: toil;
@@ -99,7 +99,7 @@ namespace AshMedical
 					// next tend.
 					if (atBedside)
 						BedsideTend.Begin(medic, patient, tend, ref bedside);
-					else if (nearby)
+					else if (onFloor)
 						FloorTend.Begin(medic, patient, tend, spot);
 
 					// Every tend toil is noted at work, whichever kind of stand was chosen.
@@ -326,7 +326,7 @@ namespace AshMedical
 				var heard = HeardOf.GetOrCreateValue(__instance.TrackedAgent);
 
 				// No operation on this wound: it's bandaged.
-				if (!Surgery.TryGetOperation(injury, __instance.TrackedAgent, out var kind, out float settled))
+				if (!Surgery.TryGetOperation(injury, __instance.TrackedAgent, out var kind, out float workStart))
 				{
 					__result.DisplayTool = Dec.Database<DisplayToolDec>.Get(Bandage);
 
@@ -341,15 +341,15 @@ namespace AshMedical
 					return;
 				}
 
-				// settled is the progress point from which this operation's pass is counted.
+				// workStart is the progress point from which this operation's pass is counted.
 				string[] tools = ToolsOf(kind);
 
 				// How far through the pass is she.
-				float span = injury.Amount - settled;
-				// For example, Amount 10, settled 4 and progress 7 give span 6 and cover 0.5. A
+				float span = injury.Amount - workStart;
+				// For example, Amount 10, workStart 4 and progress 7 give span 6 and cover 0.5. A
 				// span of zero or less pins cover to 0, so the first tool is shown; StepAt clamps
 				// any overshoot.
-				float cover = span > 0f ? (tend.Progress - settled) / span : 0f;
+				float cover = span > 0f ? (tend.Progress - workStart) / span : 0f;
 				int step = StepAt(tools, cover);
 				// This is called every time so the stored progress stays current, even when no saw
 				// sound is due.

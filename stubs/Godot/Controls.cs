@@ -63,7 +63,7 @@ namespace Godot
     public partial class Control : CanvasItem
     {
         [Flags]
-        public enum SizeFlags { ShrinkBegin = 0, Fill = 1 }
+        public enum SizeFlags { ShrinkBegin = 0, Fill = 1, ExpandFill = 3 }
         public enum MouseFilterEnum { Stop = 0, Ignore = 2 }
 
         public new class SignalName : CanvasItem.SignalName
