@@ -137,13 +137,7 @@ public static class CarryCore
     private static void Drop(int i)
     {
         // Abort has already released its own; a job dropped by Start or CancelFor mid-lift has not.
-        var job = _jobs[i];
-        try
-        {
-            if (job.Lifting && job.Carrier?.ActiveTask == job.Move)
-                CarryOrders.Give(job.Carrier, new TaskMove(job.Carrier, job.Carrier.PositionWorld, false, false));
-        }
-        catch {}
+        if (_jobs[i].Lifting) ReleaseParked(_jobs[i]);
         // Must run before RemoveAt, because Unmark reads the job through index i.
         Unmark(_jobs[i]);
         _jobs.RemoveAt(i);
@@ -649,18 +643,23 @@ public static class CarryCore
         if (job.Lifting)
         {
             job.Lifting = false;
-            try
-            {
-                // Release the carrier from the parked lift.
-                if (job.Carrier?.ActiveTask == job.Move)
-                    CarryOrders.Give(job.Carrier, new TaskMove(job.Carrier,
-                        job.Carrier.PositionWorld, false, false));
-            }
-            catch {}
+            ReleaseParked(job);
         }
         CarryVisualPatch.ResetToGround(job.Body);
         Log($"[carry] aborted ({why}) — {job.Body} left at {job.Body?.PositionWorld.ToMapSpace()}");
         try { job.OnAborted?.Invoke(job, why); }
+        catch {}
+    }
+
+    // Releases the carrier from the parked lift.
+    private static void ReleaseParked(CarryJob job)
+    {
+        try
+        {
+            if (job.Carrier?.ActiveTask == job.Move)
+                CarryOrders.Give(job.Carrier, new TaskMove(job.Carrier,
+                    job.Carrier.PositionWorld, false, false));
+        }
         catch {}
     }
 
